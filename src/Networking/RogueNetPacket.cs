@@ -1,0 +1,11 @@
+using SNetwork;
+using UnityEngine;
+
+namespace QualeTra.Networking;
+
+/// <summary>
+/// Carries no fields.
+/// </summary>
+public sealed class RogueNetPacket
+{
+}
