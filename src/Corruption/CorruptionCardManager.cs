@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using QualeTra.Core;
 using QualeTra.Events;
 using QualeTra.Modifiers;

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using QualeTra.Core;
 
 namespace QualeTra.Corruption;

@@ -203,7 +203,7 @@ internal static class KrpDataPatchInjector
                     QualeTra.Runtime.VelmeliaHeavyWeaponDataRegistry.RecordBuiltInGameDataPatchResult(
                         datablockName,
                         patchId,
-                        applied: false);
+                        injected: false);
                 }
 
                 _logger.Info($"Skipped {sourceName} {datablockName} {patchId} because the current rundown already defines that persistentID.");
@@ -219,7 +219,7 @@ internal static class KrpDataPatchInjector
                 QualeTra.Runtime.VelmeliaHeavyWeaponDataRegistry.RecordBuiltInGameDataPatchResult(
                     datablockName,
                     patchId,
-                    applied: true);
+                    injected: true);
             }
         }
     }

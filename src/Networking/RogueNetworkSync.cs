@@ -79,13 +79,13 @@ namespace QualeTra.Networking
                 if (now >= _nextHostSnapshotRefreshAt)
                 {
                     _nextHostSnapshotRefreshAt = now + HostSnapshotRefreshIntervalSeconds;
-                    BroadcastCorruptionSnapshot(force: false, source: "HostTick");
+                    BroadcastCorruptionSnapshot(force: false, reason: "HostTick");
                 }
 
                 if (now >= _nextHostRewardSnapshotRefreshAt)
                 {
                     _nextHostRewardSnapshotRefreshAt = now + HostRewardSnapshotRefreshIntervalSeconds;
-                    BroadcastRewardProgressSnapshot(_rewardStateProvider?.Invoke(), force: false, source: "HostTick");
+                    BroadcastRewardProgressSnapshot(_rewardStateProvider?.Invoke(), force: false, reason: "HostTick");
                 }
 
                 // The host returns here because it is the authority and never requests snapshots
@@ -100,7 +100,7 @@ namespace QualeTra.Networking
                 // host re-roll before the run reaches them.
                 if (isLobbyPreparationState || _corruptions.State.ActiveCorruptions.Count == 0)
                 {
-                    RequestCorruptionSnapshot(force: false, source: "ClientTick");
+                    RequestCorruptionSnapshot(force: false, reason: "ClientTick");
                 }
             }
 
@@ -111,7 +111,7 @@ namespace QualeTra.Networking
                 // state, and each of these triggers a request.
                 if (_rewardStateProvider?.Invoke()?.Seed is null or 0)
                 {
-                    RequestRewardProgressSnapshot(force: false, source: "ClientTick");
+                    RequestRewardProgressSnapshot(force: false, reason: "ClientTick");
                 }
             }
         }
@@ -133,7 +133,7 @@ namespace QualeTra.Networking
         /// Returns true only when a snapshot was actually sent. An empty card list is never
         /// broadcast, so clients never see an empty set.
         /// </summary>
-        public bool BroadcastCorruptionSnapshot(bool force, string source)
+        public bool BroadcastCorruptionSnapshot(bool force, string reason)
         {
             if (!IsHostAuthority())
             {
@@ -169,7 +169,7 @@ namespace QualeTra.Networking
                 // No target is given, so this broadcasts to every peer, unlike the requests, which
                 // go only to the master.
                 NetworkAPI.InvokeFreeSizedEvent(SnapshotEventName, bytes, SNet_ChannelType.GameNonCritical);
-                RogueLogger.Info($"Broadcast corruption snapshot. Revision={_revision} Source={source} {DumpSnapshot(snapshot)}");
+                RogueLogger.Info($"Broadcast corruption snapshot. Revision={_revision} Source={reason} {DumpSnapshot(snapshot)}");
                 return true;
             }
             catch (Exception ex)
@@ -179,11 +179,11 @@ namespace QualeTra.Networking
             }
         }
 
-        public bool RequestCorruptionSnapshot(bool force, string source)
+        public bool RequestCorruptionSnapshot(bool force, string reason)
         {
             if (IsHostAuthority())
             {
-                return BroadcastCorruptionSnapshot(force, source);
+                return BroadcastCorruptionSnapshot(force, reason);
             }
 
             if (!TryRegister())
@@ -208,7 +208,7 @@ namespace QualeTra.Networking
 
                 byte[] bytes = Encoding.UTF8.GetBytes(SerializeRequest());
                 NetworkAPI.InvokeFreeSizedEvent(RequestEventName, bytes, SNet.Master, SNet_ChannelType.GameNonCritical);
-                RogueLogger.Info($"Requested corruption snapshot from host. Source={source}");
+                RogueLogger.Info($"Requested corruption snapshot from host. Source={reason}");
                 return true;
             }
             catch (Exception ex)
@@ -218,7 +218,7 @@ namespace QualeTra.Networking
             }
         }
 
-        public bool BroadcastRewardProgressSnapshot(RogueState? state, bool force, string source)
+        public bool BroadcastRewardProgressSnapshot(RogueState? state, bool force = false, string reason = "")
         {
             // A zero seed means there is no reward state yet, and it is never broadcast. Receivers
             // drop zero-seed snapshots too.
@@ -245,7 +245,7 @@ namespace QualeTra.Networking
                 _lastRewardBroadcastSignature = signature;
                 byte[] bytes = Encoding.UTF8.GetBytes(SerializeRewardSnapshot(snapshot, _rewardRevision));
                 NetworkAPI.InvokeFreeSizedEvent(RewardSnapshotEventName, bytes, SNet_ChannelType.GameNonCritical);
-                RogueLogger.Info($"Broadcast reward progress snapshot. Revision={_rewardRevision} Source={source} {DumpRewardSnapshot(snapshot)}");
+                RogueLogger.Info($"Broadcast reward progress snapshot. Revision={_rewardRevision} Source={reason} {DumpRewardSnapshot(snapshot)}");
                 return true;
             }
             catch (Exception ex)
@@ -255,11 +255,11 @@ namespace QualeTra.Networking
             }
         }
 
-        public bool RequestRewardProgressSnapshot(bool force, string source)
+        public bool RequestRewardProgressSnapshot(bool force, string reason)
         {
             if (IsHostAuthority())
             {
-                return BroadcastRewardProgressSnapshot(_rewardStateProvider?.Invoke(), force, source);
+                return BroadcastRewardProgressSnapshot(_rewardStateProvider?.Invoke(), force, reason);
             }
 
             if (!TryRegister())
@@ -276,7 +276,7 @@ namespace QualeTra.Networking
 
                 byte[] bytes = Encoding.UTF8.GetBytes(SerializeRequest());
                 NetworkAPI.InvokeFreeSizedEvent(RewardRequestEventName, bytes, SNet.Master, SNet_ChannelType.GameNonCritical);
-                RogueLogger.Info($"Requested reward progress snapshot from host. Source={source}");
+                RogueLogger.Info($"Requested reward progress snapshot from host. Source={reason}");
                 return true;
             }
             catch (Exception ex)
@@ -441,7 +441,7 @@ namespace QualeTra.Networking
 
                 // Forced so the requester gets a copy even when nothing has changed since the last
                 // broadcast.
-                BroadcastCorruptionSnapshot(force: true, source: $"ClientRequest:{sender}");
+                BroadcastCorruptionSnapshot(force: true, reason: $"ClientRequest:{sender}");
             }
             catch (Exception ex)
             {
@@ -509,7 +509,7 @@ namespace QualeTra.Networking
                     return;
                 }
 
-                BroadcastRewardProgressSnapshot(_rewardStateProvider?.Invoke(), force: true, source: $"ClientRequest:{sender}");
+                BroadcastRewardProgressSnapshot(_rewardStateProvider?.Invoke(), force: true, reason: $"ClientRequest:{sender}");
             }
             catch (Exception ex)
             {

@@ -258,7 +258,7 @@ public static class RogueFirstPhaseGameplayPatches
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(BulletWeaponArchetype), "Update")]
-    public static void BulletWeaponArchetype_Update_Postfix(RogueMobileFireActionState? __state)
+    public static void BulletWeaponArchetype_Update_Postfix(RogueMobileFireActionState __state)
     {
         // This uses the same conditions as the prefix, so End is only called when Begin may have
         // run.
@@ -306,7 +306,7 @@ public static class RogueFirstPhaseGameplayPatches
     public static void PlayerInventoryBase_CanReloadCurrent_Postfix(RogueMobileFireActionState? __state)
     {
         // The postfix checks only the feature gate. When the prefix returned early it receives a
-        // null state, and EndMobileFireAction is called with it anyway.
+        // null state, and EndMobileFireAction is called with its default anyway.
         if (!KrpFeatureGate.IsEnabled)
         {
             return;
@@ -314,7 +314,7 @@ public static class RogueFirstPhaseGameplayPatches
 
         try
         {
-            RogueGameplayRuntime.EndMobileFireAction(__state);
+            RogueGameplayRuntime.EndMobileFireAction(__state.GetValueOrDefault());
         }
         catch (Exception ex)
         {
@@ -345,7 +345,7 @@ public static class RogueFirstPhaseGameplayPatches
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(PLOC_Run), "FixedUpdate")]
-    public static void PLOC_Run_FixedUpdate_Postfix(PLOC_Run __instance, RogueMobileFireRunSpeedState? __state)
+    public static void PLOC_Run_FixedUpdate_Postfix(PLOC_Run __instance, RogueMobileFireRunSpeedState __state)
     {
         if (!KrpFeatureGate.IsEnabled)
         {
@@ -388,7 +388,7 @@ public static class RogueFirstPhaseGameplayPatches
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(PLOC_Stand), "Update")]
-    public static void PLOC_Stand_Update_Postfix(RogueMobileFireReloadState? __state)
+    public static void PLOC_Stand_Update_Postfix(RogueMobileFireReloadState __state)
     {
         if (!KrpFeatureGate.IsEnabled)
         {
@@ -397,7 +397,7 @@ public static class RogueFirstPhaseGameplayPatches
 
         try
         {
-            // This can receive a null state when the prefix's conditions were not met.
+            // This can receive the default state when the prefix's conditions were not met.
             RogueGameplayRuntime.EndMobileFireStandUpdate(__state);
         }
         catch (Exception ex)
@@ -470,7 +470,7 @@ public static class RogueFirstPhaseGameplayPatches
         {
             // The mobile-fire state is closed before the blind-justice aim block is applied, so
             // the block acts on the restored aim state.
-            RogueGameplayRuntime.EndMobileFireAction(__state);
+            RogueGameplayRuntime.EndMobileFireAction(__state.GetValueOrDefault());
         }
         catch (Exception ex)
         {
@@ -530,7 +530,7 @@ public static class RogueFirstPhaseGameplayPatches
 
         try
         {
-            RogueGameplayRuntime.EndMobileFireAction(__state);
+            RogueGameplayRuntime.EndMobileFireAction(__state.GetValueOrDefault());
         }
         catch (Exception ex)
         {

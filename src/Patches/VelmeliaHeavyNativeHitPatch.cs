@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using FX_EffectSystem;
 using HarmonyLib;
-using Weapon;
 
 namespace QualeTra.Patches
 {

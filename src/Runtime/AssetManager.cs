@@ -437,6 +437,53 @@ internal static partial class KrpAssetManager
     }
 
     /// <summary>
+    /// Returns the already loaded bundle, else loads it from the path found by the scan, keeps the
+    /// handle and registers it with GTFO-API. An unknown name or a failed load returns false; the
+    /// callers log that case.
+    /// </summary>
+    private static bool TryLoadBundle(string bundleName, out AssetBundle? bundle)
+    {
+        bundle = null;
+        if (string.IsNullOrWhiteSpace(bundleName))
+        {
+            return false;
+        }
+
+        if (BundlesByName.TryGetValue(bundleName, out var loadedBundle) && loadedBundle != null)
+        {
+            bundle = loadedBundle;
+            return true;
+        }
+
+        if (!BundlePathsByName.TryGetValue(bundleName, out var bundlePath))
+        {
+            return false;
+        }
+
+        try
+        {
+            bundle = AssetBundle.LoadFromFile(bundlePath);
+        }
+        catch (Exception ex)
+        {
+            RogueLogger.Error($"[KRP.Asset] Exception while loading AssetBundle. bundle='{bundleName}' path='{bundlePath}'", ex);
+            bundle = null;
+            return false;
+        }
+
+        if (bundle == null)
+        {
+            RogueLogger.Warning($"[KRP.Asset] AssetBundle.LoadFromFile returned null. bundle='{bundleName}' path='{bundlePath}'");
+            return false;
+        }
+
+        BundlesByName[bundleName] = bundle;
+        RogueLogger.Info($"[KRP.Asset] Loaded AssetBundle. bundle='{bundleName}' path='{bundlePath}'");
+        RegisterBundleForGtfoLookup(bundleName, bundle, bundlePath);
+        return true;
+    }
+
+    /// <summary>
     /// An ArgumentException means some asset in the bundle is already registered; the bundle stays
     /// usable through direct loads.
     /// </summary>

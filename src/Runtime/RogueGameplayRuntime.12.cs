@@ -10,7 +10,6 @@ using AIGraph;
 using Enemies;
 using HarmonyLib;
 using QualeTra.Core;
-using QualeTra.Runtime.Patches;
 using QualeTra.Runtime.Services;
 using SNetwork;
 using UnityEngine;
@@ -345,7 +344,7 @@ namespace QualeTra.Runtime
         /// Builds the enemy key with fallbacks: the enemy, then the damage base's agent, then the
         /// damage base itself. The key is 0 when nothing is given.
         /// </summary>
-        private static ulong GetEnemyInstanceId(EnemyAgent enemy, Dam_EnemyDamageBase damageBase)
+        private static ulong GetEnemyInstanceId(EnemyAgent enemy, Dam_EnemyDamageBase damageBase = null)
         {
             if (enemy != null)
             {

@@ -10,21 +10,16 @@ using HealthModules = global::Health;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using QualeTra.Core;
-using QualeTra.Enemies;
 using QualeTra.Events;
-using QualeTra.GameData;
 using QualeTra.Localization;
 using QualeTra.Modifiers;
-using QualeTra.Network;
 using QualeTra.Patches;
 using QualeTra.Runtime.Services;
-using QualeTra.Runtime.UI;
 using QualeTra.UI;
 using Modifiers;
 using SNetwork;
 using UnityEngine;
 using UnityEngine.UI;
-using EnemyTypes = QualeTra.Enemies.EnemyTypes;
 using GuiLayer = GuiX.GuiLayer;
 using GuiManager = GuiX.GuiManager;
 using Math = System.Math;
@@ -92,7 +87,7 @@ public static partial class RogueGameplayRuntime
                 fallbackRayStart,
                 fallbackRayDir,
                 now,
-                allowReselect: false,
+                allowRefresh: false,
                 out Vector3 cachedTargetPos,
                 out EnemyAgent? cachedTarget))
         {
@@ -289,9 +284,9 @@ public static partial class RogueGameplayRuntime
     {
         try
         {
-            // The startup sound is posted only when the audio budget grants it. force: true is
-            // passed on every call.
-            if (KrpSelfBudgetRuntime.TryConsumeAudio("EtherealizationStart", 0f, force: true))
+            // essential: true is passed on every call, so the audio budget always grants the
+            // startup sound.
+            if (KrpSelfBudgetRuntime.TryConsumeAudio("EtherealizationStart", 0f, essential: true))
             {
                 CellSound.Post(EtherealizationStartupSoundId, player.Position);
             }

@@ -6,11 +6,6 @@ using Agents;
 using Enemies;
 using Plugins;
 using QualeTra.Core;
-using QualeTra.Cards;
-using QualeTra.Cards.Array;
-using QualeTra.Cards.Core;
-using QualeTra.Cards.Runtime;
-using QualeTra.Runtime.Events;
 
 namespace QualeTra.Runtime;
 

@@ -534,7 +534,7 @@ public static partial class RogueGameplayRuntime
         // trigger it by enemy distance instead.
         if (damage > 0f && string.Equals(reason, "MeleeDamage", StringComparison.OrdinalIgnoreCase))
         {
-            TryTriggerBufferPadding(player);
+            TryTriggerBufferPadding(player, null);
         }
     }
 

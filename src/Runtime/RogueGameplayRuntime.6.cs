@@ -10,11 +10,8 @@ using GTFO.API;
 using Il2CppInterop.Runtime;
 using QualeTra.Core;
 using QualeTra.Effects;
-using QualeTra.Gameplay;
 using QualeTra.Modifiers;
-using QualeTra.Presentation;
 using QualeTra.Runtime.ActiveSkills;
-using QualeTra.Runtime.Config;
 using QualeTra.Runtime.Contexts;
 using QualeTra.Runtime.Services;
 using QualeTra.Runtime.Dash;
@@ -333,7 +330,7 @@ namespace QualeTra.Runtime
                 UpdatePrecisionRecycle(GetPlayerId(player), isWeakspot, false);
             }
 
-            TrackEnemyDamage(enemyInstanceId, player, Time.time, isMelee, isWeakspot);
+            TrackEnemyDamage(enemyInstanceId, player, Time.time, isMelee, isWeakspot, false);
             RememberCombatEnemyForRegeneration(enemy, enemyInstanceId);
             RememberBloodDebtCombatEnemy(enemy, enemyInstanceId);
             Events?.OnEnemyDamaged(new QualeTra.Events.EnemyDamagedContext

@@ -10,7 +10,6 @@ using Enemies;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
-using QualeTra.Cards;
 using QualeTra.Core;
 using QualeTra.Events;
 using QualeTra.Modifiers;

@@ -7,13 +7,11 @@ using GameData;
 using Gear;
 using QualeTra.Core;
 using QualeTra.Networking;
-using QualeTra.Progression;
 using LevelGeneration;
 using Player;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QualeTra.Gameplay;
 using QualeTra.Runtime.Services;
 using UnityEngine;
 

@@ -6,7 +6,6 @@ using GameData;
 using Gear;
 using QualeTra.Core;
 using QualeTra.Data;
-using QualeTra.Gameplay;
 using Player;
 using UnityEngine;
 

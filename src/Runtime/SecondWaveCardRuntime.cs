@@ -1503,7 +1503,7 @@ public static class SecondWaveCardRuntime
             light.color = new Color(0.35f, 1f, 0.42f, 1f);
             light.range = Mathf.Max(2f, radius * 2.2f);
             light.intensity = 1.5f;
-            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, light: false);
+            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, essential: false);
 
             UnityEngine.Object.Destroy(visual, Mathf.Max(0.1f, duration));
             return visual;

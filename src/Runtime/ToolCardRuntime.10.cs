@@ -7,9 +7,7 @@ using Enemies;
 using Gear;
 using QualeTra.Core;
 using QualeTra.Localization;
-using QualeTra.Network.Packets;
 using QualeTra.Runtime.Services;
-using QualeTra.Systems;
 using SNetwork;
 namespace QualeTra.Runtime;
 

@@ -277,12 +277,12 @@ namespace QualeTra.Runtime
             float brightness,
             EngineeringBarrierVisualStage stage)
         {
-            // The stage enum is compared by its ordering. Critical gives 0.12, Damaged gives 0.23,
-            // and anything below Damaged gives 0.34. For example, brightness 1 at Normal gives a
+            // The stage enum is compared by its ordering. Cracked gives 0.12, Dim gives 0.23,
+            // and anything below Dim gives 0.34. For example, brightness 1 at Normal gives a
             // floor of 0.34 and an alpha of about 0.056.
-            var stageMultiplier = stage >= EngineeringBarrierVisualStage.Critical
+            var stageMultiplier = stage >= EngineeringBarrierVisualStage.Cracked
                 ? 0.12f
-                : stage >= EngineeringBarrierVisualStage.Damaged
+                : stage >= EngineeringBarrierVisualStage.Dim
                     ? 0.23f
                     : 0.34f;
             // The floor scales both the RGB and the alpha, so the shell dims and fades together.

@@ -518,7 +518,7 @@ public static partial class ToolCardRuntime
         MineMultiTroubleLayoutModes.Clear();
         UltimateFoamBulletSpendOffsets.Clear();
         DestroySentryDrones();
-        DestroySentryProjectiles(removeAllVisuals: false);
+        DestroySentryProjectiles(applyDamage: false);
         ClearSentryProjectileVisualPool();
         EnemyAimPositionCache.Clear();
         EnemyAimPositionCacheRemovalScratch.Clear();

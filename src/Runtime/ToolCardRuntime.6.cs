@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Enemies;
-using QualeTra.Config;
-using QualeTra.Content;
 using QualeTra.Core;
 using Player;
 using UnityEngine;

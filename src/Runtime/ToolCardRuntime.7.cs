@@ -150,7 +150,7 @@ namespace QualeTra.Runtime
                     visual.transform.localScale = Vector3.one * SentryDroneVisualScale;
                     ApplySentryDroneRuntimeMaterials(visual);
                     EnsureDroneRuntimeLight(visual);
-                    KrpVisualBudgetRuntime.RegisterVisualRoot(visual, allowDecorationLights: false);
+                    KrpVisualBudgetRuntime.RegisterVisualRoot(visual, essential: false);
                     return visual;
                 }
                 catch (Exception ex)
@@ -236,7 +236,7 @@ namespace QualeTra.Runtime
             light.color = new Color(0.2f, 0.72f, 1.0f, 1f);
             light.intensity = 0.55f;
             light.range = 1.5f;
-            KrpVisualBudgetRuntime.RegisterVisualRoot(root, allowDecorationLights: false);
+            KrpVisualBudgetRuntime.RegisterVisualRoot(root, essential: false);
             return root;
         }
 
@@ -326,7 +326,7 @@ namespace QualeTra.Runtime
             light.color = new Color(0.2f, 0.72f, 1.0f, 1f);
             light.intensity = 0.45f;
             light.range = 1.35f;
-            KrpVisualBudgetRuntime.RegisterLight(light, allowVisualBudgetDecoration: false);
+            KrpVisualBudgetRuntime.RegisterLight(light, essential: false);
         }
 
         private static void UpdateDroneVisual(
@@ -543,7 +543,7 @@ namespace QualeTra.Runtime
             Vector3 origin = originOverride ?? ResolveSentryDroneVisibilityOrigin(player, target);
             // Without a physics query the target is reported as invalid rather than assumed
             // visible.
-            return KrpSelfBudgetRuntime.TryConsumePhysicsQueries(1, allowAtLimit: false) && CanSentryDroneSeeTarget(origin, target, enemy);
+            return KrpSelfBudgetRuntime.TryConsumePhysicsQueries(1, essential: false) && CanSentryDroneSeeTarget(origin, target, enemy);
         }
 
         private static Vector3 ResolveSentryDroneVisibilityOrigin(PlayerAgent player, Vector3 targetPosition)
@@ -721,7 +721,7 @@ namespace QualeTra.Runtime
         private static void PlayDroneSound(string soundEvent, Vector3 position, string reason)
         {
             // The sound is skipped entirely when the audio budget is exhausted.
-            if (!KrpSelfBudgetRuntime.TryConsumeAudio(soundEvent, 0.06f, allowAtLimit: false))
+            if (!KrpSelfBudgetRuntime.TryConsumeAudio(soundEvent, 0.06f, essential: false))
                 return;
 
             try

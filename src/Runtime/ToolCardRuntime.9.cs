@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using AK;
 using BepInEx.Unity.IL2CPP.Utils;
-using CellSound.Data;
 using Gameplay;
 using Globals;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
 using QualeTra.Core;
-using QualeTra.Gameplay;
 using SNetwork;
 using UnityEngine;
 
@@ -732,7 +730,7 @@ namespace QualeTra.Runtime
                     _extraLines[angle] = newLine;
                     // Registered as non-critical, which leaves the visual budget free to cull
                     // these lines.
-                    KrpVisualBudgetRuntime.RegisterVisualRoot(go, critical: false);
+                    KrpVisualBudgetRuntime.RegisterVisualRoot(go, essential: false);
                     return newLine;
                 }
                 catch (Exception ex)

@@ -1658,7 +1658,7 @@ namespace QualeTra.Runtime
             {
                 projectile.LightningLines[i].enabled = i < projectile.LightningChainCount;
             }
-            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, scene: false);
+            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, essential: false);
             return visual;
         }
 
@@ -1670,7 +1670,7 @@ namespace QualeTra.Runtime
             visual.SetActive(true);
             visual.GetComponent<TrailRenderer>()?.Clear();
             projectile.VisualKind = ProjectileVisualKind.Fireball;
-            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, scene: false);
+            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, essential: false);
             return visual;
         }
 
@@ -1691,7 +1691,7 @@ namespace QualeTra.Runtime
             var effectBundle = KrpAssetManager.LoadGameObjectFromBundle("forge-vfx.bundle", "forge_black_hole");
             // Returns null, letting the caller fall back to a sphere, when the bundle is
             // unavailable or the spawn budget is used up.
-            if (effectBundle == null || !KrpSelfBudgetRuntime.TryConsumeVisualSpawn(1, scene: false))
+            if (effectBundle == null || !KrpSelfBudgetRuntime.TryConsumeVisualSpawn(1, essential: false))
             {
                 return null;
             }
@@ -1725,7 +1725,7 @@ namespace QualeTra.Runtime
             particles?.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             particles?.Play(true);
             projectile.VisualKind = ProjectileVisualKind.BlackHole;
-            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, scene: false);
+            KrpVisualBudgetRuntime.RegisterVisualRoot(visual, essential: false);
             VelmeliaHeavyWeaponSfx.PlayRiftLoop(visual);
             return visual;
         }

@@ -18,7 +18,7 @@ namespace QualeTra.UI
                                     float activeRemaining,
                                     float activeTotal,
                                     Color accentColor,
-                                    int skillOrder,
+                                    int skillOrder = 0,
                                     int charges = 0,
                                     int maxCharges = 0)
         {

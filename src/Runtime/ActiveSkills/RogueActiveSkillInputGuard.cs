@@ -95,7 +95,7 @@ namespace QualeTra.Runtime.ActiveSkills
             KeyCode activeKey,
             PlayerAgent player,
             string logPrefix,
-            Action<string>? logBlocked)
+            Action<string>? logBlocked = null)
         {
             if (IsActivationConsumedThisFrame(activeKey))
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using QualeTra.Abilities;
 using QualeTra.Core;
 using QualeTra.Localization;
 using QualeTra.Networking;
@@ -10,7 +9,6 @@ using Player;
 using Enemies;
 using UnityEngine;
 using Il2CppInterop.Runtime;
-using QualeTra.Config;
 using SNetwork;
 using GTFO.API;
 
@@ -2083,17 +2081,15 @@ public static class RogueElementalActiveSkillRuntime
                 state.Config.SkillId,
                 RogueLocalization.Pick(state.Config.TitleEn, state.Config.TitleZh),
                 RogueLocalization.Format("BURNING {0:0.0}s", "燃烧 {0:0.0}秒", activeRemaining),
-                inCooldown: false,
+                isReady: false,
                 isActive: true,
-                pulsing: false,
+                isLocked: false,
                 cooldownRemaining: cooldown,
                 cooldownTotal: state.Config.Cooldown,
                 activeRemaining: activeRemaining,
                 activeTotal: state.Config.Duration,
-                color: new Color(1f, 0.32f, 0.08f, 1f),
-                skillOrder: 61,
-                radialFillPercent: 0,
-                radialGhostPercent: 0);
+                accentColor: new Color(1f, 0.32f, 0.08f, 1f),
+                skillOrder: 61);
             return true;
         }
 
@@ -2126,17 +2122,15 @@ public static class RogueElementalActiveSkillRuntime
                 "orbital_laser",
                 RogueLocalization.Pick("ORBITAL LASER", "轨道激光"),
                 RogueLocalization.Format("FIRING {0:0.0}s", "照射 {0:0.0}秒", activeRemaining),
-                inCooldown: false,
+                isReady: false,
                 isActive: true,
-                pulsing: false,
+                isLocked: false,
                 cooldownRemaining: cooldown,
                 cooldownTotal: state.Config.Cooldown,
                 activeRemaining: activeRemaining,
                 activeTotal: state.Config.Duration,
-                color: new Color(0.5f, 0.9f, 1f, 1f),
-                skillOrder: 62,
-                radialFillPercent: 0,
-                radialGhostPercent: 0);
+                accentColor: new Color(0.5f, 0.9f, 1f, 1f),
+                skillOrder: 62);
             return true;
         }
 
@@ -2188,17 +2182,15 @@ public static class RogueElementalActiveSkillRuntime
             id,
             RogueLocalization.Pick(titleEn, titleZh),
             cooldown > 0f ? RogueLocalization.Format("CD {0:0.0}s", "冷却 {0:0.0}秒", cooldown) : RogueLocalization.Pick("READY", "就绪"),
-            inCooldown: cooldown <= 0f,
+            isReady: cooldown <= 0f,
             isActive: false,
-            pulsing: false,
+            isLocked: false,
             cooldownRemaining: cooldown,
             cooldownTotal: cooldownTotal,
             activeRemaining: 0f,
             activeTotal: Mathf.Max(0.1f, activeTotal),
-            color: color,
-            skillOrder: order,
-            radialFillPercent: 0,
-            radialGhostPercent: 0);
+            accentColor: color,
+            skillOrder: order);
     }
 
     /// <summary>

@@ -160,17 +160,15 @@ public static class RogueFireCoverageRuntime
                 "fire_coverage",
                 RogueLocalization.Pick("FIRE COVERAGE", "火力覆盖"),
                 RogueLocalization.Format("FIRING {0}", "发射 {0}", shotsRemaining),
-                ready: false,
-                active: true,
-                charging: false,
-                remainingSeconds: remaining,
-                cooldownSeconds: state.Config.Cooldown,
-                activeRemainingSeconds: firingRemaining,
-                activeTotalSeconds: firingTotal,
+                isReady: false,
+                isActive: true,
+                isLocked: false,
+                cooldownRemaining: remaining,
+                cooldownTotal: state.Config.Cooldown,
+                activeRemaining: firingRemaining,
+                activeTotal: firingTotal,
                 new Color(1f, 0.48f, 0.12f, 1f),
-                iconCodepoint: 30,
-                iconPackedColor: 0,
-                iconGlyphSize: 0);
+                skillOrder: 30);
             return true;
         }
 
@@ -179,16 +177,14 @@ public static class RogueFireCoverageRuntime
             RogueLocalization.Pick("FIRE COVERAGE", "火力覆盖"),
             remaining > 0f ? RogueLocalization.Format("CD {0:0.0}s", "冷却 {0:0.0}秒", remaining) : RogueLocalization.Pick("READY", "就绪"),
             remaining <= 0f,
-            active: false,
-            charging: false,
-            remainingSeconds: remaining,
-            cooldownSeconds: state.Config.Cooldown,
-            activeRemainingSeconds: 0f,
-            activeTotalSeconds: Mathf.Max(0.1f, state.Config.ProjectileCount * Mathf.Max(0.02f, state.Config.ShotInterval)),
+            isActive: false,
+            isLocked: false,
+            cooldownRemaining: remaining,
+            cooldownTotal: state.Config.Cooldown,
+            activeRemaining: 0f,
+            activeTotal: Mathf.Max(0.1f, state.Config.ProjectileCount * Mathf.Max(0.02f, state.Config.ShotInterval)),
             new Color(1f, 0.48f, 0.12f, 1f),
-            iconCodepoint: 30,
-            iconPackedColor: 0,
-            iconGlyphSize: 0);
+            skillOrder: 30);
         return true;
     }
 

@@ -1,5 +1,4 @@
 using GameData;
-using QualeTra.Custom;
 using QualeTra.Core;
 using QualeTra.Localization;
 using QualeTra.UI;

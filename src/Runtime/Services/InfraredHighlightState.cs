@@ -1,5 +1,4 @@
 using Enemies;
-using QualeTra.Runtime.Systems;
 using UnityEngine;
 
 namespace QualeTra.Runtime.Services

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using QualeTra.Core;
 using QualeTra.Effects;
-using QualeTra.Ui;
 using Player;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using GameData;
 using QualeTra.Core;
 using QualeTra.Effects;
-using QualeTra.Ui;
 using Player;
 using SNetwork;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using QualeTra.Core;
-using QualeTra.Systems;
 using Player;
 
 namespace QualeTra.Runtime.Services

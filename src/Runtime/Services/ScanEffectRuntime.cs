@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using QualeTra.Runtime.Systems;
 using Enemies;
 
 namespace QualeTra.Runtime.Services

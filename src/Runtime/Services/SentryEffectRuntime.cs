@@ -1,4 +1,3 @@
-using QualeTra.Runtime.Systems;
 
 namespace QualeTra.Runtime.Services
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QualeTra.Runtime.Systems;
 
 namespace QualeTra.Runtime.Services
 {

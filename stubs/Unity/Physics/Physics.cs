@@ -1,0 +1,198 @@
+// Stand-in for Unity: physics queries (they hit nothing here), RaycastHit, LayerMask and QueryTriggerInteraction.
+using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
+    }
+
+    public struct RaycastHit
+    {
+        private Collider m_collider;
+        private Vector3 m_point;
+        private Vector3 m_normal;
+        private float m_distance;
+
+        internal RaycastHit(Collider collider, Vector3 point, Vector3 normal, float distance)
+        {
+            m_collider = collider;
+            m_point = point;
+            m_normal = normal;
+            m_distance = distance;
+        }
+
+        public Collider collider => m_collider;
+
+        public Vector3 point
+        {
+            get => m_point;
+            set => m_point = value;
+        }
+
+        public Vector3 normal
+        {
+            get => m_normal;
+            set => m_normal = value;
+        }
+
+        public float distance
+        {
+            get => m_distance;
+            set => m_distance = value;
+        }
+
+        public Transform transform => m_collider != null ? m_collider.transform : null;
+    }
+
+    public struct LayerMask
+    {
+        // The layers of the game's project settings that the plug-in names, after Unity's built-in ones.
+        private static readonly Dictionary<string, int> s_layers = new Dictionary<string, int>
+        {
+            { "Default", 0 },
+            { "TransparentFX", 1 },
+            { "Ignore Raycast", 2 },
+            { "Water", 4 },
+            { "UI", 5 },
+            { "Default_NoGraph", 8 },
+            { "Default_BlockGraph", 9 },
+            { "Dynamic", 10 },
+            { "Enemy", 11 },
+            { "EnemyDamagable", 12 },
+            { "ProjectileBlocker", 13 },
+            { "PlayerSynced", 14 },
+            { "PlayerMover", 15 }
+        };
+
+        private int m_mask;
+
+        public int value
+        {
+            get => m_mask;
+            set => m_mask = value;
+        }
+
+        public static implicit operator int(LayerMask mask) => mask.m_mask;
+
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_mask = intVal };
+
+        /// <summary>The layer index for a name, or -1 for a layer the project doesn't have.</summary>
+        public static int NameToLayer(string layerName)
+        {
+            return layerName != null && s_layers.TryGetValue(layerName, out int layer) ? layer : -1;
+        }
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            if (layerNames == null)
+            {
+                return 0;
+            }
+            foreach (string n in layerNames)
+            {
+                int layer = NameToLayer(n);
+                if (layer >= 0)
+                {
+                    mask |= 1 << layer;
+                }
+            }
+            return mask;
+        }
+    }
+
+    /// <summary>The stand-in has no physics scene: every query misses.</summary>
+    public static class Physics
+    {
+        public const int AllLayers = -1;
+        public const int DefaultRaycastLayers = -5;
+        public const int IgnoreRaycastLayer = 4;
+
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return false;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default(RaycastHit);
+            return false;
+        }
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default(RaycastHit);
+            return false;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return false;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default(RaycastHit);
+            return false;
+        }
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default(RaycastHit);
+            return false;
+        }
+
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, Il2CppStructArray<RaycastHit> results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return 0;
+        }
+
+        public static int SphereCastNonAlloc(Ray ray, float radius, Il2CppStructArray<RaycastHit> results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return 0;
+        }
+
+        public static Il2CppStructArray<RaycastHit> SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return new Il2CppStructArray<RaycastHit>(0);
+        }
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return 0;
+        }
+
+        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return new Il2CppReferenceArray<Collider>(0);
+        }
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Il2CppReferenceArray<Collider> results,
+            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return 0;
+        }
+    }
+}
