@@ -23,7 +23,7 @@ namespace QualeTra.Core
         /// Logs at most once per key per interval. Intervals at or below 0.1 s are raised to 0.1 s.
         /// For example, 2 s means the same key is skipped for the next 2000 ms of TickCount.
         /// </summary>
-        public static void InfoRateLimited(string key, string message, float intervalSeconds)
+        public static void InfoRateLimited(string key, string message, float intervalSeconds = 5f)
         {
             int now = Environment.TickCount;
             long next;

@@ -1890,7 +1890,7 @@ public sealed class RoguePlugin : BasePlugin, IOnEnemyKilled, IRogueEventListene
             {
                 try
                 {
-                    _harmony.PatchAll(patchType);
+                    _harmony.CreateClassProcessor(patchType).Patch();
                     installedGroups++;
                     RogueLogger.Info($"Gameplay hook patch group installed: {patchType.Name}.");
                 }

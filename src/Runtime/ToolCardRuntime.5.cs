@@ -150,7 +150,7 @@ public static partial class ToolCardRuntime
             return false;
         }
 
-        TempHealthRuntime.AddTempHealth(target, NanoProtectionTempHealth, NanoProtectionMaxTempHealth);
+        TempHealthRuntime.AddTempHealth(target, NanoProtectionTempHealth, NanoProtectionMaxTempHealth, 0f);
         try
         {
             // The foam is consumed on a teammate so it grants health instead of gluing them; a

@@ -34,15 +34,15 @@ internal static class VelmeliaBackupMeleeVisuals {
     internal static void Lightning(Vector3 from, Vector3 to) {
         if (s_lightningPrefab == null) {
             s_lightningPrefab = new GameObject("KRP_MeleeLightningTemplate");
-            // The template is deactivated after setup, so the spawn call is asked to keep that
-            // authored state.
+            // The template is deactivated after setup and stays hidden; the spawn activates only
+            // the copy.
             _ = AddLine(s_lightningPrefab, 9, 0.045f);
             s_lightningPrefab.SetActive(false);
         }
         GameObject? instance = null;
         if (!KrpTransientVisualRuntime.TrySpawnPrefab(
                 s_lightningPrefab, from, Quaternion.identity, 0.18f,
-                "VelmeliaMjolnirLightning", out instance, preserveAuthoredActiveState: true)
+                "VelmeliaMjolnirLightning", out instance)
             || instance == null) {
             // Nothing is drawn when spawning fails or gives no instance.
             return;
@@ -101,7 +101,7 @@ internal static class VelmeliaBackupMeleeVisuals {
         GameObject? instance = null;
         KrpTransientVisualRuntime.TrySpawnPrefab(
             s_shockwavePrefab, center, Quaternion.identity, 0.35f,
-            "VelmeliaWarhammerLightningBurst", out instance, preserveAuthoredActiveState: true);
+            "VelmeliaWarhammerLightningBurst", out instance);
         // This and the light still run when spawning the ring template fails, since that result is
         // not checked.
         KrpTechVfxRuntime.CoverageImpact(center, 5f);

@@ -1520,7 +1520,7 @@ namespace QualeTra.Runtime
                 .GetLivingEnemiesReachableFromPlayer(projectile.Owner, range);
             EnemyAgent best = null;
             float bestScore = 324f;
-            int dimension = projectile.Owner.DimensionIndex;
+            eDimensionIndex dimension = projectile.Owner.DimensionIndex;
             for (int i = 0; i < reachable.Count; i++)
             {
                 EnemyAgent enemy = reachable[i];
@@ -2089,7 +2089,7 @@ namespace QualeTra.Runtime
                     }
                     else
                     {
-                        VelmeliaHeavyWeaponSfx.StopRiftLoop(fading.Visual, destroy: true);
+                        VelmeliaHeavyWeaponSfx.StopRiftLoop(fading.Visual, destroySource: true);
                         UnityEngine.Object.Destroy(fading.Visual);
                     }
                     FadingRiftVisuals.RemoveAt(index);

@@ -107,3 +107,19 @@ namespace BepInEx.Unity.IL2CPP
         }
     }
 }
+
+namespace BepInEx.Unity.IL2CPP.Utils
+{
+    /// <summary>Only makes the namespace exist: the plug-in imports it and takes no type from it.</summary>
+    public static class UtilsNamespace
+    {
+    }
+}
+
+namespace BepInEx.Unity.IL2CPP.Utils.Collections
+{
+    /// <summary>Only makes the namespace exist: the plug-in imports it and takes no type from it.</summary>
+    public static class CollectionsNamespace
+    {
+    }
+}

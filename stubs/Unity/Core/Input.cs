@@ -7,14 +7,11 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         internal static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
 
         /// <summary>The axis value the host set with StandIn.SetAxis, else 0.</summary>
         public static float GetAxisRaw(string axisName)
@@ -26,7 +23,6 @@ namespace UnityEngine
         {
             Held.Clear();
             Down.Clear();
-            Up.Clear();
             Axes.Clear();
         }
     }

@@ -26,7 +26,7 @@ namespace UnityEngine
         public static Action<string> LogHandler { get; set; } = line => Console.Error.WriteLine(line);
 
         /// <summary>
-        /// One frame: advances Time by deltaTime (scaled by Time.timeScale for time/deltaTime), applies pending key presses,
+        /// One frame: advances Time (time, deltaTime, unscaledTime, unscaledDeltaTime, frameCount) by deltaTime, applies pending key presses,
         /// runs due delayed Destroys, then Start (once), Update, coroutines, LateUpdate and OnGUI on every live, enabled
         /// MonoBehaviour whose GameObject is active in the hierarchy. Keys pressed with PressKey are released afterwards.
         /// </summary>
@@ -39,21 +39,18 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = deltaTime;
             Time.time += Time.deltaTime;
 
             Input.Down.Clear();
-            Input.Up.Clear();
+            foreach (KeyCode k in s_pendingUp)
+            {
+                Input.Held.Remove(k);
+            }
             foreach (KeyCode k in s_pendingDown)
             {
                 Input.Down.Add(k);
                 Input.Held.Add(k);
-            }
-            foreach (KeyCode k in s_pendingUp)
-            {
-                Input.Up.Add(k);
-                Input.Held.Remove(k);
             }
             s_pendingDown.Clear();
             s_pendingUp.Clear();
@@ -135,10 +132,19 @@ namespace UnityEngine
             s_pendingDown.Add(key);
         }
 
-        /// <summary>A held key goes up in the next Step (GetKeyUp true there).</summary>
+        /// <summary>A held key is up (GetKey false) from the next Step on.</summary>
         public static void ReleaseKey(KeyCode key)
         {
             s_pendingUp.Add(key);
+        }
+
+        /// <summary>What Application.systemLanguage reports (English unless set).</summary>
+        public static SystemLanguage SystemLanguage { get; set; } = SystemLanguage.English;
+
+        /// <summary>Restarts UnityEngine.Random from the given seed (Reset seeds it with 12345).</summary>
+        public static void SeedRandom(int seed)
+        {
+            Random.Seed(seed);
         }
 
         /// <summary>Sets what Input.GetAxisRaw(axisName) returns until changed or Reset.</summary>
@@ -147,7 +153,7 @@ namespace UnityEngine
             Input.Axes[axisName] = value;
         }
 
-        /// <summary>Destroys every GameObject (DontDestroyOnLoad ones too) and resets Time, Input, Cursor and the exception log.</summary>
+        /// <summary>Destroys every GameObject (DontDestroyOnLoad ones too) and resets Time, Input, Cursor, Random, the system language and the exception log.</summary>
         public static void Reset()
         {
             foreach (GameObject go in GameObject.LiveObjects())
@@ -167,6 +173,8 @@ namespace UnityEngine
             s_pendingUp.Clear();
             s_releaseAfterStep.Clear();
             s_exceptions.Clear();
+            SystemLanguage = SystemLanguage.English;
+            Random.Seed(12345);
             Time.Reset();
             Input.Reset();
             Cursor.Reset();

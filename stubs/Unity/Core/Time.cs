@@ -7,10 +7,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Reset()
         {
@@ -18,10 +15,7 @@ namespace UnityEngine
             deltaTime = 0f;
             unscaledTime = 0f;
             unscaledDeltaTime = 0f;
-            fixedDeltaTime = 0.02f;
-            realtimeSinceStartup = 0f;
             frameCount = 0;
-            timeScale = 1f;
         }
     }
 }

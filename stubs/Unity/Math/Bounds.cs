@@ -59,6 +59,11 @@ namespace UnityEngine
             m_extents += new Vector3(amount, amount, amount) * 0.5f;
         }
 
+        public void Expand(Vector3 amount)
+        {
+            m_extents += amount * 0.5f;
+        }
+
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;

@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
 
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 
         public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;

@@ -234,15 +234,6 @@ namespace UnityEngine
                 m_coroutines.Remove(routine);
             }
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in m_coroutines)
-            {
-                c.Finished = true;
-            }
-            m_coroutines.Clear();
-        }
     }
 
     /// <summary>A running coroutine; stepped once per frame by the frame loop.</summary>

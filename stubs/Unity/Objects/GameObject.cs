@@ -41,19 +41,6 @@ namespace UnityEngine
             Init(true);
         }
 
-        public GameObject(string name, params Type[] components)
-        {
-            this.name = name;
-            Init(true);
-            if (components != null)
-            {
-                foreach (Type t in components)
-                {
-                    AddComponent(t);
-                }
-            }
-        }
-
         private GameObject(string name, bool withTransform)
         {
             this.name = name;
@@ -145,7 +132,7 @@ namespace UnityEngine
             return (T)AddComponent(typeof(T));
         }
 
-        public Component AddComponent(Type componentType)
+        internal Component AddComponent(Type componentType)
         {
             if (componentType == null || !typeof(Component).IsAssignableFrom(componentType))
             {

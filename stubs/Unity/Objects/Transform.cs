@@ -52,11 +52,7 @@ namespace UnityEngine
 
         // ---- Hierarchy ----
 
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_parent;
 
         public Transform root
         {
@@ -80,11 +76,6 @@ namespace UnityEngine
                 throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
             }
             return m_children[index];
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
         }
 
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -228,13 +219,7 @@ namespace UnityEngine
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
-
-        public Vector3 lossyScale
+        internal Vector3 lossyScale
         {
             get
             {
@@ -268,15 +253,6 @@ namespace UnityEngine
             }
         }
 
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 1E-12f)
-            {
-                rotation = Quaternion.LookRotation(dir, Vector3.up);
-            }
-        }
-
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 inParent = m_localRotation * Vector3.Scale(m_localScale, p) + m_localPosition;
@@ -302,10 +278,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(m_localRotation) * inParent;
             return new Vector3(Div(unrotated.x, m_localScale.x), Div(unrotated.y, m_localScale.y), Div(unrotated.z, m_localScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -377,7 +349,5 @@ namespace UnityEngine
             s[(int)axis] = size;
             sizeDelta = s;
         }
-
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
     }
 }

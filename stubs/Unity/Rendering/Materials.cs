@@ -131,7 +131,7 @@ namespace UnityEngine
             m_keywords = new HashSet<string>(m_keywords);
         }
 
-        public Shader shader { get; set; }
+        internal Shader shader { get; set; }
 
         public int renderQueue { get; set; } = 2000;
 
@@ -181,7 +181,7 @@ namespace UnityEngine
             if (m_properties.Values.TryGetValue(nameID, out object v))
             {
                 if (v is Vector4 vec) return vec;
-                if (v is Color c) return c;
+                if (v is Color c) return new Vector4(c.r, c.g, c.b, c.a);
             }
             return Vector4.zero;
         }
@@ -245,11 +245,6 @@ namespace UnityEngine
     {
         private Color[] m_pixels;
 
-        public Texture2D(int width, int height)
-            : this(width, height, TextureFormat.RGBA32, true, false)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
             : this(width, height, textureFormat, mipChain, false)
         {
@@ -259,7 +254,6 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             isReadable = true;
             m_pixels = new Color[Math.Max(0, width * height)];
         }
@@ -276,10 +270,8 @@ namespace UnityEngine
             m_pixels = (Color[])m_pixels.Clone();
         }
 
-        public TextureFormat format { get; private set; }
-
         /// <summary>False after Apply(_, makeNoLongerReadable: true).</summary>
-        public bool isReadable { get; private set; }
+        internal bool isReadable { get; private set; }
 
         public void SetPixels(Il2CppStructArray<Color> colors)
         {
@@ -292,17 +284,6 @@ namespace UnityEngine
                 throw new ArgumentException("Array size must be at least width*height");
             }
             m_pixels = colors;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (m_pixels.Length == 0 || width <= 0 || height <= 0)
-            {
-                return Color.clear;
-            }
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return m_pixels[y * width + x];
         }
 
         public void Apply(bool updateMipmaps)
@@ -406,14 +387,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
 
-        public Rect rect { get; private set; }
-
-        public Vector2 pivot { get; private set; }
-
-        public float pixelsPerUnit { get; private set; }
-
-        public Vector4 border { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             return Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero);
@@ -425,14 +398,7 @@ namespace UnityEngine
             {
                 return null;
             }
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = pivot,
-                pixelsPerUnit = pixelsPerUnit,
-                border = border
-            };
+            return new Sprite { texture = texture };
         }
     }
 }

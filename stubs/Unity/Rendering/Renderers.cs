@@ -232,8 +232,6 @@ namespace UnityEngine
             m_positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => m_positions[index];
-
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float startWidth { get; set; } = 1f;
