@@ -1,0 +1,251 @@
+// The start: does what BepInEx's chainloader and the game do for the plug-in, on the stand-ins, and no more.
+// It lays out the plug-in folder, creates RoguePlugin and calls Load(), loads the game data through MTFO's
+// event, raises "startup assets loaded", and runs the frame loop. Tests use it the same way.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Agents;
+using BepInEx;
+using Enemies;
+using GameData;
+using Gear;
+using GTFO.API;
+using Player;
+using QualeTra.Core;
+using SNetwork;
+using UnityEngine;
+
+namespace QualeTra.Host
+{
+    public sealed class HostGame
+    {
+        public const float FrameTime = 1f / 60f;
+
+        private static readonly JsonSerializerOptions BlockJson = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            PropertyNameCaseInsensitive = true,
+            NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString,
+            Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
+        };
+
+        private HostGame(RoguePlugin plugin)
+        {
+            Plugin = plugin;
+        }
+
+        public RoguePlugin Plugin { get; }
+        public SNet_Player LocalNetPlayer { get; private set; }
+        public PlayerAgent LocalPlayer { get; private set; }
+        public List<EnemyAgent> Enemies { get; } = new List<EnemyAgent>();
+
+        /// <summary>
+        /// BepInEx's part: the plug-in folder is where QualeTra.dll and its data files sit, the config file goes to
+        /// BepInEx/config below it; then the plug-in is created and loaded. Then the game's part: game data, assets.
+        /// </summary>
+        public static HostGame Start()
+        {
+            string pluginFolder = Path.GetDirectoryName(typeof(RoguePlugin).Assembly.Location);
+            Paths.PluginPath = pluginFolder;
+            Paths.ConfigPath = Path.Combine(pluginFolder, "BepInEx", "config");
+            LocalSession();
+
+            var plugin = (RoguePlugin)Activator.CreateInstance(typeof(RoguePlugin));
+            plugin.Load();
+            var host = new HostGame(plugin);
+            LoadGameData();
+            AssetAPI.InvokeStartupAssetsLoaded();
+            new GameObject("GuiManager").AddComponent<GuiX.GuiManager>().Setup();
+            host.Frames(2);
+            return host;
+        }
+
+        /// <summary>The game reads each datablock file; MTFO hands it to its listeners and the added items are stored.</summary>
+        public static void LoadGameData()
+        {
+            foreach (Type type in typeof(ArchetypeDataBlock).Assembly.GetTypes())
+            {
+                Type baseType = type.BaseType;
+                if (type.IsAbstract || baseType == null || !baseType.IsGenericType
+                    || baseType.GetGenericTypeDefinition() != typeof(GameDataBlockBase<>))
+                {
+                    continue;
+                }
+
+                var addBlock = baseType.GetMethod("AddBlock");
+                foreach (string json in MTFO.API.MTFOGameDataAPI.InvokeGameDataContentLoad("GameData_" + type.Name + "_bin", "{\"Blocks\":[]}"))
+                {
+                    addBlock.Invoke(null, new[] { JsonSerializer.Deserialize(json, type, BlockJson) });
+                }
+            }
+        }
+
+        private static void LocalSession()
+        {
+            var me = new SNet_Player();
+            SNet.LocalPlayer = me;
+            SNet.Master = me;
+            GameStateManager.CurrentStateName = eGameStateName.NoLobby;
+        }
+
+        public void Frames(int count = 1)
+        {
+            StandIn.Step(FrameTime, count);
+        }
+
+        /// <summary>A key pressed for one frame.</summary>
+        public void Press(KeyCode key)
+        {
+            StandIn.PressKey(key);
+            Frames(1);
+        }
+
+        public void EnterLobby()
+        {
+            SNet.IsOnline = true;
+            SNet.IsInLobby = true;
+            if (!SNet.LobbyPlayers.Contains(SNet.LocalPlayer))
+            {
+                SNet.LobbyPlayers.Add(SNet.LocalPlayer);
+            }
+
+            LocalNetPlayer = SNet.LocalPlayer;
+            GameStateManager.CurrentStateName = eGameStateName.Lobby;
+            ShowMainMenu(eCM_MenuPage.CMP_LOADOUT);
+            Frames(40);
+        }
+
+        /// <summary>The drop into a level: the local player with a gun, and a few enemies in one course node.</summary>
+        public void EnterLevel(int enemies = 3)
+        {
+            if (GameStateManager.CurrentStateName != eGameStateName.Lobby)
+            {
+                EnterLobby();
+            }
+
+            SNet.IsInLobby = false;
+            LocalPlayer = new GameObject("LocalPlayer").AddComponent<PlayerAgent>();
+            LocalPlayer.Setup(SNet.LocalPlayer, 0);
+            var node = new AIGraph.AIG_CourseNode { m_bounds = new Bounds(Vector3.zero, new Vector3(60f, 10f, 60f)) };
+            LocalPlayer.CourseNode = node;
+            GiveGun();
+            for (int i = 0; i < enemies; i++)
+            {
+                SpawnEnemy(node, new Vector3(5f + 3f * i, 0f, 10f), 20f);
+            }
+
+            GameStateManager.CurrentStateName = eGameStateName.InLevel;
+            ShowMainMenu(eCM_MenuPage.CMP_NONE);
+            FocusStateManager.ChangeState(eFocusState.FPS);
+            Frames(120);
+        }
+
+        private void GiveGun()
+        {
+            var archetype = new ArchetypeDataBlock { persistentID = 1, name = "Stand-in rifle", Damage = 4f, DefaultClipSize = 30 };
+            var gun = new GameObject("Rifle").AddComponent<BulletWeapon>();
+            gun.ArchetypeData = archetype;
+            gun.ClipSize = 30;
+            gun.AmmoType = AmmoType.Standard;
+            PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearStandard, new BackpackItem { Instance = gun, IsLoaded = true });
+            PlayerBackpackManager.ResetLocalAmmoStorage(true);
+            LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearStandard);
+        }
+
+        public EnemyAgent SpawnEnemy(AIGraph.AIG_CourseNode node, Vector3 position, float health)
+        {
+            var enemy = new GameObject("Enemy" + Enemies.Count).AddComponent<EnemyAgent>();
+            enemy.EnemyDataID = 1;
+            enemy.Damage.HealthMax = health;
+            enemy.Position = position;
+            enemy.CourseNode = node;
+            enemy.Sync.OnSpawn(new pEnemySpawnData { mode = AgentMode.Agressive });
+            Enemies.Add(enemy);
+            return enemy;
+        }
+
+        /// <summary>The local player shoots the enemy until it dies.</summary>
+        public void Kill(EnemyAgent enemy)
+        {
+            while (enemy.Alive)
+            {
+                enemy.Damage.BulletDamage(enemy.Damage.HealthMax, LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
+            }
+
+            Frames(5);
+        }
+
+        /// <summary>Tab in a level: the map page of the main menu opens, or closes again.</summary>
+        public void ToggleMap()
+        {
+            bool open = GuiX.GuiManager.MainMenuLayerVisible && GuiX.GuiManager.MainMenuLayer.CurrentPage == eCM_MenuPage.CMP_MAP;
+            ShowMainMenu(open ? eCM_MenuPage.CMP_NONE : eCM_MenuPage.CMP_MAP);
+            FocusStateManager.ChangeState(open ? eFocusState.FPS : eFocusState.Map);
+            Frames(5);
+        }
+
+        private static void ShowMainMenu(eCM_MenuPage page)
+        {
+            MainMenuGuiLayer layer = GuiX.GuiManager.MainMenuLayer;
+            layer.ChangePage(page);
+            layer.SetVisible(page != eCM_MenuPage.CMP_NONE);
+        }
+
+        public void LeaveLevel()
+        {
+            GameStateManager.CurrentStateName = eGameStateName.Lobby;
+            SNet.IsInLobby = true;
+            PlayerManager.PlayerAgentsInLevel.Clear();
+            PlayerManager.LocalPlayerAgent = null;
+            foreach (EnemyAgent enemy in Enemies)
+            {
+                UnityEngine.Object.Destroy(enemy.gameObject);
+            }
+
+            Enemies.Clear();
+            if (LocalPlayer != null)
+            {
+                UnityEngine.Object.Destroy(LocalPlayer.gameObject);
+                LocalPlayer = null;
+            }
+
+            Frames(40);
+        }
+
+        /// <summary>A mouse click on the visible button whose text holds the given words.</summary>
+        public bool Click(string text)
+        {
+            foreach (var button in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>())
+            {
+                if (button != null && button.gameObject.activeInHierarchy && ButtonText(button.gameObject).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    button.onClick.Invoke();
+                    Frames(2);
+                    return true;
+                }
+            }
+
+            foreach (var item in UnityEngine.Object.FindObjectsOfType<CellMenu.CM_Item>())
+            {
+                if (item != null && item.gameObject.activeInHierarchy && (item.Text ?? string.Empty).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    item.OnBtnPress();
+                    Frames(2);
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>Every text shown under the object, joined.</summary>
+        public static string ButtonText(GameObject root)
+        {
+            var parts = root.GetComponentsInChildren<UnityEngine.UI.Text>(true).Select(t => t.text)
+                .Concat(root.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text));
+            return string.Join(" ", parts.Where(p => !string.IsNullOrEmpty(p)));
+        }
+    }
+}
