@@ -459,7 +459,7 @@ public sealed class SoulSiphonStrikeEffect : IRogueEffect
 /// <summary>
 /// 压力应变：生命值发生变化时叠加伤害与移速加成，带可自定义的冷却时间（默认 0.75 秒）。
 /// </summary>
-public sealed class StressResponseEffect : IRogueEffect, IOnHealthChanged
+public sealed class StressResponseEffect : IRogueEffect, IOnHealthChanged, IResettableRuntimeListener
 {
     private readonly RogueModifierRegistry _modifiers;
     private bool _active;

@@ -524,6 +524,7 @@ namespace QualeTra.Runtime
             if (!StressResponseActive
                 && !FieldMedicActive
                 && !QualeTra.Runtime.ActiveSkills.RogueEscapePlanRuntime.HasAnyActiveMoveSpeed(now)
+                && !QualeTra.Runtime.ActiveSkills.RogueSilentInfiltrationRuntime.HasAnySkill
                 && !SecondWaveCardRuntime.HasPlayerBuffs)
             {
                 return false;

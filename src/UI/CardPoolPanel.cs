@@ -6,6 +6,7 @@ using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Localization;
 using QualeTra.Runtime;
+using QualeTra.Runtime.ActiveSkills;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -30,6 +31,8 @@ public sealed class CardPoolPanel
     private readonly Text _countText;
     private readonly Text _statusText;
     private readonly KrpCardGrid _grid;
+    private readonly Button _noCooldownButton;
+    private readonly Text _noCooldownText;
     private readonly List<Entry> _entries = new();
     private Func<Entry, bool, bool>? _toggle;
     private bool _corruptionMode;
@@ -63,6 +66,22 @@ public sealed class CardPoolPanel
             new Vector2(-110f, -40f),
             Close,
             out _);
+
+        // The developer's no-cooldown switch for the local player's active skills.
+        _noCooldownButton = KrpUiButton.Create(
+            _panel.transform,
+            "CardPoolNoCooldown",
+            string.Empty,
+            16,
+            topRight,
+            new Vector2(240f, 38f),
+            new Vector2(-320f, -40f),
+            () =>
+            {
+                RogueDeveloperActiveSkillCooldown.SetLocalEnabled(!RogueDeveloperActiveSkillCooldown.LocalEnabled);
+                UpdateNoCooldownText();
+            },
+            out _noCooldownText);
 
         _grid = new KrpCardGrid(_panel.transform, new Vector2(0f, 10f), TileSize, Columns, Rows, TileSpacing, CreateView);
 
@@ -141,6 +160,8 @@ public sealed class CardPoolPanel
             ? RogueLocalization.Pick("WARDEN'S CORRUPTION / LOBBY SELECTION", "典狱长腐化 / 大厅选择")
             : RogueLocalization.Pick("DEVELOPMENT CARD POOL", "开发者卡池");
         _statusText.text = string.Empty;
+        _noCooldownButton.gameObject.SetActive(!corruptionMode);
+        UpdateNoCooldownText();
         _panel.SetActive(true);
         _panelRect.SetAsLastSibling();
         _grid.Show(_entries.Count, resetPage: true);
@@ -213,6 +234,13 @@ public sealed class CardPoolPanel
             ? RogueLocalization.Pick("● ENABLED", "● 已启用")
             : RogueLocalization.Pick("○ OFF", "○ 未启用");
         view.FooterText.color = entry.Selected ? UiFactory.AccentColor : UiFactory.MutedTextColor;
+    }
+
+    private void UpdateNoCooldownText()
+    {
+        _noCooldownText.text = RogueDeveloperActiveSkillCooldown.LocalEnabled
+            ? RogueLocalization.Pick("NO COOLDOWN: ON", "无冷却：开")
+            : RogueLocalization.Pick("NO COOLDOWN: OFF", "无冷却：关");
     }
 
     private void UpdateCountText()

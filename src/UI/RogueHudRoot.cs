@@ -283,7 +283,6 @@ namespace QualeTra.UI
             // Gameplay input blocking and the modal cursor guard follow modal visibility on every
             // call, not only on changes.
             RogueInputBlocker.BlockGameplayInput = modal;
-            RogueModalCursorGuard.SetModalActive(modal);
             if (blocking)
             {
                 // The cursor state is saved only on the first blocking call, so restoring returns
@@ -297,6 +296,8 @@ namespace QualeTra.UI
                         $"KRP UI captured cursor. PreviousVisible={_previousCursorVisible}, PreviousLock={_previousCursorLockState}, Modal={modal}.");
                 }
 
+                // The guard frees the cursor, so it goes after the capture above has read it.
+                RogueModalCursorGuard.SetModalActive(modal);
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
                 return;
@@ -304,6 +305,7 @@ namespace QualeTra.UI
 
             // Does nothing when no capture is held, so calling this every frame while no modal is
             // open is harmless.
+            RogueModalCursorGuard.SetModalActive(modal);
             ReleaseCursorCapture();
         }
     }

@@ -37,6 +37,9 @@ namespace QualeTra.Host
         }
 
         public RoguePlugin Plugin { get; }
+
+        /// <summary>The session's own player, the master of an offline game.</summary>
+        public SNet_Player HostPlayer { get; private set; }
         public SNet_Player LocalNetPlayer { get; private set; }
         public PlayerAgent LocalPlayer { get; private set; }
         public List<EnemyAgent> Enemies { get; } = new List<EnemyAgent>();
@@ -54,7 +57,7 @@ namespace QualeTra.Host
 
             var plugin = (RoguePlugin)Activator.CreateInstance(typeof(RoguePlugin));
             plugin.Load();
-            var host = new HostGame(plugin);
+            var host = new HostGame(plugin) { HostPlayer = SNet.LocalPlayer };
             LoadGameData();
             AssetAPI.InvokeStartupAssetsLoaded();
             new GameObject("GuiManager").AddComponent<GuiX.GuiManager>().Setup();
@@ -139,7 +142,8 @@ namespace QualeTra.Host
             GameStateManager.CurrentStateName = eGameStateName.InLevel;
             ShowMainMenu(eCM_MenuPage.CMP_NONE);
             FocusStateManager.ChangeState(eFocusState.FPS);
-            Frames(120);
+            // The plug-in counts the level as entered 1.5 s after landing and checks about twice a second.
+            Frames(180);
         }
 
         private void GiveGun()
@@ -209,6 +213,12 @@ namespace QualeTra.Host
             {
                 UnityEngine.Object.Destroy(LocalPlayer.gameObject);
                 LocalPlayer = null;
+            }
+
+            // The level's scene unloads: the tools placed in it (sentries, mines, barriers) go with it.
+            foreach (ItemInstance placed in UnityEngine.Object.FindObjectsOfType<ItemInstance>())
+            {
+                UnityEngine.Object.Destroy(placed.gameObject);
             }
 
             Frames(40);

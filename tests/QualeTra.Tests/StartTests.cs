@@ -31,7 +31,7 @@ namespace QualeTra.Tests
 
             var driver = Object.FindObjectsOfType<RogueRuntimeDriver>().Single();
             Assert.True(driver.isActiveAndEnabled);
-            Assert.Contains("RogueRuntimeDriver Update is active.", TestHost.Log);
+            Assert.Contains("RogueRuntimeDriver Update is active.", TestHost.FullLog);
         }
     }
 }

@@ -154,6 +154,8 @@ namespace QualeTra.Fixes.EnemyPopulationCap
             {
                 var before = EnemyCostManager.AllowedTotalCost;
                 var original = s_originalAllowedTotalCost.Value;
+                // Put back once; values the game loads later while the gate is off are its own.
+                s_originalAllowedTotalCost = null;
                 // Already within 0.01 of the original, so no write or log.
                 if (Math.Abs(before - original) <= LogChangeEpsilon)
                 {

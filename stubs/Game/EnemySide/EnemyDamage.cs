@@ -26,6 +26,8 @@ public class Dam_EnemyDamageBase : Dam_SyncedDamageBase
     public bool m_isImortal;
     public float m_attachedGlueVolume;
     public float m_glueVolumeToStick = 1f;
+    /// <summary>Stagger taken so far: each hit adds its damage times the hit's stagger multiplier.</summary>
+    public float m_staggerDamage;
 
     public Dam_EnemyDamageBase() : base()
     {
@@ -140,6 +142,8 @@ public class Dam_EnemyDamageBase : Dam_SyncedDamageBase
             {
                 m_health = Mathf.Clamp(m_health - damage, 0f, m_healthMax);
             }
+
+            m_staggerDamage += damage * Mathf.Max(0f, staggerDamageMulti);
 
             if (m_owner != null)
             {

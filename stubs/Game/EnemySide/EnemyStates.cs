@@ -417,8 +417,9 @@ namespace Enemies
     }
 
     /// <summary>
-    /// Stuck in foam. The fade-out starts at enter (its duration from the balancing data's GlueFadeOutTime);
-    /// when it has run out the glue comes off and the enemy walks again.
+    /// Stuck in foam. m_fadeOutTimer is a Clock time: before the fade-out is triggered, the time it starts (enter
+    /// sets it to now); once triggered, the time it ends (start + m_fadeOutDuration, the balancing data's
+    /// GlueFadeOutTime). Then the glue comes off and the enemy walks again.
     /// </summary>
     public class ES_StuckInGlue : ES_Base
     {
@@ -430,7 +431,7 @@ namespace Enemies
         public override void Enter()
         {
             base.Enter();
-            m_fadeOutTimer = 0f;
+            m_fadeOutTimer = global::Clock.Time;
             m_glueFadeOutTriggered = false;
             if (m_enemyAgent != null && m_enemyAgent.EnemyBalancingData != null && m_enemyAgent.EnemyBalancingData.GlueFadeOutTime > 0f)
             {
@@ -447,13 +448,18 @@ namespace Enemies
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Update()
         {
-            m_fadeOutTimer += Time.deltaTime;
-            if (m_fadeOutTimer < m_fadeOutDuration || m_glueFadeOutTriggered)
+            if (global::Clock.Time < m_fadeOutTimer)
             {
                 return;
             }
 
-            m_glueFadeOutTriggered = true;
+            if (!m_glueFadeOutTriggered)
+            {
+                m_glueFadeOutTriggered = true;
+                m_fadeOutTimer = global::Clock.Time + m_fadeOutDuration;
+                return;
+            }
+
             if (m_enemyAgent != null && m_enemyAgent.Damage != null)
             {
                 m_enemyAgent.Damage.ClearGlue();

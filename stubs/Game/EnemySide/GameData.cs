@@ -131,9 +131,12 @@ namespace GameData
         public string UntranslatedText = string.Empty;
     }
 
+    /// <summary>A gear category: its name and the gun or melee archetype the game builds its item from.</summary>
     public class GearCategoryDataBlock : GameDataBlockBase<GearCategoryDataBlock>
     {
         public LocalizedText PublicName = new LocalizedText();
+        public uint Archetype;
+        public uint MeleeArchetype;
     }
 
     public class ItemDataBlock : GameDataBlockBase<ItemDataBlock>

@@ -376,7 +376,8 @@ namespace Player
 
     /// <summary>
     /// The backpacks of all players. LocalBackpack is the local player's. Equipping gear replaces the
-    /// slot's gear and keeps its instance (the stand-in builds no new models).
+    /// slot's gear; it keeps the slot's instance unless the gear's category names an archetype to build
+    /// (the stand-in builds no models).
     /// </summary>
     public class PlayerBackpackManager : Il2CppSystem.Object
     {
@@ -448,17 +449,51 @@ namespace Player
             var item = new BackpackItem
             {
                 GearIDRange = gearIDRange,
-                Instance = previous != null ? previous.Instance : null,
+                Instance = BuildGearItem(slot, gearIDRange) ?? (previous != null ? previous.Instance : null),
                 ItemID = gearIDRange.GetCompID(GameData.eGearComponent.BaseItem),
                 Name = gearIDRange.PublicGearName,
                 IsLoaded = true
             };
+            if (item.Instance == null)
+            {
+                // Gear without a model here still gets an item to hold, as the game builds one.
+                item.Instance = new GameObject(gearIDRange.PublicGearName).AddComponent<ItemEquippable>();
+            }
+
             backpack.SetBackpackItem(slot, item);
             ResetLocalAmmoStorage(false);
             if (callback != null)
             {
                 callback.Invoke(item);
             }
+        }
+
+        /// <summary>
+        /// The item the game builds for gear whose category names a gun archetype (a bullet weapon with that
+        /// archetype's data and clip, on the slot's ammo) or a melee archetype; null for other gear.
+        /// </summary>
+        private static Item BuildGearItem(InventorySlot slot, GearIDRange gearIDRange)
+        {
+            GameData.GearCategoryDataBlock category = GameData.GearCategoryDataBlock.GetBlock(gearIDRange.GetCompID(GameData.eGearComponent.Category));
+            GameData.ArchetypeDataBlock archetype = category != null && category.Archetype != 0u ? GameData.ArchetypeDataBlock.GetBlock(category.Archetype) : null;
+            if (archetype != null)
+            {
+                BulletWeapon gun = new GameObject(gearIDRange.PublicGearName).AddComponent<BulletWeapon>();
+                gun.ArchetypeData = archetype;
+                gun.ClipSize = archetype.DefaultClipSize;
+                gun.AmmoType = slot == InventorySlot.GearClass ? AmmoType.Class : slot == InventorySlot.GearSpecial ? AmmoType.Special : AmmoType.Standard;
+                return gun;
+            }
+
+            GameData.MeleeArchetypeDataBlock melee = category != null && category.MeleeArchetype != 0u ? GameData.MeleeArchetypeDataBlock.GetBlock(category.MeleeArchetype) : null;
+            if (melee == null)
+            {
+                return null;
+            }
+
+            MeleeWeaponFirstPerson weapon = new GameObject(gearIDRange.PublicGearName).AddComponent<MeleeWeaponFirstPerson>();
+            weapon.MeleeArchetypeData = melee;
+            return weapon;
         }
 
         /// <summary>Refills the local clips; with full, the local packs are filled to their caps as well.</summary>

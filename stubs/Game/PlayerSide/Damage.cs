@@ -490,11 +490,15 @@ public class GenericDamageComponent : MonoBehaviour
     {
     }
 
-    /// <summary>Deals an explosion at this object's position through DamageUtil.</summary>
+    /// <summary>An explosion reaches this object's damage receiver: the mine it belongs to (if any) goes off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ExplosionDamage(float damage, float radius)
+    public void ExplosionDamage(float dam, Vector3 sourcePos, Vector3 force, uint gearCategoryId)
     {
-        DamageUtil.DoExplosionDamage(transform.position, radius, damage, LayerManager.MASK_EXPLOSION_TARGETS, LayerManager.MASK_EXPLOSION_BLOCKERS, false, 0f);
+        MineDeployerInstance mine = GetComponentInParent<MineDeployerInstance>();
+        if (mine != null)
+        {
+            mine.SyncedTrigger(mine.Owner);
+        }
     }
 }
 
@@ -502,7 +506,8 @@ public static class DamageUtil
 {
     /// <summary>
     /// Explosion damage to players in range: each alive player within radius takes damage falling off
-    /// linearly with distance. Enemies are reached through physics, which hits nothing here.
+    /// linearly with distance; so does each active damage receiver (GenericDamageComponent, e.g. a mine's).
+    /// Enemies are reached through physics, which hits nothing here.
     /// </summary>
     public static void DoExplosionDamage(Vector3 sourcePos, float radius, float damage, int layerMask, int layerMaskBlockers, bool addImpulse, float impulseForce)
     {
@@ -527,6 +532,15 @@ public static class DamageUtil
             float dealt = damage * (1f - distance / radius);
             Vector3 force = player.Position - sourcePos;
             player.Damage.ExplosionDamage(dealt, sourcePos, force, 0u);
+        }
+
+        foreach (GenericDamageComponent receiver in Object.FindObjectsOfType<GenericDamageComponent>())
+        {
+            float distance = receiver != null && receiver.gameObject.activeInHierarchy ? Vector3.Distance(sourcePos, receiver.transform.position) : float.MaxValue;
+            if (distance <= radius)
+            {
+                receiver.ExplosionDamage(damage * (1f - distance / radius), sourcePos, receiver.transform.position - sourcePos, 0u);
+            }
         }
     }
 }

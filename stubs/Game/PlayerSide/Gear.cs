@@ -272,12 +272,12 @@ namespace Gear
             return true;
         }
 
-        /// <summary>Casts one shot from the owner's camera (or the muzzle) and hits what the ray found.</summary>
+        /// <summary>Casts one shot from the muzzle (the owner's camera without one) and hits what the ray found.</summary>
         protected void FireShot()
         {
             GameData.ArchetypeDataBlock data = ArchetypeData;
-            Transform muzzle = m_muzzleAlign != null ? m_muzzleAlign : transform;
             FPSCamera camera = m_owner != null ? m_owner.FPSCamera : null;
+            Transform muzzle = m_muzzleAlign != null ? m_muzzleAlign : camera != null ? camera.transform : transform;
             var hitData = new WeaponHitData
             {
                 owner = m_owner,
@@ -290,7 +290,8 @@ namespace Gear
                 damageFalloff = data != null ? data.DamageFalloff : Vector2.zero
             };
             hitData.maxRayDist = hitData.damageFalloff.y > 0f ? hitData.damageFalloff.y : 100f;
-            if (CastWeaponRay(muzzle, ref hitData, hitData.fireAtPos, LayerManager.MASK_BULLETWEAPON_RAY))
+            // A cast that used up the ray's reach (maxRayDist 0) has dealt its hits already.
+            if (CastWeaponRay(muzzle, ref hitData, LayerManager.MASK_BULLETWEAPON_RAY) && hitData.maxRayDist > 0f)
             {
                 m_damageSearchID++;
                 BulletHit(hitData, true, 0f, m_damageSearchID, true);

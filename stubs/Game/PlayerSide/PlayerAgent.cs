@@ -437,7 +437,7 @@ namespace Player
         }
     }
 
-    /// <summary>Running: m_speedScale scales the run speed.</summary>
+    /// <summary>Running: each fixed step moves the player forward at the player data's run speed times m_speedScale.</summary>
     public class PLOC_Run : PLOC_Base
     {
         public float m_speedScale = 1f;
@@ -449,6 +449,14 @@ namespace Player
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void FixedUpdate()
         {
+            if (m_owner == null)
+            {
+                return;
+            }
+
+            GameData.PlayerDataBlock data = GameData.GameDataBlockBase<GameData.PlayerDataBlock>.GetBlock(1u);
+            float speed = (data != null ? data.runMoveSpeed : 4f) * m_speedScale;
+            m_owner.Position += m_owner.transform.forward * (speed * Time.deltaTime);
         }
     }
 

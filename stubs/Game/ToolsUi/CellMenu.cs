@@ -545,8 +545,11 @@ namespace CellMenu
 
             if (m_clothesCardPrefab == null)
             {
-                m_clothesCardPrefab = CM_LobbyScrollItem.CreateCard("Clothes Card Prefab", null).gameObject;
-                m_clothesCardPrefab.SetActive(false);
+                // Like a prefab asset: active itself (so its copies are), but out of the live scene.
+                GameObject prefabs = new GameObject("Prefabs");
+                prefabs.transform.SetParent(transform, false);
+                prefabs.SetActive(false);
+                m_clothesCardPrefab = CM_LobbyScrollItem.CreateCard("Clothes Card Prefab", prefabs.transform).gameObject;
             }
 
             if (m_popupInfoBoxWeaponPrefab == null)

@@ -25,6 +25,9 @@ public static class FocusStateManager
     {
         CurrentState = state;
         InputMapper.Current.m_currentState = state;
+        // First-person play locks and hides the cursor; menus and the map free it.
+        Cursor.lockState = state == eFocusState.FPS ? CursorLockMode.Locked : CursorLockMode.None;
+        Cursor.visible = state != eFocusState.FPS;
     }
 }
 

@@ -280,8 +280,8 @@ public class MineDeployerInstance_Detect_Laser : MonoBehaviour
 }
 
 /// <summary>
-/// The mine's explosive. TriggerDetonate explodes it: the explosion damage goes through the mine's
-/// GenericDamageComponent (added here when the mine has none), with the sticky-mine radius and damage.
+/// The mine's explosive. TriggerDetonate explodes it at the mine with the sticky-mine radius and damage; the blast
+/// reaches other mines' damage receivers (GenericDamageComponent), which sets them off in a chain.
 /// </summary>
 public class MineDeployerInstance_Detonate_Explosive : MonoBehaviour
 {
@@ -325,12 +325,7 @@ public class MineDeployerInstance_Detonate_Explosive : MonoBehaviour
             m_core.Alive = false;
         }
 
-        GenericDamageComponent damage = GetComponent<GenericDamageComponent>();
-        if (damage == null)
-        {
-            damage = gameObject.AddComponent<GenericDamageComponent>();
-        }
-
-        damage.ExplosionDamage(Mathf.Max(m_damageMax, m_stickyMineMaxDamage), Mathf.Max(m_radius, m_stickyMineExplosionRadius));
+        DamageUtil.DoExplosionDamage(transform.position, Mathf.Max(m_radius, m_stickyMineExplosionRadius), Mathf.Max(m_damageMax, m_stickyMineMaxDamage),
+            LayerManager.MASK_EXPLOSION_TARGETS, LayerManager.MASK_EXPLOSION_BLOCKERS, false, 0f);
     }
 }

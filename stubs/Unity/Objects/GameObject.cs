@@ -302,7 +302,8 @@ namespace UnityEngine
             Mesh mesh = new Mesh();
             mesh.name = type.ToString();
             filter.sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>();
+            // Like Unity, a primitive's renderer comes with the default material.
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             switch (type)
             {
                 case PrimitiveType.Sphere:

@@ -1,4 +1,4 @@
-// Stand-in for Unity: physics queries (they hit nothing here), RaycastHit, LayerMask and QueryTriggerInteraction.
+// Stand-in for Unity: physics queries (they hit only the surfaces a host or test lays out), RaycastHit, LayerMask and QueryTriggerInteraction.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -106,7 +106,10 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The stand-in has no physics scene: every query misses.</summary>
+    /// <summary>
+    /// The stand-in has no physics scene. Rays and line casts hit only the colliders in Surfaces (the level's
+    /// walls and floors a host or test lays out; none by default), by their bounds; every other query misses.
+    /// </summary>
     public static class Physics
     {
         public const int AllLayers = -1;
@@ -115,37 +118,58 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
+        public static List<Collider> Surfaces { get; } = new List<Collider>();
+
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return false;
+            return CastSurfaces(new Ray(origin, direction), maxDistance, layerMask, out _);
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            return CastSurfaces(new Ray(origin, direction), maxDistance, layerMask, out hitInfo);
         }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            return CastSurfaces(ray, maxDistance, layerMask, out hitInfo);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return false;
+            return CastSurfaces(new Ray(start, end - start), Vector3.Distance(start, end), layerMask, out _);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
+            return CastSurfaces(new Ray(start, end - start), Vector3.Distance(start, end), layerMask, out hitInfo);
+        }
+
+        /// <summary>The nearest hit on a live, enabled surface whose layer is in the mask.</summary>
+        private static bool CastSurfaces(Ray ray, float maxDistance, int layerMask, out RaycastHit hitInfo)
+        {
             hitInfo = default(RaycastHit);
-            return false;
+            bool found = false;
+            foreach (Collider surface in Surfaces)
+            {
+                if (surface == null || !surface.gameObject.activeInHierarchy || (layerMask & (1 << surface.gameObject.layer)) == 0)
+                {
+                    continue;
+                }
+
+                if (surface.Raycast(ray, out RaycastHit hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
+                {
+                    hitInfo = hit;
+                    found = true;
+                }
+            }
+
+            return found;
         }
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,

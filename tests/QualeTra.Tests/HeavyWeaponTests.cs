@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Enemies;
+using GameData;
+using Gear;
+using Player;
+using QualeTra.Core;
+using QualeTra.Corruption;
+using QualeTra.Data;
+using QualeTra.Effects;
+using QualeTra.Host;
+using QualeTra.Runtime;
+using UnityEngine;
+using Xunit;
+
+namespace QualeTra.Tests
+{
+    /// <summary>The Velmelia heavy weapons and backup melee: chosen after a pick, given through the backpack, and their patches acting on fire and swing.</summary>
+    public class HeavyWeaponTests
+    {
+        private static readonly InventorySlot[] WeaponSlots = { InventorySlot.GearClass, InventorySlot.GearSpecial, InventorySlot.GearMelee };
+
+        [Fact]
+        public void TheHeavyWeaponChosenAfterThePickFillsTheToolSlotAndItsShotIsTakenOver()
+        {
+            InLevel(game =>
+            {
+                EnemyAgent enemy = game.SpawnEnemy(game.LocalPlayer.CourseNode, new Vector3(0f, 0f, 8f), 500f);
+                PlayerAmmoStorage ammo = PlayerBackpackManager.LocalBackpack.AmmoStorage;
+                PlayerBackpackManager.LocalBackpack.m_items.Remove(InventorySlot.GearClass);
+                float classAmmo = ammo.ClassAmmo.AmmoInPack = Mathf.Min(300f, ammo.ClassAmmo.AmmoMaxCap);
+
+                Session.GrantRewardChoices(1, "test");
+                Session.SelectReward(Cards.First(card => card.PersistentID == 100330));
+                typeof(RoguePlugin).GetMethod("OpenPendingVelmeliaWeaponChoice", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game.Plugin, null);
+                Assert.True(VelmeliaHeavyWeaponEffect.TryGetPendingWeaponIds(out int[] offered));
+                Assert.Equal(new[] { 61107, 61102, 61103, 61104, 61106 }, offered);
+                Assert.True(game.Click("Rift"));
+                Assert.False(VelmeliaHeavyWeaponEffect.TryGetPendingWeaponIds(out _));
+
+                var rift = (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass).Instance;
+                Assert.Equal(61504u, rift.ArchetypeID);
+                Assert.Equal(100f, ammo.ClassAmmo.CostOfBullet);
+                game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearClass);
+                Assert.Equal(1, rift.GetCurrentClip());
+                Assert.Equal(classAmmo, ammo.ClassAmmo.AmmoInPack + rift.GetCurrentClip() * ammo.ClassAmmo.CostOfBullet, 2);
+
+                // The shot becomes a rift: it drags the enemy ahead along and bursts at the end of its flight.
+                rift.Fire(false);
+                game.Frames(300);
+                Assert.Equal(0, rift.GetCurrentClip());
+                Assert.True(enemy.Position.z > 20f);
+                Assert.True(enemy.Damage.Health < 500f - 100f);
+            });
+        }
+
+        [Fact]
+        public void OnlyOfferedWeaponsCanBeTakenAndEachKindGoesToItsOwnSlot()
+        {
+            InLevel(game =>
+            {
+                BackpackItem tool = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
+                Apply(100330, "GearClass", 61101, 61201, 61105, 61204);
+                Assert.True(VelmeliaHeavyWeaponEffect.TryGetPendingWeaponIds(out int[] offered));
+                Assert.Equal(new[] { 61101, 61105, 61204 }, offered); // 61201 is no built-in heavy weapon
+                Assert.False(VelmeliaHeavyWeaponEffect.TrySelectPendingWeapon(61102));
+                Assert.True(VelmeliaHeavyWeaponEffect.TrySelectPendingWeapon(61105));
+                Assert.Equal(61505u, ((BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearSpecial).Instance).ArchetypeID);
+                Assert.Same(tool, PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass));
+
+                Apply(100330, "GearClass", 61101, 61204);
+                Assert.True(VelmeliaHeavyWeaponEffect.TrySelectPendingWeapon(61204));
+                var hammer = (MeleeWeaponFirstPerson)PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).Instance;
+                Assert.Equal(62203u, hammer.MeleeArchetypeData.persistentID);
+
+                // Another card than 100330 gives its weapon at once, without a choice.
+                Apply(990001, "GearClass", 61101, 61103);
+                Assert.False(VelmeliaHeavyWeaponEffect.TryGetPendingWeaponIds(out _));
+                Assert.NotNull(PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass).Instance);
+            });
+        }
+
+        [Fact]
+        public void PrairieFireSpeedsUpWithSteadyFireAndItsRecoilFallsUntilPutAway()
+        {
+            InLevel(game =>
+            {
+                Session.SelectReward(Cards.First(card => card.PersistentID == 100355), includeDraw: false);
+                var gun = (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearSpecial).Instance;
+                game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearSpecial);
+                var recoil = game.LocalPlayer.FPSCamera.gameObject.AddComponent<FPS_RecoilSystem>();
+                RecoilDataBlock native = RecoilDataBlock.GetBlock(61905u);
+
+                gun.Fire(false);
+                Assert.Equal(0.2f, gun.ArchetypeData.ShotDelay, 3);
+                for (int i = 0; i < 85; i++)
+                {
+                    game.Frames(6);
+                    gun.Fire(false);
+                }
+
+                Assert.Equal(1f / 50f, gun.ArchetypeData.ShotDelay, 3);
+                recoil.ApplyRecoil(false, native);
+                Assert.Equal(0f, recoil.m_lastRecoilData.power.Max, 3);
+                Assert.NotEqual(0f, native.power.Max);
+
+                game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearStandard);
+                Assert.Equal(0.2f, gun.ArchetypeData.ShotDelay, 3);
+                recoil.ApplyRecoil(false, native);
+                Assert.Same(native, recoil.m_lastRecoilData);
+
+                // The Purifier's recoil is dropped whatever is held.
+                recoil.ApplyRecoil(false, RecoilDataBlock.GetBlock(61901u));
+                Assert.Equal(0f, recoil.m_lastRecoilData.power.Max);
+            });
+        }
+
+        [Fact]
+        public void BackupMeleeSpecialsNeedAFullChargeAndTheKatanaDashesWhileCharging()
+        {
+            InLevel(game =>
+            {
+                PlayerAgent player = game.LocalPlayer;
+                Apply(100330, "GearClass", 61202, 61203);
+                Assert.True(VelmeliaHeavyWeaponEffect.TrySelectPendingWeapon(61203));
+                var mjolnir = (MeleeWeaponFirstPerson)PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).Instance;
+                player.Sync.WantsToWieldSlot(InventorySlot.GearMelee);
+
+                Swing(game, mjolnir, 20); // a third of a charge
+                Assert.Equal(0, ThrownHammers());
+                Swing(game, mjolnir, 70);
+                Assert.Equal(1, ThrownHammers());
+                game.Frames(180); // out 25 m and back to the thrower
+                Assert.Equal(0, ThrownHammers());
+
+                Apply(100330, "GearClass", 61202, 61203);
+                Assert.True(VelmeliaHeavyWeaponEffect.TrySelectPendingWeapon(61202));
+                var katana = (MeleeWeaponFirstPerson)PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).Instance;
+                player.Sync.WantsToWieldSlot(InventorySlot.GearMelee);
+                Vector3 start = player.Position;
+                Swing(game, katana, 30);
+                float dashed = (player.Position - start).magnitude;
+                Assert.InRange(dashed, 6f, 9f); // 15 m/s over the half-second charge
+                game.Frames(30);
+                Assert.Equal(dashed, (player.Position - start).magnitude, 3);
+            });
+        }
+
+        private static RogueSession Session => Field<RogueSession>("_session");
+
+        private static IReadOnlyList<RogueCard> Cards => Field<RogueCardDatabase>("_cards").Cards;
+
+        private static T Field<T>(string name)
+        {
+            return (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TestHost.Game.Plugin);
+        }
+
+        /// <summary>
+        /// A level with no corruption or escalation. The weapon slots of the backpack (which outlives the level)
+        /// are put back as they were before the level is left.
+        /// </summary>
+        private static void InLevel(Action<HostGame> body)
+        {
+            HostGame game = TestHost.Game;
+            game.EnterLevel(0);
+            // The plug-in takes the level up on its half-second tick; wait for it, so that its corruption reveal can't come mid-test.
+            for (int i = 0; i < 120 && !(Field<bool>("_wasInExpedition") && Field<bool>("_corruptionsRevealedForCurrentExpedition")); i++)
+            {
+                game.Frames(1);
+            }
+
+            Field<CorruptionCardManager>("_corruptions").Reset();
+            RogueGameplayRuntime.SetRewardEscalationStacks(0, "test");
+            PlayerBackpack backpack = PlayerBackpackManager.LocalBackpack;
+            var saved = WeaponSlots.ToDictionary(slot => slot, slot => backpack.TryGetBackpackItem(slot, out BackpackItem item) ? item : null);
+            try
+            {
+                body(game);
+            }
+            finally
+            {
+                foreach (KeyValuePair<InventorySlot, BackpackItem> slot in saved)
+                {
+                    backpack.m_items.Remove(slot.Key);
+                    if (slot.Value != null)
+                    {
+                        backpack.m_items[slot.Key] = slot.Value;
+                    }
+                }
+
+                game.LeaveLevel();
+            }
+        }
+
+        /// <summary>Applies a card with one GrantVelmeliaHeavyWeapon effect as a free pick does.</summary>
+        private static void Apply(int persistentId, string slot, params int[] playerOfflineGearIds)
+        {
+            var effect = new RogueCardEffect { Type = "GrantVelmeliaHeavyWeapon" };
+            effect.Parameters["PlayerOfflineGearIds"] = playerOfflineGearIds.Cast<object>().ToList();
+            effect.Parameters["Slot"] = slot;
+            var card = new RogueCard { PersistentID = persistentId, Name = "Heavy" };
+            card.Effects.Add(effect);
+            Session.State.RemoveCardByPersistentId(persistentId);
+            Session.SelectReward(card, includeDraw: false);
+        }
+
+        /// <summary>Charges a swing for the given frames (the game's full charge takes a second), then lets go.</summary>
+        private static void Swing(HostGame game, MeleeWeaponFirstPerson weapon, int chargeFrames)
+        {
+            weapon.ChangeState(eMeleeWeaponState.AttackChargeUpLeft);
+            game.Frames(chargeFrames);
+            weapon.ChangeState(eMeleeWeaponState.AttackChargeReleaseLeft);
+            weapon.ChangeState(eMeleeWeaponState.Ready);
+            game.Frames(2);
+        }
+
+        private static int ThrownHammers()
+        {
+            return UnityEngine.Object.FindObjectsOfType<Transform>().Count(transform => transform.name == "KRP_BackupMjolnir_Thrown");
+        }
+    }
+}

@@ -1,0 +1,209 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Enemies;
+using Player;
+using QualeTra.Core;
+using QualeTra.Corruption;
+using QualeTra.Data;
+using QualeTra.Host;
+using QualeTra.Runtime;
+using SNetwork;
+using UnityEngine;
+using Xunit;
+
+namespace QualeTra.Tests
+{
+    /// <summary>Healing, temp health and survival cards, taken as a pick takes them, acting on the stand-in's hits, heals, downs and revives.</summary>
+    public class SurvivalTests
+    {
+        [Fact]
+        public void HitsTurnIntoTempHealthThatTheHudShowsAndTheNextHitUsesUp()
+        {
+            InLevel((game, player) =>
+            {
+                Hit(player, 40f);
+                Assert.Equal(60f, player.Damage.Health, 2);
+                Assert.False(TempHealthRuntime.TryGetLocalTempHealth(out _, out _, out _));
+                Assert.False(HudBar().activeSelf);
+
+                Pick(100354); // Hyperplasia Reaction: half of each hit comes back as temp health.
+                Hit(player, 40f);
+                Assert.Equal(20f, player.Damage.Health, 2);
+                Assert.Equal(20f, LocalTempHealth(), 0);
+                Assert.True(HudBar().activeInHierarchy);
+                Assert.Equal("+20", HudBar().GetComponentsInChildren<TMPro.TextMeshPro>(true).Single(t => t.name == "TempHealthValue").text);
+
+                // The temp health takes 20 of the next 30; the 10 left still reach health and give 5 back.
+                Hit(player, 30f);
+                Assert.Equal(10f, player.Damage.Health, 2);
+                Assert.Equal(5f, LocalTempHealth(), 0);
+            });
+        }
+
+        [Fact]
+        public void TheLastOneStandingRevivesTheTeamOnceThenARescueShieldsBothPlayers()
+        {
+            InLevel((game, player) =>
+            {
+                PlayerAgent mate = new GameObject("Teammate").AddComponent<PlayerAgent>();
+                mate.Setup(new SNet_Player(), 1);
+                mate.CourseNode = player.CourseNode;
+                try
+                {
+                    Pick(100352); // Deus Ex Machina
+                    Pick(100311); // Field Rescue
+                    Hit(mate, 200f);
+                    Assert.True(mate.Alive);
+                    Assert.Equal(20f, mate.Damage.Health, 2);
+                    Assert.Equal(20f, LocalTempHealth(), 0);
+                    Assert.DoesNotContain(Session.State.SelectedCards, card => card.PersistentID == 100352);
+
+                    Hit(mate, 200f); // the card was used up: this time the teammate stays down
+                    Assert.False(mate.Alive);
+                    Assert.Equal(PlayerLifeStateKind.DownedOrDead, PlayerLifeStateRuntime.GetState(mate));
+
+                    var revive = new GameObject("Revive").AddComponent<Interact_Revive>();
+                    revive.Setup(mate);
+                    Assert.Equal(2f, revive.ApplySpeedModifier(player));
+                    revive.TriggerInteractionAction(player);
+                    Assert.True(mate.Alive);
+                    Assert.Equal(PlayerLifeStateKind.Alive, PlayerLifeStateRuntime.GetState(mate));
+
+                    // Half of 60 after the rescue; the 20 temp health takes its part first.
+                    Hit(player, 60f);
+                    Assert.Equal(90f, player.Damage.Health, 2);
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(mate.gameObject);
+                }
+            });
+        }
+
+        [Fact]
+        public void StressStacksKeepTheirCooldownAndCapAndEndWithTheRun()
+        {
+            InLevel((game, player) =>
+            {
+                Pick(100316); // Stress Response: +1.5% damage a stack, up to 10, doubled at 10
+                EnemyAgent enemy = game.SpawnEnemy(player.CourseNode, new Vector3(0f, 0f, 5f), 1000f);
+                Hit(player, 5f);
+                Hit(player, 5f); // inside the 0.75 s cooldown: no second stack
+                Assert.Equal(10.15f, Shoot(enemy, 10f), 2);
+
+                for (int i = 0; i < 12; i++)
+                {
+                    game.Frames(50);
+                    Hit(player, 2f);
+                }
+
+                Assert.Equal(13f, Shoot(enemy, 10f), 2);
+            });
+
+            // The next run starts without the card and without its stacks.
+            InLevel((game, player) =>
+            {
+                EnemyAgent enemy = game.SpawnEnemy(player.CourseNode, new Vector3(0f, 0f, 5f), 1000f);
+                Hit(player, 5f);
+                Assert.Equal(10f, Shoot(enemy, 10f), 2);
+            });
+        }
+
+        [Fact]
+        public void EmergencyEvasionWantsItsBurstInsideTheWindowAndLastLightWaitsOutItsCooldown()
+        {
+            InLevel((game, player) =>
+            {
+                Pick(100327); // Emergency Evasion: over 50% lost in 3 s heals 25%, then 3 s cooldown
+                Hit(player, 30f);
+                game.Frames(240);
+                Hit(player, 30f);
+                Assert.Equal(40f, player.Damage.Health, 2);
+                Hit(player, 25f);
+                Assert.Equal(40f, player.Damage.Health, 2);
+
+                player.Damage.SendSetHealth(100f);
+                Hit(player, 60f);
+                Assert.Equal(40f, player.Damage.Health, 2);
+                game.Frames(200);
+                player.Damage.SendSetHealth(100f);
+                Hit(player, 60f);
+                Assert.Equal(65f, player.Damage.Health, 2);
+            });
+
+            InLevel((game, player) =>
+            {
+                Pick(100361); // Last Light: lethal damage held off for 5 s, then a crash to 1 health; 120 s cooldown
+                Hit(player, 150f);
+                Assert.True(player.Alive);
+                Assert.Equal(100f, player.Damage.Health, 2);
+                game.Frames(400);
+                Assert.Equal(1f, player.Damage.Health, 2);
+                Hit(player, 5f);
+                Assert.False(player.Alive);
+            });
+        }
+
+        private static RogueSession Session => Field<RogueSession>("_session");
+
+        private static T Field<T>(string name)
+        {
+            return (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TestHost.Game.Plugin);
+        }
+
+        /// <summary>A level with no corruption or escalation, so the numbers show only the cards; left afterwards.</summary>
+        private static void InLevel(Action<HostGame, PlayerAgent> body)
+        {
+            HostGame game = TestHost.Game;
+            game.EnterLevel(0);
+            // The plug-in takes the level up on its half-second tick; wait for it, so that its corruption reveal can't come mid-test.
+            for (int i = 0; i < 120 && !(Field<bool>("_wasInExpedition") && Field<bool>("_corruptionsRevealedForCurrentExpedition")); i++)
+            {
+                game.Frames(1);
+            }
+
+            Field<CorruptionCardManager>("_corruptions").Reset();
+            RogueGameplayRuntime.SetRewardEscalationStacks(0, "test");
+            try
+            {
+                body(game, game.LocalPlayer);
+            }
+            finally
+            {
+                game.LeaveLevel();
+            }
+        }
+
+        /// <summary>Takes the shipped card as a free pick.</summary>
+        private static void Pick(int persistentId)
+        {
+            Session.SelectReward(Field<RogueCardDatabase>("_cards").Cards.First(card => card.PersistentID == persistentId), includeDraw: false);
+        }
+
+        private static void Hit(PlayerAgent player, float damage)
+        {
+            player.Damage.MeleeDamage(damage, null, player.Position, Vector3.forward, 0, 1f, 1f, 1f, 1f, 1f, false, DamageNoiseLevel.None, 0u);
+        }
+
+        /// <summary>The local player's bullet on the enemy; gives the damage it took.</summary>
+        private static float Shoot(EnemyAgent enemy, float damage)
+        {
+            float before = enemy.Damage.Health;
+            enemy.Damage.BulletDamage(damage, TestHost.Game.LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
+            return before - enemy.Damage.Health;
+        }
+
+        private static float LocalTempHealth()
+        {
+            TempHealthRuntime.TryGetLocalTempHealth(out float current, out _, out _);
+            return current;
+        }
+
+        /// <summary>The temp-health bar the plug-in put on the game's player status.</summary>
+        private static GameObject HudBar()
+        {
+            return GuiX.GuiManager.PlayerLayer.m_playerStatus.transform.Find("KRP.TempHealthHud.Native").gameObject;
+        }
+    }
+}
