@@ -31,7 +31,7 @@ public sealed class LogOnlyEffect : IRogueEffect
 /// <summary>
 /// 交流补给：对队友使用资源包时，按 MirrorRatio（默认 75%）返还给使用者；实际返还由运行时资源 hook 完成。
 /// </summary>
-public sealed class MutualSupplyEffect : IRogueEffect, IOnResourcePackUsed
+public sealed class MutualSupplyEffect : IRogueEffect, IOnResourcePackUsed, IResettableRuntimeListener
 {
     private bool _active;
     public string Type => "MutualSupply";
@@ -60,7 +60,7 @@ public sealed class MutualSupplyEffect : IRogueEffect, IOnResourcePackUsed
 }
 
 /// <summary>突出刃：授予 Kain轻工-封魔（PlayerOfflineGear 61201），满蓄力近战命中后释放 YAMATO 真空波。</summary>
-public sealed class ProminentBladeEffect : IRogueEffect, IOnMeleeHit
+public sealed class ProminentBladeEffect : IRogueEffect, IOnMeleeHit, IResettableRuntimeListener
 {
     private const string GrantInstancePrefix = "KRP_ProminentBlade_";
     private const int DefaultPlayerOfflineGearId = 61201;

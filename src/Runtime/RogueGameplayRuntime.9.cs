@@ -525,6 +525,7 @@ namespace QualeTra.Runtime
                 && !FieldMedicActive
                 && !QualeTra.Runtime.ActiveSkills.RogueEscapePlanRuntime.HasAnyActiveMoveSpeed(now)
                 && !QualeTra.Runtime.ActiveSkills.RogueSilentInfiltrationRuntime.HasAnySkill
+                && !ThirdWaveCardRuntime.HasCorruptionEffects
                 && !SecondWaveCardRuntime.HasPlayerBuffs)
             {
                 return false;

@@ -216,6 +216,7 @@ namespace QualeTra.Tests
             FreshLobby();
             CorruptionCard rolled = Corr.State.ActiveCorruptions.Single();
             CorruptionCard[] others = Corr.CardPool.Where(c => c.Id != rolled.Id).ToArray();
+            // KRP keys are read only while the lobby menu is closed.
             GuiX.GuiManager.MainMenuLayer.SetVisible(false);
             try
             {
@@ -446,7 +447,9 @@ namespace QualeTra.Tests
                     player.Locomotion.FixedUpdate();
                     player.Locomotion.ChangeState(PlayerLocomotion.PLOC_State.Stand);
                     float run = GameDataBlockBase<PlayerDataBlock>.GetBlock(1u)?.runMoveSpeed ?? 4f;
-                    return (player.Position - start).magnitude / (run * Time.deltaTime);
+                    float runScale = (player.Position - start).magnitude / (run * Time.deltaTime);
+                    float walkScale = ModifierAPI.MoveSpeedAPI.Multiplier;
+                    return Math.Abs(runScale - walkScale) < 0.001f ? walkScale : float.NaN;
                 default:
                     throw new ArgumentException(id);
             }

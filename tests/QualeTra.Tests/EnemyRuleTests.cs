@@ -282,7 +282,6 @@ namespace QualeTra.Tests
                 Game.LeaveLevel();
             }
 
-            if (settings.m_populationPointsTotal != 40f) System.IO.File.WriteAllText("/tmp/jobF/wavefail.log", TestHost.FullLog);
             Assert.Equal(40f, settings.m_populationPointsTotal);
         }
 
@@ -313,7 +312,6 @@ namespace QualeTra.Tests
                 Game.LeaveLevel();
             }
 
-            if (balance.MeleeAttackDamage != 10f) System.IO.File.WriteAllText("/tmp/jobF/escfail.log", TestHost.FullLog);
             Assert.Equal(new[] { 10f, 8f }, new[] { balance.MeleeAttackDamage, balance.TentacleAttackDamage });
         }
 

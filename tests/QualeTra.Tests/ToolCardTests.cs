@@ -353,7 +353,6 @@ namespace QualeTra.Tests
 
         public void Dispose()
         {
-            System.IO.File.WriteAllText("/tmp/jobC-" + _made.Count + "-" + DateTime.Now.Ticks + ".log", TestHost.Log);
             KrpFeatureGate.SetRunEnabled(true, "ToolCardTests");
             Physics.Surfaces.Clear();
             AssetShards.AssetShardManager.LoadedAssets.Remove(CharacterPrefab);
