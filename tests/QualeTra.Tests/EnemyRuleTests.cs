@@ -291,6 +291,8 @@ namespace QualeTra.Tests
             var balance = new EnemyBalancingDataBlock { persistentID = 9201u, name = "KrpTestBalance", MeleeAttackDamage = 10f, TentacleAttackDamage = 8f };
             balance.Health.HealthMax = 20f;
             Game.EnterLevel(0);
+            // The lobby's random corruption would change the shot's damage.
+            Field<QualeTra.Corruption.CorruptionCardManager>("_corruptions").Reset();
             try
             {
                 var enemy = new GameObject("Balanced").AddComponent<EnemyAgent>();
