@@ -100,10 +100,21 @@ namespace QualeTra.Tests
                         Assert.Equal(Vector3.zero, player.Position);
                         break;
                     case "ForbiddenAgitation":
-                        // Tentacles lash out (no enemy is found: the stand-in's physics queries hit nothing) and the gun is held.
+                        // Tentacles lash out and the gun is held; they find no enemy the physics can't see.
                         game.Frames(30);
                         Assert.True(SentEvents().Count(name => name == "ForbiddenAgitationStrike") >= 5);
                         Assert.False(FiresABullet(gun));
+                        Assert.Equal(ahead.Damage.HealthMax, ahead.Damage.Health);
+                        // Once the enemy ahead has a limb in the level's physics, each lash takes 10 and heals the player 5.
+                        var limb = new GameObject("Body");
+                        limb.transform.SetParent(ahead.transform, false);
+                        limb.AddComponent<Dam_EnemyDamageLimb>();
+                        Physics.Surfaces.Add(limb.AddComponent<SphereCollider>());
+                        player.Damage.Health = 50f;
+                        game.Frames(10);
+                        float healed = player.Damage.Health - 50f;
+                        Assert.True(healed >= 5f);
+                        Assert.Equal(healed * 2f, ahead.Damage.HealthMax - ahead.Damage.Health, 3);
                         break;
                     case "Soulfire":
                         // The 60 degree cone ahead holds the first enemy and the one straight ahead, not the others.
@@ -237,6 +248,7 @@ namespace QualeTra.Tests
             }
             finally
             {
+                Physics.Surfaces.Clear();
                 game.LeaveLevel();
             }
         }

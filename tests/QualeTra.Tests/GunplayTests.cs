@@ -214,6 +214,29 @@ namespace QualeTra.Tests
         }
 
         [Fact]
+        public void RussianEquipmentsThickBulletHitsAHeadTheRayMisses()
+        {
+            HostGame game = CardPlay.EnterLevel();
+            try
+            {
+                // The head's bounds start 0.1 m beside the line of fire: the ray passes, a 0.15 m bullet grazes it.
+                EnemyAgent enemy = CardPlay.Spawn(0.4f, 10f);
+                Physics.Surfaces.AddRange(enemy.GetComponentsInChildren<Collider>());
+                CardPlay.Gun.Fire(false);
+                Assert.Equal(100f, enemy.Damage.Health);
+
+                CardPlay.Pick("RussianEquipment");
+                CardPlay.Gun.Fire(false);
+                Assert.Equal(100f - CardPlay.Gun.ArchetypeData.Damage * CardPlay.HeadMultiplier, enemy.Damage.Health, 3);
+            }
+            finally
+            {
+                Physics.Surfaces.Clear();
+                game.LeaveLevel();
+            }
+        }
+
+        [Fact]
         public void TurningTheRunGateOffDropsTheCards()
         {
             HostGame game = CardPlay.EnterLevel();

@@ -226,8 +226,9 @@ public class Dam_EnemyDamageBase : Dam_SyncedDamageBase
 }
 
 /// <summary>
-/// A hittable part of an enemy (a child object with a collider). Hits on it go to the enemy's damage with
-/// its limb id. It has its own health; at 0 it is destroyed.
+/// A hittable part of an enemy (a child object with a collider, on the EnemyDamagable layer as the enemy
+/// prefab's limbs are). Hits on it go to the enemy's damage with its limb id. It has its own health; at 0 it
+/// is destroyed.
 /// </summary>
 public class Dam_EnemyDamageLimb : IDamageable
 {
@@ -245,6 +246,11 @@ public class Dam_EnemyDamageLimb : IDamageable
 
     public Dam_EnemyDamageLimb(System.IntPtr pointer) : base(pointer)
     {
+    }
+
+    private void Awake()
+    {
+        gameObject.layer = LayerMask.NameToLayer("EnemyDamagable");
     }
 
     public bool IsDestroyed

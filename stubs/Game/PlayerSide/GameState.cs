@@ -67,8 +67,9 @@ public static class Clock
 public static class LayerManager
 {
     public static int MASK_WORLD = 1 << 0;
-    public static int MASK_BULLETWEAPON_RAY = 1 << 1;
-    public static int MASK_ENEMY_DAMAGABLE = 1 << 2;
+    /// <summary>A shot stops on the world and on enemies' limbs.</summary>
+    public static int MASK_BULLETWEAPON_RAY = LayerMask.GetMask("Default", "EnemyDamagable");
+    public static int MASK_ENEMY_DAMAGABLE = LayerMask.GetMask("EnemyDamagable");
     public static int MASK_EXPLOSION_TARGETS = 1 << 3;
     public static int MASK_EXPLOSION_BLOCKERS = 1 << 4;
     public static int MASK_TRIPMINE_CAMERARAY = 1 << 5;

@@ -1,4 +1,4 @@
-// Stand-in for Unity: physics queries (they hit only the surfaces a host or test lays out), RaycastHit, LayerMask and QueryTriggerInteraction.
+// Stand-in for Unity: physics queries (rays, line and sphere casts and sphere overlaps see only the surfaces a host or test lays out), RaycastHit, LayerMask and QueryTriggerInteraction.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -107,8 +107,10 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The stand-in has no physics scene. Rays and line casts hit only the colliders in Surfaces (the level's
-    /// walls and floors a host or test lays out; none by default), by their bounds; every other query misses.
+    /// The stand-in has no physics scene. Every query sees only the colliders in Surfaces (the level's walls and
+    /// floors and the enemies' limbs a host or test lays out; none by default), by their bounds, and only those
+    /// live, enabled and on a layer in the mask: rays and line casts hit the bounds, sphere casts hit the bounds
+    /// grown by the radius, overlaps find the bounds within the radius. Triggers are not told apart.
     /// </summary>
     public static class Physics
     {
@@ -176,47 +178,135 @@ namespace UnityEngine
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            List<RaycastHit> hits = SphereCastSurfaces(new Ray(origin, direction), radius, maxDistance, layerMask);
+            hitInfo = hits.Count > 0 ? hits[0] : default(RaycastHit);
+            return hits.Count > 0;
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, Il2CppStructArray<RaycastHit> results,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            return Fill(SphereCastSurfaces(new Ray(origin, direction), radius, maxDistance, layerMask), results.Length, (i, hit) => results[i] = hit);
+        }
+
+        /// <summary>The plug-in also hands in managed buffers; the hits are written into them.</summary>
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return Fill(SphereCastSurfaces(new Ray(origin, direction), radius, maxDistance, layerMask), results.Length, (i, hit) => results[i] = hit);
         }
 
         public static int SphereCastNonAlloc(Ray ray, float radius, Il2CppStructArray<RaycastHit> results,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            return Fill(SphereCastSurfaces(ray, radius, maxDistance, layerMask), results.Length, (i, hit) => results[i] = hit);
+        }
+
+        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return Fill(SphereCastSurfaces(ray, radius, maxDistance, layerMask), results.Length, (i, hit) => results[i] = hit);
         }
 
         public static Il2CppStructArray<RaycastHit> SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Il2CppStructArray<RaycastHit>(0);
+            return new Il2CppStructArray<RaycastHit>(SphereCastSurfaces(ray, radius, maxDistance, layerMask).ToArray());
         }
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            return Fill(SphereCastSurfaces(new Ray(origin, direction), 0f, maxDistance, layerMask), results.Length, (i, hit) => results[i] = hit);
         }
 
         public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Il2CppReferenceArray<Collider>(0);
+            return new Il2CppReferenceArray<Collider>(OverlapSurfaces(position, radius, layerMask).ToArray());
         }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Il2CppReferenceArray<Collider> results,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            return Fill(OverlapSurfaces(position, radius, layerMask), results.Length, (i, collider) => results[i] = collider);
+        }
+
+        /// <summary>The plug-in also hands in managed buffers; the colliders are written into them.</summary>
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results,
+            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return Fill(OverlapSurfaces(position, radius, layerMask), results.Length, (i, collider) => results[i] = collider);
+        }
+
+        /// <summary>A live, enabled surface whose layer is in the mask.</summary>
+        private static bool Queried(Collider surface, int layerMask)
+        {
+            return surface != null && surface.enabled && surface.gameObject.activeInHierarchy && (layerMask & (1 << surface.gameObject.layer)) != 0;
+        }
+
+        /// <summary>
+        /// Every surface the sphere meets along the ray, nearest first: the ray against the surface's bounds grown by
+        /// the radius. The hit point is the bounds' point nearest the sphere's centre there.
+        /// </summary>
+        private static List<RaycastHit> SphereCastSurfaces(Ray ray, float radius, float maxDistance, int layerMask)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (Collider surface in Surfaces)
+            {
+                if (!Queried(surface, layerMask))
+                {
+                    continue;
+                }
+
+                Bounds box = surface.bounds;
+                Bounds grown = box;
+                grown.Expand(radius * 2f);
+                if (!grown.IntersectRay(ray, out float distance) || distance > maxDistance)
+                {
+                    continue;
+                }
+
+                Vector3 centre = ray.GetPoint(distance);
+                Vector3 point = box.ClosestPoint(centre);
+                Vector3 normal = (centre - point).sqrMagnitude > 1E-8f ? (centre - point).normalized : -ray.direction;
+                hits.Add(new RaycastHit(surface, point, normal, distance));
+            }
+
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        /// <summary>The surfaces whose bounds come within the radius of the position.</summary>
+        private static List<Collider> OverlapSurfaces(Vector3 position, float radius, int layerMask)
+        {
+            var found = new List<Collider>();
+            foreach (Collider surface in Surfaces)
+            {
+                if (Queried(surface, layerMask) && (surface.ClosestPoint(position) - position).sqrMagnitude <= radius * radius)
+                {
+                    found.Add(surface);
+                }
+            }
+
+            return found;
+        }
+
+        /// <summary>Writes what was found into the caller's buffer, as many as fit; the count written.</summary>
+        private static int Fill<T>(List<T> found, int length, System.Action<int, T> set)
+        {
+            int count = System.Math.Min(found.Count, length);
+            for (int i = 0; i < count; i++)
+            {
+                set(i, found[i]);
+            }
+
+            return count;
         }
     }
 }
