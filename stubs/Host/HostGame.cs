@@ -31,6 +31,19 @@ namespace QualeTra.Host
             Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
         };
 
+        /// <summary>
+        /// The game's own datablock files, as far as the plug-in reads them: player data block 1 (class ammo,
+        /// health regeneration limit, move speeds), with plain values; the class ammo matches the stand-in's 500-unit pack.
+        /// </summary>
+        private static readonly Dictionary<Type, string> ShippedBlocks = new Dictionary<Type, string>
+        {
+            [typeof(PlayerDataBlock)] = "{\"Blocks\":[{\"persistentID\":1,\"name\":\"PlayerData\","
+                + "\"AmmoClassMaxCap\":500,\"AmmoClassInitial\":500,\"AmmoClassInitialOnDropin\":500,\"AmmoClassResourcePackMaxCap\":500,"
+                + "\"healthRegenRelMax\":0.2,\"walkMoveSpeed\":2,\"runMoveSpeed\":4,\"crouchMoveSpeed\":1.5,\"airMoveSpeed\":2}]}",
+        };
+
+        private static bool s_shippedLoaded;
+
         private HostGame(RoguePlugin plugin)
         {
             Plugin = plugin;
@@ -78,11 +91,24 @@ namespace QualeTra.Host
                 }
 
                 var addBlock = baseType.GetMethod("AddBlock");
-                foreach (string json in MTFO.API.MTFOGameDataAPI.InvokeGameDataContentLoad("GameData_" + type.Name + "_bin", "{\"Blocks\":[]}"))
+                string content = ShippedBlocks.TryGetValue(type, out string shipped) ? shipped : "{\"Blocks\":[]}";
+                // The game's own blocks are read once; a later load only raises MTFO's event again, so the
+                // block objects the plug-in holds stay the game's.
+                if (!s_shippedLoaded)
+                {
+                    foreach (JsonElement block in JsonDocument.Parse(content).RootElement.GetProperty("Blocks").EnumerateArray())
+                    {
+                        addBlock.Invoke(null, new[] { block.Deserialize(type, BlockJson) });
+                    }
+                }
+
+                foreach (string json in MTFO.API.MTFOGameDataAPI.InvokeGameDataContentLoad("GameData_" + type.Name + "_bin", content))
                 {
                     addBlock.Invoke(null, new[] { JsonSerializer.Deserialize(json, type, BlockJson) });
                 }
             }
+
+            s_shippedLoaded = true;
         }
 
         private static void LocalSession()

@@ -148,6 +148,45 @@ namespace QualeTra.Tests
             });
         }
 
+        [Fact]
+        public void HeavyShotsAndTheWarhammerSlamLandOnTheEnemiesThePhysicsSees()
+        {
+            InLevel(game =>
+            {
+                EnemyAgent first = Enemy(game, new Vector3(0f, 0f, 8f)), second = Enemy(game, new Vector3(1.5f, 0f, 9f));
+                try
+                {
+                    // Thunder: the bolt strikes the enemy ahead and chains on to the next, 30 each.
+                    Fire(game, 61103);
+                    Assert.Equal(970f, first.Damage.Health, 2);
+                    Assert.Equal(970f, second.Damage.Health, 2);
+
+                    // Dragon's Roar: the rocket hits the first and bursts; the blast reaches the second, weakened by distance.
+                    Fire(game, 61102);
+                    Assert.True(970f - first.Damage.Health > 110f + 36.3f);
+                    Assert.InRange(970f - second.Damage.Health, 36.3f, 110f);
+
+                    // Warhammer: a full charge slams the floor a quarter second after the release, 30 to each enemy
+                    // within 5 m, and pushes them away.
+                    float[] before = { first.Damage.Health, second.Damage.Health };
+                    first.Position = new Vector3(0f, 0f, 3f);
+                    second.Position = new Vector3(1.5f, 0f, 4f);
+                    Apply(100330, "GearClass", 61204);
+                    var hammer = (MeleeWeaponFirstPerson)PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).Instance;
+                    game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearMelee);
+                    Swing(game, hammer, 70);
+                    game.Frames(20);
+                    Assert.Equal(before[0] - 30f, first.Damage.Health, 2);
+                    Assert.Equal(before[1] - 30f, second.Damage.Health, 2);
+                    Assert.True(first.Position.z > 3.5f);
+                }
+                finally
+                {
+                    Physics.Surfaces.Clear();
+                }
+            });
+        }
+
         private static RogueSession Session => Field<RogueSession>("_session");
 
         private static IReadOnlyList<RogueCard> Cards => Field<RogueCardDatabase>("_cards").Cards;
@@ -204,6 +243,36 @@ namespace QualeTra.Tests
             card.Effects.Add(effect);
             Session.State.RemoveCardByPersistentId(persistentId);
             Session.SelectReward(card, includeDraw: false);
+        }
+
+        /// <summary>An enemy of 1000 health with a body limb in the level's physics, as the enemy prefab has.</summary>
+        private static EnemyAgent Enemy(HostGame game, Vector3 position)
+        {
+            var enemy = new GameObject("Enemy").AddComponent<EnemyAgent>();
+            var body = new GameObject("Body");
+            body.transform.SetParent(enemy.transform, false);
+            body.transform.localPosition = Vector3.up;
+            body.AddComponent<Dam_EnemyDamageLimb>();
+            var collider = body.AddComponent<SphereCollider>();
+            collider.radius = 1f;
+            Physics.Surfaces.Add(collider);
+            enemy.EnemyDataID = 1;
+            enemy.Damage.HealthMax = 1000f;
+            enemy.Position = position;
+            enemy.CourseNode = game.LocalPlayer.CourseNode;
+            enemy.Sync.OnSpawn(new pEnemySpawnData { mode = Agents.AgentMode.Agressive });
+            game.Enemies.Add(enemy);
+            return enemy;
+        }
+
+        /// <summary>The heavy gun chosen from the card, held and fired once; its shot given a second to land.</summary>
+        private static void Fire(HostGame game, int weaponId)
+        {
+            Apply(100330, "GearClass", weaponId); // a single weapon is given at once
+            var gun = (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass).Instance;
+            game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearClass);
+            gun.Fire(false);
+            game.Frames(60);
         }
 
         /// <summary>Charges a swing for the given frames (the game's full charge takes a second), then lets go.</summary>

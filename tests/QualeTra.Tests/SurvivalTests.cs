@@ -145,6 +145,52 @@ namespace QualeTra.Tests
             });
         }
 
+        [Fact]
+        public void NeuralOverclockRaisesTheGamesRegenLimitUntilTheRunEnds()
+        {
+            float RegenLimit() => GameData.PlayerDataBlock.GetBlock(1u).healthRegenRelMax;
+            InLevel((game, player) =>
+            {
+                Assert.Equal(0.2f, RegenLimit(), 3);
+                Pick(100319); // Neural Overclock: health regeneration limit +100%
+                game.Frames(60);
+                Assert.Equal(0.4f, RegenLimit(), 3);
+            });
+
+            InLevel((game, player) => Assert.Equal(0.2f, RegenLimit(), 3)); // the next run starts without it
+        }
+
+        [Fact]
+        public void EyeOfTheSeraphSlowsTheEnemyInTheFlashlightBeamUpToItsCap()
+        {
+            InLevel((game, player) =>
+            {
+                EnemyAgent enemy = game.SpawnEnemy(player.CourseNode, new Vector3(0f, 0f, 10f), 100f);
+                var body = new GameObject("Body");
+                body.transform.SetParent(enemy.transform, false);
+                body.transform.localPosition = Vector3.up;
+                Physics.Surfaces.Add(body.AddComponent<SphereCollider>());
+                try
+                {
+                    Pick(100360); // Eye of the Seraph: 5% slow a second in the wielded flashlight's beam, up to 50%
+                    game.Frames(60);
+                    Assert.Equal(1f, ThirdWaveCardRuntime.GetEnemyMovementMultiplier(enemy, Time.time));
+
+                    var gun = player.FPItemHolder.WieldedItem;
+                    gun.AttachedFlashlight = gun.gameObject.AddComponent<ItemFlashlight>();
+                    gun.AttachedFlashlight.IsEnabled = true;
+                    game.Frames(120);
+                    Assert.InRange(ThirdWaveCardRuntime.GetEnemyMovementMultiplier(enemy, Time.time), 0.88f, 0.92f);
+                    game.Frames(600);
+                    Assert.Equal(0.5f, ThirdWaveCardRuntime.GetEnemyMovementMultiplier(enemy, Time.time), 3);
+                }
+                finally
+                {
+                    Physics.Surfaces.Clear();
+                }
+            });
+        }
+
         private static RogueSession Session => Field<RogueSession>("_session");
 
         private static T Field<T>(string name)
