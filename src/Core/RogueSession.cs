@@ -96,9 +96,7 @@ public sealed class RogueSession
 
         EnsureStarted();
         State.MarkLandingRewardGranted();
-        State.EarnChoices(count);
-        OnRewardChoicesEarned(count, "LandingReward");
-        return true;
+        return GrantRewardChoices(count, "LandingReward");
     }
 
     /// <summary>Grants reward choices from an outside source. Returns false when count is not positive.</summary>

@@ -149,8 +149,7 @@ public sealed class RogueState
             RewardChargeRequired = Math.Min(MaxRewardChargeRequired, RewardChargeRequired + RewardChargeRequiredStep);
         }
 
-        TotalRewardChoicesEarned += completed;
-        Touch();
+        EarnChoices(completed);
         return completed;
     }
 
@@ -168,9 +167,8 @@ public sealed class RogueState
 
     internal void BeginRewardChoice()
     {
+        EndRewardChoice();
         RewardChoiceInProgress = true;
-        RewardOfferRerolled = false;
-        _rewardOffer.Clear();
         Touch();
     }
 

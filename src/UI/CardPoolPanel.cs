@@ -44,9 +44,6 @@ public sealed class CardPoolPanel
         var half = new Vector2(0.5f, 0.5f);
         _panel = UiFactory.CreatePanel("KRP.CardPoolPanel", parent, half, half, new Vector2(1660f, 900f), Vector2.zero);
         _panelRect = _panel.GetComponent<RectTransform>();
-        CanvasGroup group = _panel.AddComponent<CanvasGroup>();
-        group.blocksRaycasts = true;
-        group.interactable = true;
 
         var topLeft = new Vector2(0f, 1f);
         _titleText = UiFactory.CreateText("CardPoolTitle", _panel.transform, string.Empty, 24, TextAnchor.MiddleLeft, UiFactory.AccentColor);

@@ -50,7 +50,7 @@ public sealed class ConditionalCardStatusPanel
     private readonly GameObject _panel;
     private readonly RectTransform _panelRect;
     private readonly List<Row> _rows = new();
-    private readonly List<Entry> _entries = new();
+    private readonly List<(RogueCard Card, Func<float, string> Status)> _entries = new();
     private bool _visible = true;
     private int _lastVersion = -1;
     private float _nextUpdateAt;
@@ -92,7 +92,7 @@ public sealed class ConditionalCardStatusPanel
             Func<float, string>? status = FindStatus(card);
             if (status != null)
             {
-                _entries.Add(new Entry(card, status));
+                _entries.Add((card, status));
             }
         }
 
@@ -138,15 +138,15 @@ public sealed class ConditionalCardStatusPanel
                 continue;
             }
 
-            Entry entry = _entries[i];
-            string status = ReadStatus(entry, now);
+            (RogueCard card, Func<float, string> getStatus) = _entries[i];
+            string status = ReadStatus(card, getStatus, now);
             // The last row names how many more cards did not fit.
             if (i == MaxRows - 1 && _entries.Count > MaxRows)
             {
                 status = RogueLocalization.Format("+{0} more conditional cards", "还有 {0} 张条件卡牌", _entries.Count - MaxRows + 1);
             }
 
-            _rows[i].Show(entry.Card, status);
+            _rows[i].Show(card, status);
         }
 
         _panelRect.sizeDelta = new Vector2(PanelWidth, shown * RowHeight + 8f);
@@ -171,16 +171,16 @@ public sealed class ConditionalCardStatusPanel
     }
 
     /// <summary>A failing status getter reads as standby instead of breaking the HUD tick.</summary>
-    private static string ReadStatus(Entry entry, float now)
+    private static string ReadStatus(RogueCard card, Func<float, string> getStatus, float now)
     {
         string text;
         try
         {
-            text = entry.Status(now);
+            text = getStatus(now);
         }
         catch (Exception ex)
         {
-            RogueLogger.InfoRateLimited("KrpConditionalStatus:" + entry.Card.PersistentID, "[KRP UI] Card status failed: " + ex.Message, 10f);
+            RogueLogger.InfoRateLimited("KrpConditionalStatus:" + card.PersistentID, "[KRP UI] Card status failed: " + ex.Message, 10f);
             text = string.Empty;
         }
 
@@ -197,18 +197,6 @@ public sealed class ConditionalCardStatusPanel
         {
             return false;
         }
-    }
-
-    private sealed class Entry
-    {
-        public Entry(RogueCard card, Func<float, string> status)
-        {
-            Card = card;
-            Status = status;
-        }
-
-        public RogueCard Card { get; }
-        public Func<float, string> Status { get; }
     }
 
     /// <summary>One line: rarity bar, card name, status text.</summary>

@@ -36,9 +36,6 @@ public sealed class MapCardStrip
         var half = new Vector2(0.5f, 0.5f);
         _panel = UiFactory.CreatePanel("KRP.MapCardStrip", parent, half, half, new Vector2(1540f, 720f), new Vector2(0f, -30f));
         _panelRect = _panel.GetComponent<RectTransform>();
-        CanvasGroup group = _panel.AddComponent<CanvasGroup>();
-        group.blocksRaycasts = true;
-        group.interactable = true;
 
         var topLeft = new Vector2(0f, 1f);
         _titleText = UiFactory.CreateText("MapCardsTitle", _panel.transform, string.Empty, 22, TextAnchor.MiddleLeft, UiFactory.AccentColor);

@@ -53,8 +53,6 @@ public sealed class RewardChoicePanel
         _panel = UiFactory.CreatePanel("KRP.RewardChoicePanel", parent, half, half, new Vector2(1000f, 640f), Vector2.zero);
         _panelRect = _panel.GetComponent<RectTransform>();
         _canvasGroup = _panel.AddComponent<CanvasGroup>();
-        _canvasGroup.blocksRaycasts = true;
-        _canvasGroup.interactable = true;
 
         var top = new Vector2(0.5f, 1f);
         _titleText = UiFactory.CreateText("RewardTitle", _panel.transform, string.Empty, 26, TextAnchor.MiddleCenter, UiFactory.AccentColor);

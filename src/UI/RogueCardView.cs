@@ -72,16 +72,16 @@ internal sealed class RogueCardView
                 ? new[] { 0.1f, 0.3f, 0.37f, 0.5f }
                 : new[] { 0.12f, 0.6f, 0.72f, 0.9f };
 
-        NameText = UiFactory.CreateTmpText("CardName", Root.transform, title, compact ? 17f : 24f, TextAlignmentOptions.Left, UiFactory.TextColor);
-        NameText.fontStyle = FontStyles.Bold;
-        Place(NameText, bands[2], bands[3], 10f);
+        TextMeshProUGUI nameText = UiFactory.CreateTmpText("CardName", Root.transform, title, compact ? 17f : 24f, TextAlignmentOptions.Left, UiFactory.TextColor);
+        nameText.fontStyle = FontStyles.Bold;
+        Place(nameText, bands[2], bands[3], 10f);
 
-        MetaText = UiFactory.CreateText("CardMeta", Root.transform, meta, compact ? 11 : 13, TextAnchor.MiddleLeft, accentColor);
-        MetaText.fontStyle = FontStyle.Bold;
-        Place(MetaText, bands[1], bands[2], 10f);
+        Text metaText = UiFactory.CreateText("CardMeta", Root.transform, meta, compact ? 11 : 13, TextAnchor.MiddleLeft, accentColor);
+        metaText.fontStyle = FontStyle.Bold;
+        Place(metaText, bands[1], bands[2], 10f);
 
-        DescriptionText = UiFactory.CreateTmpText("CardDescription", Root.transform, description, compact ? 12f : 17f, TextAlignmentOptions.TopLeft, UiFactory.MutedTextColor);
-        Place(DescriptionText, bands[0], bands[1], 10f);
+        TextMeshProUGUI descriptionText = UiFactory.CreateTmpText("CardDescription", Root.transform, description, compact ? 12f : 17f, TextAlignmentOptions.TopLeft, UiFactory.MutedTextColor);
+        Place(descriptionText, bands[0], bands[1], 10f);
 
         FooterText = UiFactory.CreateText("CardFooter", Root.transform, string.Empty, compact ? 11 : 13, TextAnchor.MiddleCenter, UiFactory.AccentColor);
         FooterText.fontStyle = FontStyle.Bold;
@@ -89,8 +89,8 @@ internal sealed class RogueCardView
 
         if (onClick != null)
         {
-            Button = Root.AddComponent<Button>();
-            Button.onClick.AddListener(() => onClick());
+            Button button = Root.AddComponent<Button>();
+            button.onClick.AddListener(() => onClick());
         }
 
         SetSelected(false, false);
@@ -98,10 +98,6 @@ internal sealed class RogueCardView
 
     public GameObject Root { get; }
     public RectTransform Rect { get; }
-    public Button? Button { get; }
-    public TextMeshProUGUI NameText { get; }
-    public Text MetaText { get; }
-    public TextMeshProUGUI DescriptionText { get; }
     public Text FooterText { get; }
 
     /// <summary>Builds a reward card; its art comes from the card-art library.</summary>
@@ -192,16 +188,15 @@ internal static class KrpUiButton
 
     public static Button Create(Transform parent, string name, string label, int fontSize, Vector2 anchor, Vector2 size, Vector2 position, Action onClick, out Text text)
     {
-        Image backing = UiFactory.CreateImage(name, parent, BackingColor);
-        backing.raycastTarget = true;
-        UiFactory.SetRect(backing, anchor, anchor, size, position);
-        Outline outline = backing.gameObject.AddComponent<Outline>();
-        outline.effectColor = UiFactory.LineColor;
-        outline.effectDistance = new Vector2(1f, -1f);
+        // The card backing (image that takes clicks, thin outline) in the button colour.
+        GameObject backing = UiFactory.CreateCard(name, parent);
+        Image image = backing.GetComponent<Image>();
+        image.color = BackingColor;
+        UiFactory.SetRect(image, anchor, anchor, size, position);
         text = UiFactory.CreateText(name + "Label", backing.transform, label, fontSize, TextAnchor.MiddleCenter, UiFactory.TextColor);
         text.fontStyle = FontStyle.Bold;
         UiFactory.Stretch(text, 6f, 2f, 6f, 2f);
-        Button button = backing.gameObject.AddComponent<Button>();
+        Button button = backing.AddComponent<Button>();
         button.onClick.AddListener(() => onClick());
         return button;
     }

@@ -53,7 +53,6 @@ namespace QualeTra.Host
 
         /// <summary>The session's own player, the master of an offline game.</summary>
         public SNet_Player HostPlayer { get; private set; }
-        public SNet_Player LocalNetPlayer { get; private set; }
         public PlayerAgent LocalPlayer { get; private set; }
         public List<EnemyAgent> Enemies { get; } = new List<EnemyAgent>();
 
@@ -140,7 +139,6 @@ namespace QualeTra.Host
                 SNet.LobbyPlayers.Add(SNet.LocalPlayer);
             }
 
-            LocalNetPlayer = SNet.LocalPlayer;
             GameStateManager.CurrentStateName = eGameStateName.Lobby;
             ShowMainMenu(eCM_MenuPage.CMP_LOADOUT);
             Frames(40);

@@ -8,7 +8,6 @@ using Enemies;
 using GTFO.API;
 using Gear;
 using Player;
-using QualeTra.Core;
 using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Runtime;
@@ -54,7 +53,7 @@ namespace QualeTra.Tests
                 // Before the card the key does nothing.
                 game.Press(KeyCode.G);
                 Assert.False(TryHudStatus(out _));
-                Grant(effect);
+                CardPlay.Pick(effect);
                 game.Frames(5);
                 NetworkAPI.SentPackets.Clear();
                 game.Press(KeyCode.G);
@@ -164,15 +163,12 @@ namespace QualeTra.Tests
         {
             InLevel(game =>
             {
-                Grant("TempHealthPulse");
+                CardPlay.Pick("TempHealthPulse");
                 game.Frames(5);
                 NetworkAPI.SentPackets.Clear();
 
                 // The card pool panel (K-A-I-N) and the map both hold the key back.
-                foreach (KeyCode key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-                {
-                    game.Press(key);
-                }
+                CardPlay.OpenCardPool(game);
 
                 Assert.True(RogueInputBlocker.BlockGameplayInput);
                 game.Press(KeyCode.G);
@@ -203,7 +199,7 @@ namespace QualeTra.Tests
             {
                 EnemyAgent near = game.SpawnEnemy(game.LocalPlayer.CourseNode, new Vector3(2f, 0f, 20f), 100f);
                 EnemyAgent far = game.SpawnEnemy(game.LocalPlayer.CourseNode, new Vector3(2f, 0f, 35f), 100f);
-                Grant("PurifyingFlame");
+                CardPlay.Pick("PurifyingFlame");
                 game.Frames(5);
                 NetworkAPI.SentPackets.Clear();
 
@@ -232,15 +228,7 @@ namespace QualeTra.Tests
         {
             var game = TestHost.Game;
             game.EnterLobby();
-            var corruptions = (CorruptionCardManager)Field("_corruptions");
-            MethodInfo toggle = typeof(RoguePlugin).GetMethod("ToggleLobbyCorruptionSelection", Private);
-            CorruptionCard neutral = corruptions.CardPool.First(card => card.Id == "corruption_rotten_infrastructure");
-            toggle.Invoke(game.Plugin, new object[] { neutral, true });
-            foreach (CorruptionCard other in corruptions.State.ActiveCorruptions.Where(card => card != neutral).ToList())
-            {
-                toggle.Invoke(game.Plugin, new object[] { other, false });
-            }
-
+            CardPlay.Corrupt("corruption_rotten_infrastructure");
             game.EnterLevel();
             try
             {
@@ -251,19 +239,6 @@ namespace QualeTra.Tests
                 Physics.Surfaces.Clear();
                 game.LeaveLevel();
             }
-        }
-
-        /// <summary>The card is taken as a pick takes it: RogueSession.SelectReward applies its effects.</summary>
-        private static void Grant(string effectType)
-        {
-            var cards = (RogueCardDatabase)Field("_cards");
-            var session = (RogueSession)Field("_session");
-            session.SelectReward(cards.Cards.First(card => card.Effects.Any(e => e.Type == effectType)), includeDraw: false);
-        }
-
-        private static object Field(string name)
-        {
-            return typeof(RoguePlugin).GetField(name, Private).GetValue(TestHost.Game.Plugin);
         }
 
         private static bool FiresABullet(BulletWeapon gun)

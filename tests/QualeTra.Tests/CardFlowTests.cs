@@ -30,7 +30,7 @@ namespace QualeTra.Tests
             var game = TestHost.Fresh();
             try
             {
-                EnterLevel(game, 1);
+                CardPlay.Land(game, 1);
                 Assert.True(State.LandingRewardChoicesGranted);
                 game.Frames(60);
                 Assert.Equal(1, State.RewardChoicesAvailable);
@@ -78,7 +78,7 @@ namespace QualeTra.Tests
             var game = TestHost.Fresh();
             try
             {
-                EnterLevel(game, 0);
+                CardPlay.Land(game, 0);
                 var node = game.LocalPlayer.CourseNode;
                 // Without the landing choice's escalation stack the enemies keep the health they spawn with.
                 RogueGameplayRuntime.SetRewardEscalationStacks(0, "Test");
@@ -121,7 +121,7 @@ namespace QualeTra.Tests
             var game = TestHost.Fresh();
             try
             {
-                EnterLevel(game, 0);
+                CardPlay.Land(game, 0);
                 int before = State.RewardChoicesAvailable;
                 var grant = new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = "krp.grantrewardchoices", Count = 2 };
                 var otherKey = new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = "Other", Count = 2 };
@@ -152,7 +152,7 @@ namespace QualeTra.Tests
             BackpackItem heldTool = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
             try
             {
-                EnterLevel(game, 0);
+                CardPlay.Land(game, 0);
                 PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, null);
                 game.Press(KeyCode.F7);
                 Assert.DoesNotContain(State.RewardOffer, card => !string.IsNullOrEmpty(card.RequiredTool));
@@ -187,7 +187,7 @@ namespace QualeTra.Tests
             {
                 game.EnterLobby();
                 Assert.True(RogueProfessionRuntime.SelectLocal(RogueProfessionId.ToolEngineer, SNetwork.SNet.LocalPlayer.Lookup));
-                EnterLevel(game, 0);
+                CardPlay.Land(game, 0);
                 // Three free draws at landing and one more for the landing choice; the first opens by itself.
                 Assert.Equal(4, RogueToolProfessionRuntime.FreeDrawsRemainingCount);
                 Assert.True(Hud.RewardPanelVisible);
@@ -220,13 +220,10 @@ namespace QualeTra.Tests
             BackpackItem classItem = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
             try
             {
-                EnterLevel(game, 0);
+                CardPlay.Land(game, 0);
                 // The player lands with a tool, which the heavy weapon replaces until the level ends.
                 PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, new BackpackItem { GearIDRange = new Gear.GearIDRange("{\"Name\":\"Tool\"}"), IsLoaded = true });
-                foreach (KeyCode key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-                {
-                    game.Press(key);
-                }
+                CardPlay.OpenCardPool(game);
 
                 Assert.True(game.Click("Velmelia Heavy Industries"));
                 Assert.Equal(100330, State.SelectedCards.Single().PersistentID);
@@ -252,13 +249,13 @@ namespace QualeTra.Tests
         public void EveryShippedEffectAppliesThroughTheDispatcherToTheRunningState()
         {
             var game = TestHost.Fresh();
-            var cards = Private<RogueCardDatabase>(game.Plugin, "_cards").Cards;
-            var session = Private<RogueSession>(game.Plugin, "_session");
+            var cards = CardPlay.Field<RogueCardDatabase>("_cards").Cards;
+            var session = CardPlay.Session;
             var slots = new[] { InventorySlot.GearMelee, InventorySlot.GearSpecial };
             var held = slots.Select(PlayerBackpackManager.GetLocalItem).ToArray();
             try
             {
-                EnterLevel(game, 2);
+                CardPlay.Land(game, 2);
                 // The melee and special slots hold gear too, as when a player lands.
                 foreach (var slot in slots)
                 {
@@ -314,7 +311,7 @@ namespace QualeTra.Tests
         public void TheShippedCardFolderLoadsWholeAndF11ReloadsIt()
         {
             var game = TestHost.Fresh();
-            var database = Private<RogueCardDatabase>(game.Plugin, "_cards");
+            var database = CardPlay.Field<RogueCardDatabase>("_cards");
             int shipped = Directory.GetFiles(ShippedCardFolder, "*.json")
                 .Sum(file => JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetArrayLength());
             Assert.Equal(shipped, database.Count);
@@ -377,19 +374,9 @@ namespace QualeTra.Tests
         private static string ShippedCardFolder =>
             Path.Combine(Path.GetDirectoryName(typeof(RoguePlugin).Assembly.Location), "Custom", "QualeTra", "Cards");
 
-        /// <summary>
-        /// Enters a level and waits until the plug-in has also started its expedition (its lifecycle check runs every
-        /// 0.5 s and may come just after the host's 2 s).
-        /// </summary>
-        private static void EnterLevel(QualeTra.Host.HostGame game, int enemies)
-        {
-            game.EnterLevel(enemies);
-            game.Frames(30);
-        }
+        private static RogueState State => CardPlay.Session.State;
 
-        private static RogueState State => Private<RogueSession>(TestHost.Game.Plugin, "_session").State;
-
-        private static RogueHudRoot Hud => Private<RogueHudRoot>(TestHost.Game.Plugin, "_hud");
+        private static RogueHudRoot Hud => CardPlay.Field<RogueHudRoot>("_hud");
 
         private static T Private<T>(object owner, string field)
         {
@@ -399,7 +386,7 @@ namespace QualeTra.Tests
         /// <summary>The cards the open reward panel shows, by their shown names.</summary>
         private static RogueCard[] OfferedOnPanel()
         {
-            var cards = Private<RogueCardDatabase>(TestHost.Game.Plugin, "_cards").Cards;
+            var cards = CardPlay.Field<RogueCardDatabase>("_cards").Cards;
             return PanelTexts("CardName").Select(name => cards.Single(card => RogueLocalization.DisplayName(card) == name)).ToArray();
         }
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using QualeTra.Core;
 using QualeTra.Corruption;
 using QualeTra.Data;
@@ -17,7 +16,8 @@ namespace QualeTra.Tests
         [Fact]
         public void CardImagesAndEnemyCatchupFollowLiveSettingChanges()
         {
-            var config = Private<RogueConfig>(TestHost.Fresh().Plugin, "_config");
+            TestHost.Fresh();
+            var config = CardPlay.Field<RogueConfig>("_config");
             string uiRoot = Path.Combine(Path.GetDirectoryName(typeof(RoguePlugin).Assembly.Location), "Custom", "QualeTra", "UI");
             bool hadUiRoot = Directory.Exists(uiRoot);
             string image = Path.Combine(uiRoot, "card_backgrounds", "runtime_768x1024", "stable_formation_background.png");
@@ -59,7 +59,7 @@ namespace QualeTra.Tests
             var game = TestHost.Fresh();
             try
             {
-                EnterLevel(game, 1);
+                CardPlay.Land(game, 1);
                 game.Press(KeyCode.F7);
                 game.Press(KeyCode.Alpha1);
                 RogueCard card = State.SelectedCards.Single();
@@ -79,7 +79,7 @@ namespace QualeTra.Tests
                 Assert.Empty(State.SelectedCards);
                 Assert.Equal(0, State.RewardCharge);
                 Assert.Equal(0, State.RewardCardsDrawn);
-                Assert.Empty(Private<CorruptionCardManager>(game.Plugin, "_corruptions").State.ActiveCorruptions);
+                Assert.Empty(CardPlay.Field<CorruptionCardManager>("_corruptions").State.ActiveCorruptions);
             }
             finally
             {
@@ -93,8 +93,8 @@ namespace QualeTra.Tests
             var game = TestHost.Fresh();
             try
             {
-                EnterLevel(game, 0);
-                OpenCardPool(game);
+                CardPlay.Land(game, 0);
+                CardPlay.OpenCardPool(game);
                 Assert.True(game.Click("Burst Brake"));
                 game.Press(KeyCode.Escape);
 
@@ -105,7 +105,7 @@ namespace QualeTra.Tests
                 Assert.Single(DashTriggers());
                 Assert.Contains("Dash blocked: cooldown", TestHost.Log);
 
-                OpenCardPool(game);
+                CardPlay.OpenCardPool(game);
                 Assert.True(game.Click("NO COOLDOWN: OFF"));
                 Assert.True(RogueDeveloperActiveSkillCooldown.LocalEnabled);
                 game.Press(KeyCode.Escape);
@@ -126,34 +126,11 @@ namespace QualeTra.Tests
             return ((Sprite)library.GetMethod("GetCardBackground").Invoke(null, new object[] { card })).texture.width;
         }
 
-        private static void OpenCardPool(QualeTra.Host.HostGame game)
-        {
-            foreach (KeyCode key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-            {
-                game.Press(key);
-            }
-        }
-
         private static string[] DashTriggers()
         {
             return TestHost.Log.Split('\n').Where(line => line.Contains("[Dash] Triggered")).ToArray();
         }
 
-        /// <summary>
-        /// Enters a level and waits until the plug-in has also started its expedition (its lifecycle check runs every
-        /// 0.5 s and may come just after the host's 2 s).
-        /// </summary>
-        private static void EnterLevel(QualeTra.Host.HostGame game, int enemies)
-        {
-            game.EnterLevel(enemies);
-            game.Frames(30);
-        }
-
-        private static RogueState State => Private<RogueSession>(TestHost.Game.Plugin, "_session").State;
-
-        private static T Private<T>(object owner, string field)
-        {
-            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
+        private static RogueState State => CardPlay.Session.State;
     }
 }

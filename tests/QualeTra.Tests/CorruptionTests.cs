@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Agents;
 using Enemies;
 using GameData;
@@ -25,10 +24,7 @@ namespace QualeTra.Tests
     {
         private static HostGame Game => TestHost.Game;
 
-        private static CorruptionCardManager Corr => Field<CorruptionCardManager>("_corruptions");
-
-        private static T Field<T>(string name) =>
-            (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game.Plugin);
+        private static CorruptionCardManager Corr => CardPlay.Field<CorruptionCardManager>("_corruptions");
 
         private static string PluginDirectory => Path.GetDirectoryName(typeof(RoguePlugin).Assembly.Location);
 
@@ -39,27 +35,8 @@ namespace QualeTra.Tests
             Game.LeaveLevel();
         }
 
-        /// <summary>The host's pick in the lobby card pool (the panel's toggle), leaving only this card.</summary>
-        private static void Corrupt(string id)
-        {
-            if (GameStateManager.CurrentStateName != eGameStateName.Lobby)
-            {
-                Game.EnterLobby();
-            }
-
-            var toggle = typeof(RoguePlugin).GetMethod("ToggleLobbyCorruptionSelection", BindingFlags.NonPublic | BindingFlags.Instance);
-            toggle.Invoke(Game.Plugin, new object[] { Corr.CardPool.Single(c => c.Id == id), true });
-            foreach (var other in Corr.State.ActiveCorruptions.Where(c => c.Id != id).ToList())
-            {
-                toggle.Invoke(Game.Plugin, new object[] { other, false });
-            }
-        }
-
         private static GameObject Panel(string name) =>
             UnityEngine.Object.FindObjectsOfType<RectTransform>().Select(t => t.gameObject).SingleOrDefault(g => g.name == name && g.activeInHierarchy);
-
-        private static void Shoot(EnemyAgent enemy, float damage) =>
-            enemy.Damage.BulletDamage(damage, Game.LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
 
         private static void EnemyHitsPlayer(EnemyAgent enemy) =>
             Game.LocalPlayer.Damage.MeleeDamage(5f, enemy, Game.LocalPlayer.Position, Vector3.forward, 0, 1f, 1f, 1f, 1f, 1f, false, DamageNoiseLevel.None, 0u);
@@ -111,7 +88,7 @@ namespace QualeTra.Tests
         public void TheSameSeedRollsTheSameCardsAndOnlyTheHostRolls()
         {
             FreshLobby();
-            var host = Field<RogueHostAuthority>("_hostAuthority");
+            var host = CardPlay.Field<RogueHostAuthority>("_hostAuthority");
             string HostRoll(int seed)
             {
                 Assert.True(host.TryRollCorruptions(Corr, "Lobby", "Normal", seed));
@@ -155,10 +132,8 @@ namespace QualeTra.Tests
             Game.EnterLevel(0);
             try
             {
-                var session = Field<RogueSession>("_session");
-                WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(
-                    new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = RoguePlugin.GrantRewardChoicesEventKey, Count = 2 },
-                    eWardenObjectiveEventTrigger.None, true, 0f);
+                var session = CardPlay.Field<RogueSession>("_session");
+                CardPlay.GrantChoices(2);
                 for (int draw = 1; draw <= 3; draw++)
                 {
                     Assert.Single(Corr.State.ActiveCorruptions);
@@ -220,10 +195,7 @@ namespace QualeTra.Tests
             GuiX.GuiManager.MainMenuLayer.SetVisible(false);
             try
             {
-                foreach (KeyCode key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-                {
-                    Game.Press(key);
-                }
+                CardPlay.OpenCardPool(Game);
 
                 GameObject pool = Panel("KRP.CardPoolPanel");
                 Assert.Contains("LOBBY SELECTION", HostGame.ButtonText(pool));
@@ -264,7 +236,7 @@ namespace QualeTra.Tests
             finally
             {
                 GuiX.GuiManager.MainMenuLayer.SetVisible(true);
-                Corrupt(rolled.Id);
+                CardPlay.Corrupt(rolled.Id);
             }
         }
 
@@ -278,7 +250,7 @@ namespace QualeTra.Tests
             string dir = Path.Combine(Path.GetTempPath(), "qualetra-corruptions-" + Guid.NewGuid());
             string file = Path.Combine(dir, "Custom", "QualeTra", "Corruptions", "CorruptionCards.json");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            var replacements = Field<CorruptionEnemyReplacementSystem>("_enemyReplacements");
+            var replacements = CardPlay.Field<CorruptionEnemyReplacementSystem>("_enemyReplacements");
             CorruptionCardManager Load(string json)
             {
                 File.WriteAllText(file, json);
@@ -345,7 +317,7 @@ namespace QualeTra.Tests
 
         private static float InLevelWith(string corruption, Func<float> measure)
         {
-            Corrupt(corruption);
+            CardPlay.Corrupt(corruption);
             Game.EnterLevel(1);
             try
             {
@@ -366,7 +338,7 @@ namespace QualeTra.Tests
             EnemyAgent enemy = Game.Enemies[0];
             float Dealt(EnemyAgent target)
             {
-                Shoot(target, 4f);
+                CardPlay.BulletHit(target, 4f);
                 return target.Damage.HealthMax - target.Damage.Health;
             }
 
@@ -379,7 +351,7 @@ namespace QualeTra.Tests
                 case "corruption_bratty_regeneration":
                     enemy.AI.m_target = player;
                     EnemyHitsPlayer(enemy);
-                    Shoot(enemy, 10f);
+                    CardPlay.BulletHit(enemy, 10f);
                     float hurt = enemy.Damage.Health;
                     Game.Frames(150);
                     return enemy.Damage.Health - hurt;
@@ -387,7 +359,7 @@ namespace QualeTra.Tests
                     EnemyHitsPlayer(enemy);
                     return damage.Infection;
                 case "corruption_sluggish_nerves":
-                    Shoot(enemy, 4f);
+                    CardPlay.BulletHit(enemy, 4f);
                     return enemy.Damage.m_staggerDamage;
                 case "corruption_malicious_fermentation":
                     StandIn.SeedRandom(7);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Agents;
 using AIGraph;
 using Enemies;
@@ -8,7 +7,6 @@ using GameData;
 using Gear;
 using Player;
 using QualeTra.Core;
-using QualeTra.Data;
 using QualeTra.Events;
 using QualeTra.Host;
 using QualeTra.Modifiers;
@@ -22,17 +20,6 @@ namespace QualeTra.Tests
     public class EnemyRuleTests
     {
         private static HostGame Game => TestHost.Game;
-
-        private static T Field<T>(string name) =>
-            (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game.Plugin);
-
-        private static void GrantChoices(int count) =>
-            WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(
-                new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = RoguePlugin.GrantRewardChoicesEventKey, Count = count },
-                eWardenObjectiveEventTrigger.None, true, 0f);
-
-        private static void Shoot(EnemyAgent enemy, float damage) =>
-            enemy.Damage.BulletDamage(damage, Game.LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
 
         /// <summary>A course node beyond the player's, joined to it by a door.</summary>
         private static AIG_CourseNode NextRoom()
@@ -108,7 +95,7 @@ namespace QualeTra.Tests
         [Fact]
         public void CatchUpFollowsItsSettingsAndLeavesNearbyEnemiesAndClientsAlone()
         {
-            var config = Field<RogueConfig>("_config");
+            var config = CardPlay.Field<RogueConfig>("_config");
             Game.EnterLevel(0);
             SurvivalWave wave = null;
             try
@@ -271,7 +258,7 @@ namespace QualeTra.Tests
                 Assert.Equal(new[] { 0.5f, 1f }, new[] { waves[0].m_spawnDelay, waves[0].m_areaDistance });
                 Assert.Equal(44f, settings.m_populationPointsTotal, 3);
 
-                GrantChoices(2);
+                CardPlay.GrantChoices(2);
                 waves.Add(Alarm(9101u, 0.2f, 0.5f));
                 Assert.Equal(new[] { 0.2f, 0.5f }, new[] { waves[1].m_spawnDelay, waves[1].m_areaDistance });
                 Assert.Equal(52f, settings.m_populationPointsTotal, 3);
@@ -292,7 +279,7 @@ namespace QualeTra.Tests
             balance.Health.HealthMax = 20f;
             Game.EnterLevel(0);
             // The lobby's random corruption would change the shot's damage.
-            Field<QualeTra.Corruption.CorruptionCardManager>("_corruptions").Reset();
+            CardPlay.Field<QualeTra.Corruption.CorruptionCardManager>("_corruptions").Reset();
             try
             {
                 var enemy = new GameObject("Balanced").AddComponent<EnemyAgent>();
@@ -301,11 +288,11 @@ namespace QualeTra.Tests
                 enemy.Sync.OnSpawn(new pEnemySpawnData { mode = AgentMode.Agressive });
                 Game.Enemies.Add(enemy);
 
-                Shoot(enemy, 1f);
+                CardPlay.BulletHit(enemy, 1f);
                 Assert.Equal(new[] { 20.6f, 19.6f }, new[] { enemy.Damage.HealthMax, enemy.Damage.Health }, new FloatNear());
                 Assert.Equal(new[] { 10.5f, 8.4f }, new[] { balance.MeleeAttackDamage, balance.TentacleAttackDamage }, new FloatNear());
 
-                GrantChoices(11);
+                CardPlay.GrantChoices(11);
                 Assert.Equal(new[] { 26f, 19.6f / 1.03f * 1.3f }, new[] { enemy.Damage.HealthMax, enemy.Damage.Health }, new FloatNear());
                 Assert.Equal(new[] { 16f, 12.8f }, new[] { balance.MeleeAttackDamage, balance.TentacleAttackDamage }, new FloatNear());
             }
@@ -394,15 +381,9 @@ namespace QualeTra.Tests
         private static readonly System.Lazy<Recorder> s_listener = new System.Lazy<Recorder>(() =>
         {
             var recorder = new Recorder();
-            Field<RogueEventDispatcher>("_events").Register(recorder);
+            CardPlay.Field<RogueEventDispatcher>("_events").Register(recorder);
             return recorder;
         });
-
-        private static void PickCard(string effectType)
-        {
-            var card = Field<RogueCardDatabase>("_cards").Cards.First(c => c.Effects.Any(e => e.Type == effectType));
-            Field<RogueSession>("_session").SelectReward(card, includeDraw: false);
-        }
 
         [Fact]
         public void TheGameEventsReachTheRegisteredListenersAndRulesTickFourTimesASecond()
@@ -421,17 +402,17 @@ namespace QualeTra.Tests
                 Assert.InRange(listener.Ticks.Count, 7, 8);
                 Assert.All(listener.Ticks.Zip(listener.Ticks.Skip(1), (a, b) => b - a), gap => Assert.InRange(gap, 0.249f, 0.27f));
 
-                Shoot(enemy, 1f);
+                CardPlay.BulletHit(enemy, 1f);
                 enemy.Damage.MeleeDamage(1f, me, enemy.Position, Vector3.forward, -1, 1f, 1f, 1f, 1f, 1f, false, DamageNoiseLevel.None, 0u);
                 Game.Kill(enemy);
                 var gun = (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearStandard).Instance;
                 gun.Fire(false);
-                PickCard("Chamber");
+                CardPlay.Pick("Chamber");
                 gun.TryTriggerReloadAnimationSequence();
                 Game.Frames(150);
                 
                 ToolSyncManager.WantToTagEnemy(Game.Enemies[1]);
-                PickCard("MutualSupply");
+                CardPlay.Pick("MutualSupply");
                 teammate.Damage.OnIncomingDamage(500f, 500f, null);
                 teammate.GiveHealth(me, 0.2f);
                 var revive = teammate.gameObject.AddComponent<Interact_Revive>();
@@ -481,11 +462,11 @@ namespace QualeTra.Tests
         [Fact]
         public void ACardsTimedModifiersShowInTheDumpAndAreDroppedWhenTheyExpire()
         {
-            var modifiers = Field<RogueModifierRegistry>("_modifiers");
+            var modifiers = CardPlay.Field<RogueModifierRegistry>("_modifiers");
             Game.EnterLevel(1);
             try
             {
-                PickCard("StressResponse");
+                CardPlay.Pick("StressResponse");
                 Game.LocalPlayer.Damage.MeleeDamage(5f, Game.Enemies[0], Game.LocalPlayer.Position, Vector3.forward, 0, 1f, 1f, 1f, 1f, 1f, false, DamageNoiseLevel.None, 0u);
                 Game.Frames(5);
                 Assert.Equal(2, modifiers.Modifiers.Count(m => m.SourceId.StartsWith("card:StressResponse:") && m.ExpiresAt > Time.time));

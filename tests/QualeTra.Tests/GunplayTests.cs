@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Enemies;
+using GameData;
 using Gear;
 using Player;
 using QualeTra.Core;
@@ -259,7 +260,10 @@ namespace QualeTra.Tests
         }
     }
 
-    /// <summary>What the gunplay and melee tests share: a level with no corruption or escalation, cards picked as a pick does, enemies with limbs.</summary>
+    /// <summary>
+    /// What the tests share: the plug-in's private fields, a level with no corruption or escalation, cards picked as a pick
+    /// does, the lobby's corruption pick, enemies with limbs and the hits on them.
+    /// </summary>
     internal static class CardPlay
     {
         public const float HeadMultiplier = 2f;
@@ -269,19 +273,39 @@ namespace QualeTra.Tests
 
         public static BulletWeapon Gun => (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearStandard).Instance;
 
-        private static T Field<T>(string name)
+        /// <summary>A private field of the loaded plug-in (RoguePlugin), e.g. "_session", "_cards", "_corruptions".</summary>
+        public static T Field<T>(string name)
         {
             return (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TestHost.Game.Plugin);
         }
 
-        /// <summary>Into a level; the rolled corruption and the landing escalation are cleared so hits show only the cards.</summary>
-        public static HostGame EnterLevel()
+        /// <summary>
+        /// Into a level; the rolled corruption and the landing escalation are cleared so hits show only the cards.
+        /// With waitForLanding, first on until the plug-in's half-second tick has taken the level up, so that its
+        /// corruption reveal can't come mid-test.
+        /// </summary>
+        public static HostGame EnterLevel(bool waitForLanding = false)
         {
             HostGame game = TestHost.Game;
             game.EnterLevel(0);
+            for (int i = 0; waitForLanding && i < 120 && !(Field<bool>("_wasInExpedition") && Field<bool>("_corruptionsRevealedForCurrentExpedition")); i++)
+            {
+                game.Frames(1);
+            }
+
             Field<CorruptionCardManager>("_corruptions").Reset();
             RogueGameplayRuntime.SetRewardEscalationStacks(0, "test");
             return game;
+        }
+
+        /// <summary>
+        /// Enters a level and waits until the plug-in has also started its expedition (its lifecycle check runs every
+        /// 0.5 s and may come just after the host's 2 s).
+        /// </summary>
+        public static void Land(HostGame game, int enemies)
+        {
+            game.EnterLevel(enemies);
+            game.Frames(30);
         }
 
         /// <summary>Takes the shipped card with this effect, as a free pick.</summary>
@@ -289,6 +313,12 @@ namespace QualeTra.Tests
         {
             RogueCard card = Field<RogueCardDatabase>("_cards").Cards.First(c => c.Effects.Any(e => e.Type == effectType));
             Session.SelectReward(card, includeDraw: false);
+        }
+
+        /// <summary>Takes the shipped card with this persistent ID, as a free pick.</summary>
+        public static void Pick(int persistentId)
+        {
+            Session.SelectReward(Field<RogueCardDatabase>("_cards").Cards.First(card => card.PersistentID == persistentId), includeDraw: false);
         }
 
         /// <summary>Takes a card with one effect and the given parameters, as a free pick.</summary>
@@ -343,6 +373,14 @@ namespace QualeTra.Tests
             return before - enemy.Damage.Health;
         }
 
+        /// <summary>A bullet of the local player on the enemy as a whole (no limb), no frame let pass; the health it took.</summary>
+        public static float BulletHit(EnemyAgent enemy, float damage)
+        {
+            float before = enemy.Damage.Health;
+            enemy.Damage.BulletDamage(damage, TestHost.Game.LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
+            return before - enemy.Damage.Health;
+        }
+
         /// <summary>The gun's ray cast straight ahead from the camera; the direction it went.</summary>
         public static Vector3 CastForward()
         {
@@ -369,6 +407,41 @@ namespace QualeTra.Tests
             PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearMelee, item);
             TestHost.Game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearMelee);
             return knife;
+        }
+
+        /// <summary>The host's pick in the lobby card pool (the panel's toggle), leaving only this corruption card.</summary>
+        public static void Corrupt(string id)
+        {
+            HostGame game = TestHost.Game;
+            if (GameStateManager.CurrentStateName != eGameStateName.Lobby)
+            {
+                game.EnterLobby();
+            }
+
+            var corruptions = Field<CorruptionCardManager>("_corruptions");
+            var toggle = typeof(RoguePlugin).GetMethod("ToggleLobbyCorruptionSelection", BindingFlags.NonPublic | BindingFlags.Instance);
+            toggle.Invoke(game.Plugin, new object[] { corruptions.CardPool.Single(c => c.Id == id), true });
+            foreach (var other in corruptions.State.ActiveCorruptions.Where(c => c.Id != id).ToList())
+            {
+                toggle.Invoke(game.Plugin, new object[] { other, false });
+            }
+        }
+
+        /// <summary>The level's warden event that grants reward choices.</summary>
+        public static void GrantChoices(int count)
+        {
+            WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(
+                new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = RoguePlugin.GrantRewardChoicesEventKey, Count = count },
+                eWardenObjectiveEventTrigger.None, true, 0f);
+        }
+
+        /// <summary>K-A-I-N typed, the keys that open the card pool panel.</summary>
+        public static void OpenCardPool(HostGame game)
+        {
+            foreach (KeyCode key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
+            {
+                game.Press(key);
+            }
         }
 
         /// <summary>A second player in the level.</summary>

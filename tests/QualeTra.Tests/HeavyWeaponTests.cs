@@ -7,11 +7,9 @@ using GameData;
 using Gear;
 using Player;
 using QualeTra.Core;
-using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Effects;
 using QualeTra.Host;
-using QualeTra.Runtime;
 using UnityEngine;
 using Xunit;
 
@@ -32,8 +30,8 @@ namespace QualeTra.Tests
                 PlayerBackpackManager.LocalBackpack.m_items.Remove(InventorySlot.GearClass);
                 float classAmmo = ammo.ClassAmmo.AmmoInPack = Mathf.Min(300f, ammo.ClassAmmo.AmmoMaxCap);
 
-                Session.GrantRewardChoices(1, "test");
-                Session.SelectReward(Cards.First(card => card.PersistentID == 100330));
+                CardPlay.Session.GrantRewardChoices(1, "test");
+                CardPlay.Session.SelectReward(CardPlay.Field<RogueCardDatabase>("_cards").Cards.First(card => card.PersistentID == 100330));
                 typeof(RoguePlugin).GetMethod("OpenPendingVelmeliaWeaponChoice", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game.Plugin, null);
                 Assert.True(VelmeliaHeavyWeaponEffect.TryGetPendingWeaponIds(out int[] offered));
                 Assert.Equal(new[] { 61107, 61102, 61103, 61104, 61106 }, offered);
@@ -87,7 +85,7 @@ namespace QualeTra.Tests
         {
             InLevel(game =>
             {
-                Session.SelectReward(Cards.First(card => card.PersistentID == 100355), includeDraw: false);
+                CardPlay.Pick(100355);
                 var gun = (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearSpecial).Instance;
                 game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearSpecial);
                 var recoil = game.LocalPlayer.FPSCamera.gameObject.AddComponent<FPS_RecoilSystem>();
@@ -187,31 +185,13 @@ namespace QualeTra.Tests
             });
         }
 
-        private static RogueSession Session => Field<RogueSession>("_session");
-
-        private static IReadOnlyList<RogueCard> Cards => Field<RogueCardDatabase>("_cards").Cards;
-
-        private static T Field<T>(string name)
-        {
-            return (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TestHost.Game.Plugin);
-        }
-
         /// <summary>
         /// A level with no corruption or escalation. The weapon slots of the backpack (which outlives the level)
         /// are put back as they were before the level is left.
         /// </summary>
         private static void InLevel(Action<HostGame> body)
         {
-            HostGame game = TestHost.Game;
-            game.EnterLevel(0);
-            // The plug-in takes the level up on its half-second tick; wait for it, so that its corruption reveal can't come mid-test.
-            for (int i = 0; i < 120 && !(Field<bool>("_wasInExpedition") && Field<bool>("_corruptionsRevealedForCurrentExpedition")); i++)
-            {
-                game.Frames(1);
-            }
-
-            Field<CorruptionCardManager>("_corruptions").Reset();
-            RogueGameplayRuntime.SetRewardEscalationStacks(0, "test");
+            HostGame game = CardPlay.EnterLevel(waitForLanding: true);
             PlayerBackpack backpack = PlayerBackpackManager.LocalBackpack;
             var saved = WeaponSlots.ToDictionary(slot => slot, slot => backpack.TryGetBackpackItem(slot, out BackpackItem item) ? item : null);
             try
@@ -241,8 +221,8 @@ namespace QualeTra.Tests
             effect.Parameters["Slot"] = slot;
             var card = new RogueCard { PersistentID = persistentId, Name = "Heavy" };
             card.Effects.Add(effect);
-            Session.State.RemoveCardByPersistentId(persistentId);
-            Session.SelectReward(card, includeDraw: false);
+            CardPlay.Session.State.RemoveCardByPersistentId(persistentId);
+            CardPlay.Session.SelectReward(card, includeDraw: false);
         }
 
         /// <summary>An enemy of 1000 health with a body limb in the level's physics, as the enemy prefab has.</summary>

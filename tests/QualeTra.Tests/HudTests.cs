@@ -112,10 +112,7 @@ namespace QualeTra.Tests
 
         private static void OpenCardPool(HostGame game)
         {
-            foreach (var key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-            {
-                game.Press(key);
-            }
+            CardPlay.OpenCardPool(game);
 
             game.Frames(2);
             Assert.True(Ui("KRP.CardPoolPanel").activeSelf);

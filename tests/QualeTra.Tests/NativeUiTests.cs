@@ -28,10 +28,7 @@ namespace QualeTra.Tests
                 game.Frames(1);
                 Assert.True(InputMapper.GetButton(InputAction.Comp1));
                 Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
-                foreach (var key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-                {
-                    game.Press(key);
-                }
+                CardPlay.OpenCardPool(game);
 
                 Assert.True(RogueInputBlocker.BlockGameplayInput);
                 Assert.False(InputMapper.GetButton(InputAction.Comp1));
@@ -167,10 +164,7 @@ namespace QualeTra.Tests
         private static string CardPoolTitle(HostGame game)
         {
             Thread.Sleep(600);
-            foreach (var key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-            {
-                game.Press(key);
-            }
+            CardPlay.OpenCardPool(game);
 
             string title = HudObject("CardPoolTitle").GetComponent<UnityEngine.UI.Text>().text;
             game.Press(KeyCode.Escape);

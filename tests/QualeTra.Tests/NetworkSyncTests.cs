@@ -6,9 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using GTFO.API;
 using Player;
-using QualeTra.Core;
 using QualeTra.Corruption;
-using QualeTra.Data;
 using QualeTra.Runtime;
 using QualeTra.Runtime.ActiveSkills;
 using SNetwork;
@@ -87,8 +85,8 @@ namespace QualeTra.Tests
         {
             var game = TestHost.Fresh();
             s_host = game.HostPlayer;
-            var corruptions = PluginField<CorruptionCardManager>("_corruptions");
-            var state = PluginField<RogueSession>("_session").State;
+            var corruptions = CardPlay.Field<CorruptionCardManager>("_corruptions");
+            var state = CardPlay.Session.State;
             try
             {
                 EnterLevel(game);
@@ -151,7 +149,7 @@ namespace QualeTra.Tests
                 // The client picks Emergency Pulse and fires it: config and trigger go to the host in batches.
                 View(Client, clientAgent);
                 NetworkAPI.SentPackets.Clear();
-                Grant("TempHealthPulse");
+                CardPlay.Pick("TempHealthPulse");
                 game.Frames(2);
                 game.Press(KeyCode.G);
                 game.Frames(2);
@@ -211,8 +209,8 @@ namespace QualeTra.Tests
                 View(Client, clientAgent);
                 NetworkAPI.SentPackets.Clear();
                 Assert.True(RogueProfessionRuntime.SelectLocal(RogueProfessionId.Marksman));
-                Grant("SpriteHealing");
-                Grant("ChainLightning", ("Chance", 1.0));
+                CardPlay.Pick("SpriteHealing");
+                CardPlay.Apply("ChainLightning", ("Chance", 1.0));
                 enemy.Damage.BulletDamage(1f, clientAgent, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
                 game.Frames(2);
                 var choice = Sent("KRP.Profession.Selection.V1", s_host);
@@ -305,19 +303,6 @@ namespace QualeTra.Tests
             game.LeaveLevel();
         }
 
-        /// <summary>The shipped card with this effect, or (given parameters) a card with just that effect, as a free pick.</summary>
-        private static void Grant(string effectType, params (string Key, object Value)[] parameters)
-        {
-            var card = PluginField<RogueCardDatabase>("_cards").Cards.First(c => c.Effects.Any(e => e.Type == effectType));
-            if (parameters.Length > 0)
-            {
-                card = new RogueCard { PersistentID = 990100, Name = effectType };
-                card.Effects.Add(new RogueCardEffect { Type = effectType, Parameters = parameters.ToDictionary(p => p.Key, p => p.Value) });
-            }
-
-            PluginField<RogueSession>("_session").SelectReward(card, includeDraw: false);
-        }
-
         private static void View(SNet_Player local, PlayerAgent agent = null)
         {
             SNet.LocalPlayer = local;
@@ -361,11 +346,6 @@ namespace QualeTra.Tests
         private static HashSet<ulong> PresentLookups()
         {
             return (HashSet<ulong>)typeof(KrpLobbyConsentSync).GetField("PresentByLookup", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        }
-
-        private static T PluginField<T>(string name)
-        {
-            return (T)typeof(RoguePlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TestHost.Game.Plugin);
         }
     }
 }

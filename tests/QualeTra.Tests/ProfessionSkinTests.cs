@@ -8,7 +8,6 @@ using CellMenu;
 using GameData;
 using Gear;
 using Player;
-using QualeTra.Core;
 using QualeTra.Data;
 using QualeTra.Runtime;
 using SNetwork;
@@ -56,7 +55,7 @@ namespace QualeTra.Tests
                 Assert.True(free >= 3, string.Join("\n", TestHost.Log.Split('\n').Where(l => l.Contains("Profession") || l.Contains("Landing"))));
                 game.Press(KeyCode.Alpha1);
                 Assert.Equal(free - 1, RogueToolProfessionRuntime.FreeDrawsRemainingCount);
-                var session = (RogueSession)typeof(RoguePlugin).GetField("_session", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Plugin);
+                var session = CardPlay.Session;
                 Assert.Contains(session.State.SelectedCards.Single().RequiredTool, new[] { "BioTracker", "Foam", "MineDeployer" });
 
                 // The tool key pressed again while the tool is held moves to the next tool.
@@ -116,10 +115,7 @@ namespace QualeTra.Tests
                 Assert.Contains("[WeaponSkin] Root must be an object: " + Path.Combine(skins, "broken.json"), TestHost.Log);
                 Assert.Contains("[WeaponSkin] Loaded 1 runtime weapon skin definition(s).", TestHost.Log);
 
-                foreach (var key in new[] { KeyCode.K, KeyCode.A, KeyCode.I, KeyCode.N })
-                {
-                    game.Press(key);
-                }
+                CardPlay.OpenCardPool(game);
 
                 Assert.True(game.Click("Etherealization"));
                 game.Press(KeyCode.Escape);

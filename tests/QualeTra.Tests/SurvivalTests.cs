@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Enemies;
 using Player;
-using QualeTra.Core;
 using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Host;
@@ -27,7 +25,7 @@ namespace QualeTra.Tests
                 Assert.False(TempHealthRuntime.TryGetLocalTempHealth(out _, out _, out _));
                 Assert.False(HudBar().activeSelf);
 
-                Pick(100354); // Hyperplasia Reaction: half of each hit comes back as temp health.
+                CardPlay.Pick(100354); // Hyperplasia Reaction: half of each hit comes back as temp health.
                 Hit(player, 40f);
                 Assert.Equal(20f, player.Damage.Health, 2);
                 Assert.Equal(20f, LocalTempHealth(), 0);
@@ -51,13 +49,13 @@ namespace QualeTra.Tests
                 mate.CourseNode = player.CourseNode;
                 try
                 {
-                    Pick(100352); // Deus Ex Machina
-                    Pick(100311); // Field Rescue
+                    CardPlay.Pick(100352); // Deus Ex Machina
+                    CardPlay.Pick(100311); // Field Rescue
                     Hit(mate, 200f);
                     Assert.True(mate.Alive);
                     Assert.Equal(20f, mate.Damage.Health, 2);
                     Assert.Equal(20f, LocalTempHealth(), 0);
-                    Assert.DoesNotContain(Session.State.SelectedCards, card => card.PersistentID == 100352);
+                    Assert.DoesNotContain(CardPlay.Session.State.SelectedCards, card => card.PersistentID == 100352);
 
                     Hit(mate, 200f); // the card was used up: this time the teammate stays down
                     Assert.False(mate.Alive);
@@ -86,11 +84,11 @@ namespace QualeTra.Tests
         {
             InLevel((game, player) =>
             {
-                Pick(100316); // Stress Response: +1.5% damage a stack, up to 10, doubled at 10
+                CardPlay.Pick(100316); // Stress Response: +1.5% damage a stack, up to 10, doubled at 10
                 EnemyAgent enemy = game.SpawnEnemy(player.CourseNode, new Vector3(0f, 0f, 5f), 1000f);
                 Hit(player, 5f);
                 Hit(player, 5f); // inside the 0.75 s cooldown: no second stack
-                Assert.Equal(10.15f, Shoot(enemy, 10f), 2);
+                Assert.Equal(10.15f, CardPlay.BulletHit(enemy, 10f), 2);
 
                 for (int i = 0; i < 12; i++)
                 {
@@ -98,7 +96,7 @@ namespace QualeTra.Tests
                     Hit(player, 2f);
                 }
 
-                Assert.Equal(13f, Shoot(enemy, 10f), 2);
+                Assert.Equal(13f, CardPlay.BulletHit(enemy, 10f), 2);
             });
 
             // The next run starts without the card and without its stacks.
@@ -106,7 +104,7 @@ namespace QualeTra.Tests
             {
                 EnemyAgent enemy = game.SpawnEnemy(player.CourseNode, new Vector3(0f, 0f, 5f), 1000f);
                 Hit(player, 5f);
-                Assert.Equal(10f, Shoot(enemy, 10f), 2);
+                Assert.Equal(10f, CardPlay.BulletHit(enemy, 10f), 2);
             });
         }
 
@@ -115,7 +113,7 @@ namespace QualeTra.Tests
         {
             InLevel((game, player) =>
             {
-                Pick(100327); // Emergency Evasion: over 50% lost in 3 s heals 25%, then 3 s cooldown
+                CardPlay.Pick(100327); // Emergency Evasion: over 50% lost in 3 s heals 25%, then 3 s cooldown
                 Hit(player, 30f);
                 game.Frames(240);
                 Hit(player, 30f);
@@ -134,7 +132,7 @@ namespace QualeTra.Tests
 
             InLevel((game, player) =>
             {
-                Pick(100361); // Last Light: lethal damage held off for 5 s, then a crash to 1 health; 120 s cooldown
+                CardPlay.Pick(100361); // Last Light: lethal damage held off for 5 s, then a crash to 1 health; 120 s cooldown
                 Hit(player, 150f);
                 Assert.True(player.Alive);
                 Assert.Equal(100f, player.Damage.Health, 2);
@@ -152,7 +150,7 @@ namespace QualeTra.Tests
             InLevel((game, player) =>
             {
                 Assert.Equal(0.2f, RegenLimit(), 3);
-                Pick(100319); // Neural Overclock: health regeneration limit +100%
+                CardPlay.Pick(100319); // Neural Overclock: health regeneration limit +100%
                 game.Frames(60);
                 Assert.Equal(0.4f, RegenLimit(), 3);
             });
@@ -172,7 +170,7 @@ namespace QualeTra.Tests
                 Physics.Surfaces.Add(body.AddComponent<SphereCollider>());
                 try
                 {
-                    Pick(100360); // Eye of the Seraph: 5% slow a second in the wielded flashlight's beam, up to 50%
+                    CardPlay.Pick(100360); // Eye of the Seraph: 5% slow a second in the wielded flashlight's beam, up to 50%
                     game.Frames(60);
                     Assert.Equal(1f, ThirdWaveCardRuntime.GetEnemyMovementMultiplier(enemy, Time.time));
 
@@ -191,26 +189,10 @@ namespace QualeTra.Tests
             });
         }
 
-        private static RogueSession Session => Field<RogueSession>("_session");
-
-        private static T Field<T>(string name)
-        {
-            return (T)typeof(RoguePlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TestHost.Game.Plugin);
-        }
-
         /// <summary>A level with no corruption or escalation, so the numbers show only the cards; left afterwards.</summary>
         private static void InLevel(Action<HostGame, PlayerAgent> body)
         {
-            HostGame game = TestHost.Game;
-            game.EnterLevel(0);
-            // The plug-in takes the level up on its half-second tick; wait for it, so that its corruption reveal can't come mid-test.
-            for (int i = 0; i < 120 && !(Field<bool>("_wasInExpedition") && Field<bool>("_corruptionsRevealedForCurrentExpedition")); i++)
-            {
-                game.Frames(1);
-            }
-
-            Field<CorruptionCardManager>("_corruptions").Reset();
-            RogueGameplayRuntime.SetRewardEscalationStacks(0, "test");
+            HostGame game = CardPlay.EnterLevel(waitForLanding: true);
             try
             {
                 body(game, game.LocalPlayer);
@@ -221,23 +203,9 @@ namespace QualeTra.Tests
             }
         }
 
-        /// <summary>Takes the shipped card as a free pick.</summary>
-        private static void Pick(int persistentId)
-        {
-            Session.SelectReward(Field<RogueCardDatabase>("_cards").Cards.First(card => card.PersistentID == persistentId), includeDraw: false);
-        }
-
         private static void Hit(PlayerAgent player, float damage)
         {
             player.Damage.MeleeDamage(damage, null, player.Position, Vector3.forward, 0, 1f, 1f, 1f, 1f, 1f, false, DamageNoiseLevel.None, 0u);
-        }
-
-        /// <summary>The local player's bullet on the enemy; gives the damage it took.</summary>
-        private static float Shoot(EnemyAgent enemy, float damage)
-        {
-            float before = enemy.Damage.Health;
-            enemy.Damage.BulletDamage(damage, TestHost.Game.LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
-            return before - enemy.Damage.Health;
         }
 
         private static float LocalTempHealth()

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Enemies;
 using Gear;
 using Player;
-using QualeTra.Core;
 using QualeTra.Data;
 using QualeTra.Host;
 using QualeTra.Runtime;
@@ -93,7 +91,7 @@ namespace QualeTra.Tests
             Make("Bioscan").AddComponent<ChainedPuzzles.CP_Bioscan_Core>().transform.position = _game.LocalPlayer.Position;
 
             // Data Backflow (here with certain rolls): a tagged kill refunds ammo, an untagged one doesn't.
-            Pick(Card("DataBackflow", ("ToolChance", 1.0), ("ToolRel", 0.1), ("AmmoChance", 1.0), ("AmmoRel", 0.1)));
+            CardPlay.Apply("DataBackflow", ("ToolChance", 1.0), ("ToolRel", 0.1), ("AmmoChance", 1.0), ("AmmoRel", 0.1));
             ammo.SetAmmo(AmmoType.Standard, 100f);
             _game.Kill(_game.Enemies[0]);
             Assert.Equal(100f, ammo.StandardAmmo.AmmoInPack);
@@ -277,7 +275,7 @@ namespace QualeTra.Tests
             EnemyAgent shot = Enemy(new Vector3(-10f, 0f, 5f), 1000f);
             EnemyAgent near = Enemy(new Vector3(-8f, 0f, 5f), 1000f);
             float hit = HealthLost(shot, () => Shoot(shot, 4f));
-            Pick(Card("ExplosiveCharge", ("ChancePerMineCard", 0.5), ("Radius", 3.0)));
+            CardPlay.Apply("ExplosiveCharge", ("ChancePerMineCard", 0.5), ("Radius", 3.0));
             Assert.Equal(0f, HealthLost(near, () => Shoot(shot, 4f)));
 
             // Two mine cards make it certain. Dangerous Dose: blasts +30 % radius and damage (65 within 7.8 m);
@@ -412,7 +410,7 @@ namespace QualeTra.Tests
         /// <summary>The local player's bullet hits the enemy.</summary>
         private void Shoot(EnemyAgent enemy, float damage, int frames = 1)
         {
-            enemy.Damage.BulletDamage(damage, _game.LocalPlayer, enemy.Position, Vector3.forward, Vector3.back, false, -1, 1f, 1f, 0u);
+            CardPlay.BulletHit(enemy, damage);
             _game.Frames(frames);
         }
 
@@ -552,33 +550,10 @@ namespace QualeTra.Tests
 
         private static void Pick(params int[] cardIds)
         {
-            var cards = (RogueCardDatabase)PluginField("_cards");
             foreach (int id in cardIds)
             {
-                Pick(cards.Cards.First(card => card.PersistentID == id));
+                CardPlay.Pick(id);
             }
-        }
-
-        private static void Pick(RogueCard card)
-        {
-            ((RogueSession)PluginField("_session")).SelectReward(card, includeDraw: false);
-        }
-
-        /// <summary>A card with one effect and the given parameters, as a card file gives it.</summary>
-        private static RogueCard Card(string effectType, params (string Key, object Value)[] parameters)
-        {
-            var effect = new RogueCardEffect { Type = effectType };
-            foreach (var (key, value) in parameters)
-            {
-                effect.Parameters[key] = value;
-            }
-
-            return new RogueCard { PersistentID = 990001, Name = effectType, Effects = { effect } };
-        }
-
-        private static object PluginField(string name)
-        {
-            return typeof(RoguePlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TestHost.Game.Plugin);
         }
     }
 }

@@ -15,8 +15,6 @@ namespace GTFO.API
 
         public static event Action OnStartupAssetsLoaded;
 
-        public static bool StartupAssetsLoaded { get; private set; }
-
         public static UnityEngine.Object GetLoadedAsset(string path)
         {
             return path != null && s_assets.TryGetValue(path, out UnityEngine.Object asset) ? asset : null;
@@ -62,19 +60,11 @@ namespace GTFO.API
         /// <summary>The host: the game's startup assets are loaded.</summary>
         public static void InvokeStartupAssetsLoaded()
         {
-            StartupAssetsLoaded = true;
             Action handlers = OnStartupAssetsLoaded;
             if (handlers != null)
             {
                 handlers();
             }
-        }
-
-        /// <summary>Forgets the registered assets and the loaded flag.</summary>
-        public static void Reset()
-        {
-            s_assets.Clear();
-            StartupAssetsLoaded = false;
         }
     }
 }

@@ -10,14 +10,6 @@ namespace ModifierAPI
 
     public interface IStatModifier
     {
-        float Mod { get; }
-
-        bool Enabled { get; }
-
-        StackLayer Layer { get; }
-
-        string Group { get; }
-
         void Enable(float mod);
 
         void Disable();
@@ -31,10 +23,6 @@ namespace ModifierAPI
 
             public bool Enabled { get; set; }
 
-            public StackLayer Layer { get; set; }
-
-            public string Group { get; set; }
-
             public void Enable(float mod)
             {
                 Mod = mod;
@@ -47,12 +35,7 @@ namespace ModifierAPI
             }
         }
 
-        private static readonly List<IStatModifier> s_modifiers = new List<IStatModifier>();
-
-        public static IReadOnlyList<IStatModifier> Modifiers
-        {
-            get { return s_modifiers; }
-        }
+        private static readonly List<StatModifier> s_modifiers = new List<StatModifier>();
 
         /// <summary>Adds an enabled modifier with the value mod.</summary>
         public static IStatModifier AddModifier(float mod, StackLayer layer, string group)
@@ -60,9 +43,7 @@ namespace ModifierAPI
             StatModifier modifier = new StatModifier
             {
                 Mod = mod,
-                Enabled = true,
-                Layer = layer,
-                Group = group
+                Enabled = true
             };
             s_modifiers.Add(modifier);
             return modifier;
@@ -74,7 +55,7 @@ namespace ModifierAPI
             get
             {
                 float product = 1f;
-                foreach (IStatModifier modifier in s_modifiers)
+                foreach (StatModifier modifier in s_modifiers)
                 {
                     if (modifier.Enabled)
                     {

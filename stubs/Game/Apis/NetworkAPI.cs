@@ -5,13 +5,12 @@ using SNetwork;
 
 namespace GTFO.API
 {
-    /// <summary>One packet a side sent: the event, the bytes, the target (null = everyone else), the channel and the sender.</summary>
+    /// <summary>One packet a side sent: the event, the bytes, the target (null = everyone else) and the sender.</summary>
     public sealed class SentNetworkPacket
     {
         public string EventName;
         public byte[] Payload;
         public SNet_Player Target;
-        public SNet_ChannelType Channel;
         public ulong SenderLookup;
     }
 
@@ -49,13 +48,13 @@ namespace GTFO.API
         /// <summary>Sends to every other player.</summary>
         public static void InvokeFreeSizedEvent(string eventName, byte[] payload, SNet_ChannelType channelType)
         {
-            Record(eventName, payload, null, channelType);
+            Record(eventName, payload, null);
         }
 
         /// <summary>Sends to one player.</summary>
         public static void InvokeFreeSizedEvent(string eventName, byte[] payload, SNet_Player target, SNet_ChannelType channelType)
         {
-            Record(eventName, payload, target, channelType);
+            Record(eventName, payload, target);
         }
 
         /// <summary>
@@ -79,21 +78,13 @@ namespace GTFO.API
             return packet != null && DeliverFreeSizedEvent(packet.EventName, packet.SenderLookup, packet.Payload);
         }
 
-        /// <summary>Forgets the registered handlers and the sent packets.</summary>
-        public static void Reset()
-        {
-            s_handlers.Clear();
-            SentPackets.Clear();
-        }
-
-        private static void Record(string eventName, byte[] payload, SNet_Player target, SNet_ChannelType channelType)
+        private static void Record(string eventName, byte[] payload, SNet_Player target)
         {
             SentPackets.Add(new SentNetworkPacket
             {
                 EventName = eventName,
                 Payload = payload != null ? (byte[])payload.Clone() : new byte[0],
                 Target = target,
-                Channel = channelType,
                 SenderLookup = SNet.LocalPlayer != null ? SNet.LocalPlayer.Lookup : 0UL
             });
         }

@@ -22,14 +22,8 @@ namespace FX_EffectSystem
     /// <summary>A pool effects come from and go back to.</summary>
     public class FX_Pool : Il2CppSystem.Object
     {
-        public readonly List<FX_EffectBase_Poolable> m_returned = new List<FX_EffectBase_Poolable>();
-
         public void Return(FX_EffectBase_Poolable effect)
         {
-            if (effect != null && !m_returned.Contains(effect))
-            {
-                m_returned.Add(effect);
-            }
         }
     }
 
@@ -98,11 +92,9 @@ namespace FX_EffectSystem
         }
     }
 
-    /// <summary>Plays pooled effects by group. Nothing is drawn; the played effects are counted.</summary>
+    /// <summary>Plays pooled effects by group. Nothing is drawn.</summary>
     public static class FX_Manager
     {
-        public static int PlayedCount { get; private set; }
-
         public static void PlayEffect(bool sync, FX_GroupName groupName, Vector3 position, Quaternion rotation)
         {
             PlayEffect(sync, groupName, position, rotation, false);
@@ -110,7 +102,6 @@ namespace FX_EffectSystem
 
         public static void PlayEffect(bool sync, FX_GroupName groupName, Vector3 position, Quaternion rotation, bool parentToCamera)
         {
-            PlayedCount++;
         }
     }
 }
@@ -130,7 +121,7 @@ namespace GPUCurves
         public Vector3 pos;
     }
 
-    /// <summary>A pooled curve (a tentacle) drawn from control points. It keeps what it is fed.</summary>
+    /// <summary>A pooled curve (a tentacle) drawn from control points. It keeps the control positions it is fed.</summary>
     public class GPUCurvy : Il2CppSystem.Object
     {
         public GPUCurvyType m_type;
@@ -138,9 +129,6 @@ namespace GPUCurves
         public bool m_isVisible;
         public bool m_allocated;
         public Vector3[] m_positions = new Vector3[0];
-        public float m_extend;
-        public float m_width;
-        public Vector3 m_up;
 
         public void FeedControlPositions(Il2CppStructArray<GPUC_ControlPoint> points)
         {
@@ -154,9 +142,6 @@ namespace GPUCurves
 
         public void FeedSettings(float extend, float width, Vector3 up)
         {
-            m_extend = extend;
-            m_width = width;
-            m_up = up;
         }
 
         public void CalculateEndPointsAndUpdateGPU()

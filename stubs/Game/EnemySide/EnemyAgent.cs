@@ -45,7 +45,6 @@ namespace Enemies
     /// </summary>
     public class EnemyAgent : Agent
     {
-        public uint m_enemyDataID;
         public EnemyBalancingDataBlock m_enemyBalancingData;
         public Dam_EnemyDamageBase m_damage;
         public EnemyAI m_ai;
@@ -55,7 +54,6 @@ namespace Enemies
         public C_MovingCuller m_movingCuller;
         public bool m_isSetup;
         public pEnemySpawnData m_spawnData;
-        public bool m_animatorCullingEnabled;
         public Agent m_lastDamageInflictor;
 
         public Transform AimTarget;
@@ -77,11 +75,7 @@ namespace Enemies
             m_type = AgentType.Enemy;
         }
 
-        public uint EnemyDataID
-        {
-            get { return m_enemyDataID; }
-            set { m_enemyDataID = value; }
-        }
+        public uint EnemyDataID { get; set; }
 
         public EnemyBalancingDataBlock EnemyBalancingData
         {
@@ -240,14 +234,13 @@ namespace Enemies
 
         public void SetAnimatorCullingEnabled(bool enabled)
         {
-            m_animatorCullingEnabled = enabled;
         }
     }
 
     /// <summary>
     /// The enemy's replication: the spawn, the AI state and path packets. A spawn arrives through OnSpawn,
     /// which sets the agent up. Packets sent from here are recorded in the packet (the stand-in has no other
-    /// peer); IncomingState/IncomingPath apply one as the receiving side does.
+    /// peer); IncomingState applies one as the receiving side does.
     /// </summary>
     public class EnemySync : MonoBehaviour
     {
@@ -275,7 +268,6 @@ namespace Enemies
 
         public EnemyAgent m_agent;
         public pEnemyStateData m_enemyStateData;
-        public pEnemyPathData m_pathData;
         public SyncPacket<pEnemyStateData> m_aiStatePacket = new SyncPacket<pEnemyStateData>();
         public SyncPacket<pEnemyPathData> m_aiPathPacket = new SyncPacket<pEnemyPathData>();
 
@@ -322,20 +314,17 @@ namespace Enemies
             }
         }
 
-        /// <summary>Applies a patrol path.</summary>
+        /// <summary>A patrol path arrives; the stand-in has no patrol to apply it to.</summary>
         public void IncomingPath(pEnemyPathData data)
         {
-            m_pathData = data;
         }
     }
 }
 
-/// <summary>Captures an enemy's position for the clients (the last captured position is kept).</summary>
+/// <summary>Captures an enemy's position for the clients (the stand-in has no clients to send it to).</summary>
 public class EnemyTransformSync : MonoBehaviour
 {
     public Enemies.EnemyAgent m_agent;
-    public Vector3 m_capturedPosition;
-    public int m_captureCount;
 
     public EnemyTransformSync() : base()
     {
@@ -347,8 +336,6 @@ public class EnemyTransformSync : MonoBehaviour
 
     public void CaptureToBuffer()
     {
-        m_capturedPosition = transform.position;
-        m_captureCount++;
     }
 
     /// <summary>The capture used when the enemy has no navmesh agent.</summary>

@@ -105,8 +105,6 @@ internal static class PlayerDamagePackets
 /// </summary>
 public class IDamageable : MonoBehaviour
 {
-    public uint m_tempSearchID;
-
     public IDamageable() : base()
     {
     }
@@ -115,11 +113,7 @@ public class IDamageable : MonoBehaviour
     {
     }
 
-    public uint TempSearchID
-    {
-        get { return m_tempSearchID; }
-        set { m_tempSearchID = value; }
-    }
+    public uint TempSearchID { get; set; }
 
     public virtual Agent GetBaseAgent()
     {

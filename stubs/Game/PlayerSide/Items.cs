@@ -50,7 +50,6 @@ public class ISyncedItem : Item
 /// <summary>A flashlight attached to an item.</summary>
 public class ItemFlashlight : MonoBehaviour
 {
-    public bool m_isEnabled;
     public Transform m_lightAlign;
     public uint m_settingsID;
 
@@ -62,11 +61,7 @@ public class ItemFlashlight : MonoBehaviour
     {
     }
 
-    public bool IsEnabled
-    {
-        get { return m_isEnabled; }
-        set { m_isEnabled = value; }
-    }
+    public bool IsEnabled { get; set; }
 }
 
 /// <summary>
@@ -253,7 +248,6 @@ public class ItemEquippable : ISyncedItem
 public class ItemInstance : ItemEquippable
 {
     public bool m_canBePickedUp = true;
-    public Interact_Pickup_PickupItem m_pickupInteraction;
 
     public ItemInstance() : base()
     {
@@ -263,11 +257,7 @@ public class ItemInstance : ItemEquippable
     {
     }
 
-    public Interact_Pickup_PickupItem PickupInteraction
-    {
-        get { return m_pickupInteraction; }
-        set { m_pickupInteraction = value; }
-    }
+    public Interact_Pickup_PickupItem PickupInteraction { get; set; }
 }
 
 /// <summary>A weapon: casts its shots as rays and has recoil offsets.</summary>

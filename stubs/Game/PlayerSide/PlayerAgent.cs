@@ -29,7 +29,6 @@ namespace Player
         public FPSCamera m_fpsCamera;
         public PlayerCharacterController m_playerCharacterController;
         public float moveSpeedMult = 1f;
-        public bool m_isInteracting;
 
         public PlayerAgent() : base()
         {
@@ -102,11 +101,7 @@ namespace Player
         }
 
         /// <summary>True while the player holds an interaction (set by whoever starts it).</summary>
-        public bool IsInteracting
-        {
-            get { return m_isInteracting; }
-            set { m_isInteracting = value; }
-        }
+        public bool IsInteracting { get; set; }
 
         /// <summary>The noise the player makes now, from the locomotion state.</summary>
         public NoiseType Noise
@@ -296,7 +291,6 @@ namespace Player
         public PLOC_Base m_currentState;
         public PLOC_Base[] m_states;
         public bool m_isRunning;
-        public bool m_isOnLadder;
 
         public PlayerLocomotion() : base()
         {
@@ -312,11 +306,7 @@ namespace Player
             set { m_isRunning = value; }
         }
 
-        public bool IsOnLadder
-        {
-            get { return m_isOnLadder; }
-            set { m_isOnLadder = value; }
-        }
+        public bool IsOnLadder { get; set; }
 
         public PLOC_Base CurrentState
         {
@@ -466,7 +456,6 @@ namespace Player
     public class FirstPersonItemHolder : MonoBehaviour
     {
         public PlayerAgent m_owner;
-        public ItemEquippable m_wieldedItem;
         public bool IsRunning;
         public bool IsFalling;
         public bool IsCrouching;
@@ -488,11 +477,7 @@ namespace Player
         {
         }
 
-        public ItemEquippable WieldedItem
-        {
-            get { return m_wieldedItem; }
-            set { m_wieldedItem = value; }
-        }
+        public ItemEquippable WieldedItem { get; set; }
 
         public float RotToAimWeight
         {
@@ -539,7 +524,6 @@ namespace Player
     public class PlayerInventoryBase : MonoBehaviour
     {
         public PlayerAgent m_owner;
-        public InventorySlot m_wieldedSlot;
 
         public PlayerInventoryBase() : base()
         {
@@ -555,11 +539,7 @@ namespace Player
             set { m_owner = value; }
         }
 
-        public InventorySlot WieldedSlot
-        {
-            get { return m_wieldedSlot; }
-            set { m_wieldedSlot = value; }
-        }
+        public InventorySlot WieldedSlot { get; set; }
 
         public ItemEquippable WieldedItem
         {

@@ -12,16 +12,14 @@ public enum eBarrierStatus
 }
 
 /// <summary>
-/// The barrier in the player's hands. Placing it asks item replication to spawn m_idToSpawn; the spawned barrier
-/// comes back through OnBarrierSpawned. A consumable barrier is used up by placing it.
+/// The barrier in the player's hands. Placing it spawns m_idToSpawn through item replication; the spawned barrier
+/// comes back through OnBarrierSpawned.
 /// </summary>
 public class BarrierFirstPerson : ItemEquippable
 {
     public ToolPlacementIndicator m_placementIndicator;
     public bool m_isConsumable;
     public uint m_idToSpawn = 127u;
-    public bool m_gearSpawned;
-    public bool m_usedUp;
 
     public BarrierFirstPerson() : base()
     {
@@ -34,7 +32,6 @@ public class BarrierFirstPerson : ItemEquippable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup()
     {
-        m_usedUp = false;
         if (m_placementIndicator != null)
         {
             m_placementIndicator.SetVisible(false);
@@ -45,7 +42,6 @@ public class BarrierFirstPerson : ItemEquippable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnGearSpawnComplete()
     {
-        m_gearSpawned = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -54,31 +50,7 @@ public class BarrierFirstPerson : ItemEquippable
         base.OnWield();
         if (m_placementIndicator != null)
         {
-            m_placementIndicator.SetVisible(!m_usedUp);
-        }
-    }
-
-    /// <summary>Spawns the barrier a step in front of the owner through item replication.</summary>
-    public void PlaceBarrier()
-    {
-        if (m_usedUp)
-        {
-            return;
-        }
-
-        Vector3 forward = m_owner != null ? m_owner.Forward : transform.forward;
-        Vector3 origin = m_owner != null ? m_owner.Position : transform.position;
-        forward.y = 0f;
-        Quaternion rotation = forward.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(forward) : Quaternion.identity;
-        pItemData data = new pItemData
-        {
-            itemID_gearCRC = m_idToSpawn
-        };
-        ItemReplicationManager.delItemCallback callback = new System.Action<ISyncedItem, PlayerAgent>(OnBarrierSpawned);
-        ItemReplicationManager.SpawnItem(data, callback, ItemMode.Instance, origin + forward.normalized * 1.5f, rotation, m_owner != null ? m_owner.CourseNode : null, m_owner);
-        if (m_isConsumable)
-        {
-            m_usedUp = true;
+            m_placementIndicator.SetVisible(true);
         }
     }
 
@@ -109,7 +81,6 @@ public class BarrierInstance : ItemInstance
     public eBarrierStatus m_status = eBarrierStatus.Active;
     public Interact_Pickup_PickupItem m_interactPickup;
     public NavMeshObstacle m_navMeshObstacle;
-    public float m_lastDamage;
 
     public BarrierInstance() : base()
     {
@@ -184,7 +155,6 @@ public class BarrierInstance : ItemInstance
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamageAction(float damage)
     {
-        m_lastDamage = damage;
         m_health = Mathf.Max(0f, m_health - damage);
         if (m_health <= 0f)
         {

@@ -34,7 +34,7 @@ namespace CellMenu
 
     /// <summary>
     /// A menu button: an id, an enabled flag, a label (the TMP text below it) and the callback a press calls with
-    /// the id. OnBtnPress is what a mouse click does; OnHover what pointing at it does.
+    /// the id. OnBtnPress is what a mouse click does.
     /// </summary>
     public class CM_Item : iScrollWindowContent
     {
@@ -62,11 +62,6 @@ namespace CellMenu
         public bool HitByRaycast { get; set; } = true;
 
         public int HitDepth { get; set; }
-
-        public bool IsButtonEnabled
-        {
-            get { return m_buttonEnabled; }
-        }
 
         /// <summary>The label shown on the button.</summary>
         public string Text
@@ -122,23 +117,10 @@ namespace CellMenu
             m_onBtnPress.Invoke(m_ID);
         }
 
-        public void OnHover()
-        {
-            if (OnHoverUpdateFromContent != null)
-            {
-                OnHoverUpdateFromContent.Invoke(this);
-            }
-        }
-
         /// <summary>A button object: a RectTransform with this item, a click collider and a TMP label child.</summary>
         public static T CreateButton<T>(string name, string label, Transform parent) where T : CM_Item
         {
-            GameObject go = new GameObject(name);
-            go.AddComponent<RectTransform>();
-            if (parent != null)
-            {
-                go.transform.SetParent(parent, false);
-            }
+            GameObject go = CreateRectObject(name, parent);
 
             go.AddComponent<BoxCollider2D>();
             TextMeshPro text = CreateText(name + " Text", label, go.transform);
@@ -150,6 +132,16 @@ namespace CellMenu
 
         internal static TextMeshPro CreateText(string name, string text, Transform parent)
         {
+            GameObject go = CreateRectObject(name, parent);
+
+            TextMeshPro label = go.AddComponent<TextMeshPro>();
+            label.SetText(text ?? string.Empty, true);
+            return label;
+        }
+
+        /// <summary>A new object with a RectTransform, placed under parent (when there is one).</summary>
+        internal static GameObject CreateRectObject(string name, Transform parent)
+        {
             GameObject go = new GameObject(name);
             go.AddComponent<RectTransform>();
             if (parent != null)
@@ -157,9 +149,7 @@ namespace CellMenu
                 go.transform.SetParent(parent, false);
             }
 
-            TextMeshPro label = go.AddComponent<TextMeshPro>();
-            label.SetText(text ?? string.Empty, true);
-            return label;
+            return go;
         }
     }
 
@@ -172,8 +162,6 @@ namespace CellMenu
         public Color m_colPassive = Color.white;
         public Color m_colHover = Color.white;
         public Color m_colSeleced = Color.white;
-        public CM_PlayerLobbyBar m_lobbyBar;
-        public bool m_isPopupLayer;
         public bool m_isSelected;
 
         public CM_LobbyScrollItem() : base()
@@ -194,8 +182,6 @@ namespace CellMenu
 
         public void SetupFromLobby(Transform parent, CM_PlayerLobbyBar lobbyBar, bool isPopup)
         {
-            m_lobbyBar = lobbyBar;
-            m_isPopupLayer = isPopup;
             if (parent != null && transform.parent != parent)
             {
                 transform.SetParent(parent, true);
@@ -206,7 +192,6 @@ namespace CellMenu
 
         public void ForcePopupLayer(bool popupLayer, Transform layerRoot)
         {
-            m_isPopupLayer = popupLayer;
             if (layerRoot != null)
             {
                 transform.SetParent(layerRoot, true);
@@ -236,7 +221,6 @@ namespace CellMenu
         public TextMeshPro m_infoDescriptionText;
         public CM_Item m_infoAcceptButton;
         public CM_Item m_infoRejectButton;
-        public Sprite m_icon;
 
         public CM_ScrollWindowInfoBox() : base()
         {
@@ -262,8 +246,6 @@ namespace CellMenu
                 m_infoRejectButton.gameObject.SetActive(!string.IsNullOrEmpty(rejectText));
                 m_infoRejectButton.SetText(rejectText);
             }
-
-            m_icon = icon;
         }
 
         private static void SetLabel(TextMeshPro label, string text)
@@ -277,12 +259,7 @@ namespace CellMenu
         /// <summary>An info box object with its texts and buttons, like the game's info box prefab.</summary>
         public static CM_ScrollWindowInfoBox Create(string name, Transform parent)
         {
-            GameObject go = new GameObject(name);
-            go.AddComponent<RectTransform>();
-            if (parent != null)
-            {
-                go.transform.SetParent(parent, false);
-            }
+            GameObject go = CM_Item.CreateRectObject(name, parent);
 
             CM_ScrollWindowInfoBox box = go.AddComponent<CM_ScrollWindowInfoBox>();
             box.m_infoMainTitleText = CM_Item.CreateText("MainTitle", string.Empty, go.transform);
@@ -294,15 +271,12 @@ namespace CellMenu
         }
     }
 
-    /// <summary>A scroll window: its size, position, content rows and info box.</summary>
+    /// <summary>A scroll window: its content rows and info box.</summary>
     public class CM_ScrollWindow : MonoBehaviour
     {
         public float m_infoBoxWidth;
-        public Vector2 m_size;
-        public Vector2 m_position;
         public CM_ScrollWindowInfoBox m_infoBox;
         public Il2CppSystem.Collections.Generic.List<iScrollWindowContent> m_contentItems = new Il2CppSystem.Collections.Generic.List<iScrollWindowContent>();
-        public float m_contentOffset;
 
         public CM_ScrollWindow() : base()
         {
@@ -319,12 +293,10 @@ namespace CellMenu
 
         public void SetSize(Vector2 size)
         {
-            m_size = size;
         }
 
         public void SetPosition(Vector2 position)
         {
-            m_position = position;
         }
 
         public void ResetHeaders()
@@ -356,7 +328,6 @@ namespace CellMenu
         public void SetContentItems(Il2CppSystem.Collections.Generic.List<iScrollWindowContent> contentItems, float offset)
         {
             m_contentItems = contentItems ?? new Il2CppSystem.Collections.Generic.List<iScrollWindowContent>();
-            m_contentOffset = offset;
             for (int i = 0; i < m_contentItems.Count; i++)
             {
                 iScrollWindowContent item = m_contentItems[i];
@@ -373,7 +344,6 @@ namespace CellMenu
     public class CM_PageBase : MonoBehaviour
     {
         public bool m_isActive;
-        public MainMenuGuiLayer m_guiLayer;
 
         public CM_PageBase() : base()
         {
@@ -390,7 +360,6 @@ namespace CellMenu
 
         public virtual void Setup(MainMenuGuiLayer guiLayer)
         {
-            m_guiLayer = guiLayer;
         }
 
         public virtual void SetPageActive(bool active)
@@ -427,10 +396,7 @@ namespace CellMenu
 
             if (m_headerTrans == null)
             {
-                GameObject header = new GameObject("Header");
-                header.AddComponent<RectTransform>();
-                header.transform.SetParent(transform, false);
-                m_headerTrans = header.transform;
+                m_headerTrans = CM_Item.CreateRectObject("Header", transform).transform;
             }
 
             if (m_btnGotoObjectives == null)
@@ -506,13 +472,11 @@ namespace CellMenu
     {
         public SNet_Player m_player;
         public CM_PageLoadout m_parentPage;
-        public int m_barIndex;
         public CM_LobbyScrollItem m_clothesButton;
         public CM_ScrollWindow m_popupScrollWindow;
         public GameObject m_popupInfoBoxWeaponPrefab;
         public GameObject m_clothesCardPrefab;
         public bool m_popupVisible;
-        public bool m_loadoutHidden;
 
         public CM_PlayerLobbyBar() : base()
         {
@@ -527,7 +491,6 @@ namespace CellMenu
         public void SetupFromPage(CM_PageLoadout page, int index)
         {
             m_parentPage = page;
-            m_barIndex = index;
             if (m_clothesButton == null)
             {
                 m_clothesButton = CM_LobbyScrollItem.CreateCard("Clothes Button", transform);
@@ -536,9 +499,7 @@ namespace CellMenu
 
             if (m_popupScrollWindow == null)
             {
-                GameObject window = new GameObject("Popup Scroll Window");
-                window.AddComponent<RectTransform>();
-                window.transform.SetParent(transform, false);
+                GameObject window = CM_Item.CreateRectObject("Popup Scroll Window", transform);
                 m_popupScrollWindow = window.AddComponent<CM_ScrollWindow>();
                 window.SetActive(false);
             }
@@ -569,7 +530,6 @@ namespace CellMenu
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void HideLoadoutUI(bool hide)
         {
-            m_loadoutHidden = hide;
         }
 
         public void ShowPopup()

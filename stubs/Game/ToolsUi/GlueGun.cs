@@ -121,7 +121,6 @@ public class GlueGunProjectile : MonoBehaviour
     public float m_expandVolume;
     public bool m_isLocal;
     public bool m_landed;
-    public Vector3 m_landedNormal;
 
     public GlueGunProjectile() : base()
     {
@@ -167,7 +166,6 @@ public class GlueGunProjectile : MonoBehaviour
     {
         transform.position = rayHitPoint;
         m_landed = true;
-        m_landedNormal = rayHitNormal;
         m_velocity = Vector3.zero;
     }
 

@@ -110,13 +110,11 @@ namespace GuiX
     }
 }
 
-/// <summary>The crosshair layer: hit and kill markers. Each shown marker is counted and its position kept.</summary>
+/// <summary>The crosshair layer: hit and kill markers. Each shown hit marker is counted and its position kept.</summary>
 public class CrosshairGuiLayer : GuiX.GuiLayer
 {
     public int m_hitIndicatorCount;
     public Vector3 m_lastHitPosition;
-    public int m_deathIndicatorCount;
-    public Vector3 m_lastDeathPosition;
 
     public CrosshairGuiLayer() : base()
     {
@@ -134,8 +132,6 @@ public class CrosshairGuiLayer : GuiX.GuiLayer
 
     public void ShowDeathIndicator(Vector3 worldPos)
     {
-        m_deathIndicatorCount++;
-        m_lastDeathPosition = worldPos;
     }
 }
 
@@ -144,8 +140,6 @@ public class PlayerGuiLayer : GuiX.GuiLayer
 {
     public PUI_LocalPlayerStatus m_playerStatus;
     public string m_wardenIntelText = string.Empty;
-    public float m_wardenIntelShowAt;
-    public float m_wardenIntelHideAt;
 
     public PlayerGuiLayer() : base()
     {
@@ -160,9 +154,7 @@ public class PlayerGuiLayer : GuiX.GuiLayer
         base.Setup();
         if (m_playerStatus == null)
         {
-            GameObject go = new GameObject("PUI_LocalPlayerStatus");
-            go.AddComponent<RectTransform>();
-            go.transform.SetParent(CanvasTrans, false);
+            GameObject go = CM_Item.CreateRectObject("PUI_LocalPlayerStatus", CanvasTrans);
             m_playerStatus = go.AddComponent<PUI_LocalPlayerStatus>();
             m_playerStatus.Setup();
         }
@@ -174,17 +166,10 @@ public class PlayerGuiLayer : GuiX.GuiLayer
         base.SetVisible(visible);
     }
 
-    /// <summary>Shows text after delay seconds for duration seconds.</summary>
+    /// <summary>Shows text as the warden intel line (after delay seconds, for duration seconds).</summary>
     public void ShowWardenIntel(string text, float delay, float duration)
     {
         m_wardenIntelText = text ?? string.Empty;
-        m_wardenIntelShowAt = Time.time + delay;
-        m_wardenIntelHideAt = m_wardenIntelShowAt + duration;
-    }
-
-    public bool IsWardenIntelShown
-    {
-        get { return Time.time >= m_wardenIntelShowAt && Time.time < m_wardenIntelHideAt; }
     }
 }
 
@@ -262,9 +247,7 @@ public class MainMenuGuiLayer : GuiX.GuiLayer
 
     private T CreatePage<T>(string pageName) where T : CM_PageBase
     {
-        GameObject go = new GameObject(pageName);
-        go.AddComponent<RectTransform>();
-        go.transform.SetParent(CanvasTrans, false);
+        GameObject go = CM_Item.CreateRectObject(pageName, CanvasTrans);
         go.SetActive(false);
         T page = go.AddComponent<T>();
         page.Setup(this);

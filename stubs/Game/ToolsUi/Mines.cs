@@ -113,7 +113,6 @@ public class MineDeployerInstance : ItemInstance
     public MineDeployerInstance_Detect_Laser m_detection;
     public MineDeployerInstance_Detonate_Explosive m_detonation;
     public Interact_Pickup_PickupItem m_interactPickup;
-    public bool m_pickedUp;
 
     public MineDeployerInstance() : base()
     {
@@ -196,7 +195,6 @@ public class MineDeployerInstance : ItemInstance
             return;
         }
 
-        m_pickedUp = true;
         m_alive = false;
         gameObject.SetActive(false);
     }

@@ -14,7 +14,6 @@ public class SentryGunFirstPerson : ItemEquippable
     public uint m_sentryIdToSpawn = 126u;
     public RaycastHit m_lastRayHit;
     public bool m_hasRayHit;
-    public int m_placedCount;
 
     public SentryGunFirstPerson() : base()
     {
@@ -47,7 +46,6 @@ public class SentryGunFirstPerson : ItemEquippable
             itemID_gearCRC = m_sentryIdToSpawn
         };
         ItemReplicationManager.SpawnItem(data, null, ItemMode.Instance, position, rotation, m_owner != null ? m_owner.CourseNode : null, m_owner);
-        m_placedCount++;
     }
 }
 
@@ -59,7 +57,6 @@ public class SentryGunInstance : ItemInstance
 {
     public PlayerAgent m_owner;
     public float m_ammo = 100f;
-    public float m_ammoMax = 100f;
     public float m_costOfBullet = 1f;
     public GameData.ArchetypeDataBlock m_archetypeData;
     public SentryGunInstance_Detection m_detection;

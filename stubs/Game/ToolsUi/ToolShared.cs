@@ -8,9 +8,6 @@ using UnityEngine;
 /// <summary>The ghost that shows where a tool would be placed.</summary>
 public class ToolPlacementIndicator : MonoBehaviour
 {
-    public bool m_visible;
-    public bool m_placementEnabled;
-
     public ToolPlacementIndicator() : base()
     {
     }
@@ -21,14 +18,12 @@ public class ToolPlacementIndicator : MonoBehaviour
 
     public void SetVisible(bool visible)
     {
-        m_visible = visible;
         gameObject.SetActive(visible);
     }
 
     /// <summary>Enabled means the spot is allowed (shown in the "can place" look).</summary>
     public void SetPlacementEnabled(bool enabled)
     {
-        m_placementEnabled = enabled;
     }
 }
 

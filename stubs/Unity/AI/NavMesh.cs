@@ -1,5 +1,4 @@
 // Stand-in for Unity: UnityEngine.AI (NavMesh queries find nothing; NavMeshObstacle keeps what is set).
-using System;
 using UnityEngine;
 
 namespace UnityEngine.AI
@@ -29,14 +28,6 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshObstacle : Behaviour
     {
-        public NavMeshObstacle()
-        {
-        }
-
-        public NavMeshObstacle(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
 
         public float radius { get; set; } = 0.5f;

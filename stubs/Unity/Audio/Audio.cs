@@ -15,14 +15,6 @@ namespace UnityEngine
     {
         private float[] m_data = new float[0];
 
-        public AudioClip()
-        {
-        }
-
-        public AudioClip(IntPtr pointer) : base(pointer)
-        {
-        }
-
         internal override void OnCloned()
         {
             base.OnCloned();
@@ -72,14 +64,6 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public AudioSource()
-        {
-        }
-
-        public AudioSource(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }

@@ -133,14 +133,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>(StringComparer.Ordinal);
 
-        public AssetBundle()
-        {
-        }
-
-        public AssetBundle(IntPtr pointer) : base(pointer)
-        {
-        }
-
         /// <summary>Null for a missing file. The stand-in can't read Unity's bundle format, so a bundle from a file holds no assets.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
@@ -176,14 +168,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font()
-        {
-        }
-
-        public Font(IntPtr pointer) : base(pointer)
-        {
-        }
-
         /// <summary>The family names the font was made from.</summary>
         internal Il2CppStringArray fontNames { get; set; }
 

@@ -7,23 +7,15 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        internal static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
 
-        /// <summary>The axis value the host set with StandIn.SetAxis, else 0.</summary>
+        /// <summary>The stand-in has no input axes: always 0.</summary>
         public static float GetAxisRaw(string axisName)
         {
-            return axisName != null && Axes.TryGetValue(axisName, out float v) ? v : 0f;
-        }
-
-        internal static void Reset()
-        {
-            Held.Clear();
-            Down.Clear();
-            Axes.Clear();
+            return 0f;
         }
     }
 
@@ -39,12 +31,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
 
         public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
-
-        internal static void Reset()
-        {
-            visible = true;
-            lockState = CursorLockMode.None;
-        }
     }
 
     public static class Screen

@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop. StandIn is a stand-in-only API (not part of Unity): the host program and the tests
-// drive frames, keys and a clean reset through it.
+// drive frames and keys through it.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -21,9 +21,6 @@ namespace UnityEngine
 
         /// <summary>Exceptions thrown by Unity messages (Awake, Update, ...) and coroutines; Unity logs them and goes on.</summary>
         public static IReadOnlyList<Exception> LoggedExceptions => s_exceptions;
-
-        /// <summary>Where the stand-in writes its own log lines (Unity's player log); the console by default.</summary>
-        public static Action<string> LogHandler { get; set; } = line => Console.Error.WriteLine(line);
 
         /// <summary>
         /// One frame: advances Time (time, deltaTime, unscaledTime, unscaledDeltaTime, frameCount) by deltaTime, applies pending key presses,
@@ -141,49 +138,10 @@ namespace UnityEngine
         /// <summary>What Application.systemLanguage reports (English unless set).</summary>
         public static SystemLanguage SystemLanguage { get; set; } = SystemLanguage.English;
 
-        /// <summary>Restarts UnityEngine.Random from the given seed (Reset seeds it with 12345).</summary>
+        /// <summary>Restarts UnityEngine.Random from the given seed.</summary>
         public static void SeedRandom(int seed)
         {
             Random.Seed(seed);
-        }
-
-        /// <summary>Sets what Input.GetAxisRaw(axisName) returns until changed or Reset.</summary>
-        public static void SetAxis(string axisName, float value)
-        {
-            Input.Axes[axisName] = value;
-        }
-
-        /// <summary>Destroys every GameObject (DontDestroyOnLoad ones too) and resets Time, Input, Cursor, Random, the system language and the exception log.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in GameObject.LiveObjects())
-            {
-                if (go.transform == null || go.transform.m_parent == null)
-                {
-                    Object.DestroyImmediate(go);
-                }
-            }
-            foreach (GameObject go in GameObject.LiveObjects())
-            {
-                Object.DestroyImmediate(go);
-            }
-            s_behaviours.Clear();
-            s_scheduledDestroys.Clear();
-            s_pendingDown.Clear();
-            s_pendingUp.Clear();
-            s_releaseAfterStep.Clear();
-            s_exceptions.Clear();
-            SystemLanguage = SystemLanguage.English;
-            Random.Seed(12345);
-            Time.Reset();
-            Input.Reset();
-            Cursor.Reset();
-        }
-
-        /// <summary>Every live GameObject (a copy of the list), for hosts and tests that look for what the plug-in made.</summary>
-        public static List<GameObject> AllGameObjects()
-        {
-            return GameObject.LiveObjects();
         }
 
         private static bool IsRunning(MonoBehaviour b)
@@ -267,12 +225,12 @@ namespace UnityEngine
         {
             s_exceptions.Add(e);
             string who = ReferenceEquals(context, null) ? "" : context.GetType().Name + ".";
-            LogHandler?.Invoke("[Unity] Exception in " + who + where + ": " + e);
+            Console.Error.WriteLine("[Unity] Exception in " + who + where + ": " + e);
         }
 
         internal static void LogError(string message)
         {
-            LogHandler?.Invoke("[Unity] " + message);
+            Console.Error.WriteLine("[Unity] " + message);
         }
     }
 }

@@ -8,14 +8,5 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-
-        internal static void Reset()
-        {
-            time = 0f;
-            deltaTime = 0f;
-            unscaledTime = 0f;
-            unscaledDeltaTime = 0f;
-            frameCount = 0;
-        }
     }
 }

@@ -86,10 +86,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStringArray(string[] arr) : base((string[])arr.Clone())
         {
         }
-
-        public static implicit operator Il2CppStringArray(string[] arr)
-        {
-            return arr == null ? null : new Il2CppStringArray(arr);
-        }
     }
 }

@@ -51,8 +51,6 @@ namespace Il2CppSystem
 
         public string FullName => m_type.FullName;
 
-        internal System.Type ManagedType => m_type;
-
         public override string ToString()
         {
             return m_type.FullName;
@@ -93,13 +91,6 @@ namespace Il2CppSystem
             if (left == null) return right;
             if (right == null) return left;
             return new Action<T>((System.Action<T>)System.Delegate.Combine(left.m_action, right.m_action));
-        }
-
-        public static Action<T> operator -(Action<T> left, Action<T> right)
-        {
-            if (left == null || right == null) return left;
-            System.Action<T> rest = (System.Action<T>)System.Delegate.Remove(left.m_action, right.m_action);
-            return rest == null ? null : new Action<T>(rest);
         }
     }
 }

@@ -35,11 +35,6 @@ namespace Il2CppSystem.Collections
                 return null;
             }
         }
-
-        public virtual void Reset()
-        {
-            m_inner?.Reset();
-        }
     }
 }
 
@@ -55,11 +50,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => m_items.Count;
 
-        public T this[int index]
-        {
-            get => m_items[index];
-            set => m_items[index] = value;
-        }
+        public T this[int index] => m_items[index];
 
         public void Add(T item)
         {

@@ -14,23 +14,11 @@ namespace UnityEngine
             m_extents = size * 0.5f;
         }
 
-        public Vector3 center
-        {
-            get => m_center;
-            set => m_center = value;
-        }
+        public Vector3 center => m_center;
 
-        public Vector3 size
-        {
-            get => m_extents * 2f;
-            set => m_extents = value * 0.5f;
-        }
+        public Vector3 size => m_extents * 2f;
 
-        public Vector3 extents
-        {
-            get => m_extents;
-            set => m_extents = value;
-        }
+        public Vector3 extents => m_extents;
 
         public Vector3 min => m_center - m_extents;
         public Vector3 max => m_center + m_extents;
@@ -135,11 +123,7 @@ namespace UnityEngine
             set => m_origin = value;
         }
 
-        public Vector3 direction
-        {
-            get => m_direction;
-            set => m_direction = value.normalized;
-        }
+        public Vector3 direction => m_direction;
 
         public Vector3 GetPoint(float distance) => m_origin + m_direction * distance;
 

@@ -42,13 +42,7 @@ namespace UnityEngine
             Vector3 c0 = q * new Vector3(s.x, 0f, 0f);
             Vector3 c1 = q * new Vector3(0f, s.y, 0f);
             Vector3 c2 = q * new Vector3(0f, 0f, s.z);
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = c0.x; m.m10 = c0.y; m.m20 = c0.z;
-            m.m01 = c1.x; m.m11 = c1.y; m.m21 = c1.z;
-            m.m02 = c2.x; m.m12 = c2.y; m.m22 = c2.z;
-            m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
-            m.m33 = 1f;
-            return m;
+            return FromColumns(c0, c1, c2, pos);
         }
 
         /// <summary>Inverse of a translation/rotation/scale matrix.</summary>
@@ -60,6 +54,12 @@ namespace UnityEngine
             Vector3 c1 = Vector3.Scale(inv, qi * new Vector3(0f, 1f, 0f));
             Vector3 c2 = Vector3.Scale(inv, qi * new Vector3(0f, 0f, 1f));
             Vector3 t = -Vector3.Scale(inv, qi * pos);
+            return FromColumns(c0, c1, c2, t);
+        }
+
+        /// <summary>The affine matrix with those three basis columns and that translation.</summary>
+        private static Matrix4x4 FromColumns(Vector3 c0, Vector3 c1, Vector3 c2, Vector3 t)
+        {
             Matrix4x4 m = new Matrix4x4();
             m.m00 = c0.x; m.m10 = c0.y; m.m20 = c0.z;
             m.m01 = c1.x; m.m11 = c1.y; m.m21 = c1.z;

@@ -40,8 +40,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject != null ? m_gameObject.GetComponent<T>() : default(T);
 
-        public Il2CppArrayBase<T> GetComponents<T>() => m_gameObject.GetComponents<T>();
-
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);

@@ -29,12 +29,6 @@ namespace UnityEngine
         {
         }
 
-        public GameObject(IntPtr pointer) : base(pointer)
-        {
-            name = "New Game Object";
-            Init(true);
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -190,6 +184,15 @@ namespace UnityEngine
             throw new MissingMethodException("No parameterless or (IntPtr) constructor on " + type.FullName);
         }
 
+        /// <summary>UI components (graphics, canvases) live on a RectTransform.</summary>
+        internal void EnsureRectTransform()
+        {
+            if (!(m_transform is RectTransform))
+            {
+                AddComponent<RectTransform>();
+            }
+        }
+
         internal void RemoveComponent(Component c)
         {
             ComponentList.Remove(c);
@@ -205,13 +208,6 @@ namespace UnityEngine
                 }
             }
             return default(T);
-        }
-
-        public Il2CppArrayBase<T> GetComponents<T>()
-        {
-            List<T> list = new List<T>();
-            CollectComponents(list);
-            return new Il2CppArrayBase<T>(list.ToArray());
         }
 
         private void CollectComponents<T>(List<T> into)

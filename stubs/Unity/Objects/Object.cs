@@ -101,11 +101,6 @@ namespace UnityEngine
             return !(x == y);
         }
 
-        public static implicit operator bool(Object exists)
-        {
-            return !IsNull(exists);
-        }
-
         // ---- Destroy ----
 
         public static void Destroy(Object obj)

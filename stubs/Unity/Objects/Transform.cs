@@ -18,14 +18,6 @@ namespace UnityEngine
         private Quaternion m_localRotation = Quaternion.identity;
         private Vector3 m_localScale = Vector3.one;
 
-        public Transform()
-        {
-        }
-
-        public Transform(IntPtr pointer) : base(pointer)
-        {
-        }
-
         /// <summary>Used when a RectTransform replaces the plain Transform of a GameObject.</summary>
         internal void TakeOver(Transform old)
         {
@@ -106,12 +98,15 @@ namespace UnityEngine
                 position = worldPos;
                 rotation = worldRot;
                 Vector3 ps = m_parent != null ? m_parent.lossyScale : Vector3.one;
-                m_localScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
+                m_localScale = Div(worldScale, ps);
             }
             m_gameObject?.RefreshHierarchyState();
         }
 
         private static float Div(float a, float b) => Math.Abs(b) < 1E-12f ? a : a / b;
+
+        /// <summary>Component-wise a / b, leaving a component as it is where b's is zero.</summary>
+        private static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
 
         public bool IsChildOf(Transform parent)
         {
@@ -262,8 +257,7 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 inParent = m_parent == null ? p : m_parent.InverseTransformPoint(p);
-            Vector3 unrotated = Quaternion.Inverse(m_localRotation) * (inParent - m_localPosition);
-            return new Vector3(Div(unrotated.x, m_localScale.x), Div(unrotated.y, m_localScale.y), Div(unrotated.z, m_localScale.z));
+            return Div(Quaternion.Inverse(m_localRotation) * (inParent - m_localPosition), m_localScale);
         }
 
         public Vector3 TransformVector(Vector3 v)
@@ -275,8 +269,7 @@ namespace UnityEngine
         public Vector3 InverseTransformVector(Vector3 v)
         {
             Vector3 inParent = m_parent == null ? v : m_parent.InverseTransformVector(v);
-            Vector3 unrotated = Quaternion.Inverse(m_localRotation) * inParent;
-            return new Vector3(Div(unrotated.x, m_localScale.x), Div(unrotated.y, m_localScale.y), Div(unrotated.z, m_localScale.z));
+            return Div(Quaternion.Inverse(m_localRotation) * inParent, m_localScale);
         }
 
         public Matrix4x4 localToWorldMatrix
@@ -306,14 +299,6 @@ namespace UnityEngine
             Vertical = 1
         }
 
-        public RectTransform()
-        {
-        }
-
-        public RectTransform(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; } = Vector2.zero;
@@ -322,23 +307,23 @@ namespace UnityEngine
 
         public Vector2 offsetMin
         {
-            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            get => anchoredPosition - sizeDelta * pivot;
             set
             {
                 Vector2 delta = value - offsetMin;
                 sizeDelta -= delta;
-                anchoredPosition += Vector2.Scale(delta, Vector2.one - pivot);
+                anchoredPosition += delta * (Vector2.one - pivot);
             }
         }
 
         public Vector2 offsetMax
         {
-            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            get => anchoredPosition + sizeDelta * (Vector2.one - pivot);
             set
             {
                 Vector2 delta = value - offsetMax;
                 sizeDelta += delta;
-                anchoredPosition += Vector2.Scale(delta, pivot);
+                anchoredPosition += delta * pivot;
             }
         }
 
@@ -346,7 +331,14 @@ namespace UnityEngine
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             Vector2 s = sizeDelta;
-            s[(int)axis] = size;
+            if (axis == Axis.Horizontal)
+            {
+                s.x = size;
+            }
+            else
+            {
+                s.y = size;
+            }
             sizeDelta = s;
         }
     }

@@ -5,14 +5,6 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        public Collider()
-        {
-        }
-
-        public Collider(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public bool enabled { get; set; } = true;
 
         public bool isTrigger { get; set; }
@@ -53,14 +45,6 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public SphereCollider()
-        {
-        }
-
-        public SphereCollider(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public float radius { get; set; } = 0.5f;
 
         public Vector3 center { get; set; } = Vector3.zero;
@@ -83,14 +67,6 @@ namespace UnityEngine
 
     public class Collider2D : Behaviour
     {
-        public Collider2D()
-        {
-        }
-
-        public Collider2D(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public bool isTrigger { get; set; }
 
         public Vector2 offset { get; set; } = Vector2.zero;
@@ -98,14 +74,6 @@ namespace UnityEngine
 
     public class BoxCollider2D : Collider2D
     {
-        public BoxCollider2D()
-        {
-        }
-
-        public BoxCollider2D(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public Vector2 size { get; set; } = Vector2.one;
     }
 }

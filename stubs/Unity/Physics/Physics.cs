@@ -28,17 +28,9 @@ namespace UnityEngine
 
         public Collider collider => m_collider;
 
-        public Vector3 point
-        {
-            get => m_point;
-            set => m_point = value;
-        }
+        public Vector3 point => m_point;
 
-        public Vector3 normal
-        {
-            get => m_normal;
-            set => m_normal = value;
-        }
+        public Vector3 normal => m_normal;
 
         public float distance
         {
@@ -68,18 +60,6 @@ namespace UnityEngine
             { "PlayerSynced", 14 },
             { "PlayerMover", 15 }
         };
-
-        private int m_mask;
-
-        public int value
-        {
-            get => m_mask;
-            set => m_mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_mask;
-
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_mask = intVal };
 
         /// <summary>The layer index for a name, or -1 for a layer the project doesn't have.</summary>
         public static int NameToLayer(string layerName)
@@ -116,9 +96,8 @@ namespace UnityEngine
     {
         public const int AllLayers = -1;
         public const int DefaultRaycastLayers = -5;
-        public const int IgnoreRaycastLayer = 4;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
 
         public static List<Collider> Surfaces { get; } = new List<Collider>();
 
@@ -159,12 +138,7 @@ namespace UnityEngine
             bool found = false;
             foreach (Collider surface in Surfaces)
             {
-                if (surface == null || !surface.gameObject.activeInHierarchy || (layerMask & (1 << surface.gameObject.layer)) == 0)
-                {
-                    continue;
-                }
-
-                if (surface.Raycast(ray, out RaycastHit hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
+                if (Queried(surface, layerMask) && surface.Raycast(ray, out RaycastHit hit, maxDistance) && (!found || hit.distance < hitInfo.distance))
                 {
                     hitInfo = hit;
                     found = true;

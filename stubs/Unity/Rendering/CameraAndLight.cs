@@ -20,17 +20,9 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public Camera()
-        {
-        }
+        internal float fieldOfView { get; } = 60f;
 
-        public Camera(IntPtr pointer) : base(pointer)
-        {
-        }
-
-        internal float fieldOfView { get; set; } = 60f;
-
-        public float nearClipPlane { get; set; } = 0.3f;
+        public float nearClipPlane { get; } = 0.3f;
 
         /// <summary>The first enabled camera on an active GameObject tagged "MainCamera", else null.</summary>
         public static Camera main
@@ -80,14 +72,6 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        public Light()
-        {
-        }
-
-        public Light(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public LightType type { get; set; } = LightType.Point;
 
         public Color color { get; set; } = Color.white;

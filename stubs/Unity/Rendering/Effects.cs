@@ -14,14 +14,6 @@ namespace UnityEngine
     {
         private Color m_startColor = Color.white;
 
-        public ParticleSystem()
-        {
-        }
-
-        public ParticleSystem(IntPtr pointer) : base(pointer)
-        {
-        }
-
         /// <summary>The main module; like Unity's, it writes through to this particle system.</summary>
         public MainModule main => new MainModule(this);
 
@@ -94,14 +86,6 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        public Animator()
-        {
-        }
-
-        public Animator(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public float speed { get; set; } = 1f;
     }
 
@@ -132,14 +116,6 @@ namespace UnityEngine
     {
         internal readonly List<KeyValuePair<string, AnimationCurve>> Curves = new List<KeyValuePair<string, AnimationCurve>>();
 
-        public AnimationClip()
-        {
-        }
-
-        public AnimationClip(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public bool legacy { get; set; }
 
         public void SetCurve(string relativePath, Il2CppSystem.Type type, string propertyName, AnimationCurve curve)
@@ -151,14 +127,6 @@ namespace UnityEngine
     public sealed class Animation : Behaviour
     {
         private readonly Dictionary<string, AnimationClip> m_clips = new Dictionary<string, AnimationClip>();
-
-        public Animation()
-        {
-        }
-
-        public Animation(IntPtr pointer) : base(pointer)
-        {
-        }
 
         public void AddClip(AnimationClip clip, string newName)
         {

@@ -38,14 +38,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> s_propertyIds = new Dictionary<string, int>();
 
-        public Shader()
-        {
-        }
-
-        public Shader(IntPtr pointer) : base(pointer)
-        {
-        }
-
         /// <summary>A shader object with that name (the stand-in has every shader).</summary>
         public static Shader Find(string name)
         {
@@ -118,10 +110,6 @@ namespace UnityEngine
                 m_properties = source.m_properties.Copy();
                 m_keywords = new HashSet<string>(source.m_keywords);
             }
-        }
-
-        public Material(IntPtr pointer) : base(pointer)
-        {
         }
 
         internal override void OnCloned()
@@ -215,23 +203,10 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => Properties.Set(nameID, value);
         public void SetColor(string name, Color value) => Properties.Set(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Properties.Set(nameID, value);
-
-        public float GetFloat(string name) => Properties.Get<float>(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Properties.Get<float>(nameID);
-        public Color GetColor(string name) => Properties.Get<Color>(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => Properties.Get<Color>(nameID);
     }
 
     public class Texture : Object
     {
-        public Texture()
-        {
-        }
-
-        public Texture(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public int width { get; internal set; }
 
         public int height { get; internal set; }
@@ -256,12 +231,6 @@ namespace UnityEngine
             this.height = height;
             isReadable = true;
             m_pixels = new Color[Math.Max(0, width * height)];
-        }
-
-        public Texture2D(IntPtr pointer) : base(pointer)
-        {
-            isReadable = true;
-            m_pixels = new Color[0];
         }
 
         internal override void OnCloned()
@@ -377,14 +346,6 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Sprite()
-        {
-        }
-
-        public Sprite(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public Texture2D texture { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)

@@ -23,14 +23,6 @@ namespace UnityEngine
     {
         private Material[] m_materials = new Material[0];
 
-        public Renderer()
-        {
-        }
-
-        public Renderer(IntPtr pointer) : base(pointer)
-        {
-        }
-
         internal override void OnCloned()
         {
             base.OnCloned();
@@ -107,11 +99,6 @@ namespace UnityEngine
                 MakeMaterialsOwn();
                 return sharedMaterials;
             }
-            set
-            {
-                sharedMaterials = value;
-                m_ownMaterials = true;
-            }
         }
 
         private bool m_ownMaterials;
@@ -154,40 +141,15 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public MeshRenderer()
-        {
-        }
-
-        public MeshRenderer(IntPtr pointer) : base(pointer)
-        {
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public SkinnedMeshRenderer()
-        {
-        }
-
-        public SkinnedMeshRenderer(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public bool updateWhenOffscreen { get; set; }
     }
 
     public class SpriteRenderer : Renderer
     {
-        public SpriteRenderer()
-        {
-        }
-
-        public SpriteRenderer(IntPtr pointer) : base(pointer)
-        {
-        }
-
-        public Sprite sprite { get; set; }
-
         public Color color { get; set; } = Color.white;
 
         public Vector2 size { get; set; } = Vector2.one;
@@ -196,14 +158,6 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         private Vector3[] m_positions = new Vector3[0];
-
-        public LineRenderer()
-        {
-        }
-
-        public LineRenderer(IntPtr pointer) : base(pointer)
-        {
-        }
 
         internal override void OnCloned()
         {
@@ -247,14 +201,6 @@ namespace UnityEngine
 
     public class TrailRenderer : Renderer
     {
-        public TrailRenderer()
-        {
-        }
-
-        public TrailRenderer(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public float time { get; set; } = 5f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
@@ -269,14 +215,6 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        public MeshFilter()
-        {
-        }
-
-        public MeshFilter(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public Mesh sharedMesh { get; set; }
 
         /// <summary>Like Unity, the first read gives this filter its own copy of the shared mesh.</summary>
@@ -295,11 +233,6 @@ namespace UnityEngine
                 }
                 return sharedMesh;
             }
-            set
-            {
-                sharedMesh = value;
-                m_ownMesh = true;
-            }
         }
 
         private bool m_ownMesh;
@@ -312,14 +245,6 @@ namespace UnityEngine
         private Vector2[] m_uv = new Vector2[0];
         private Color[] m_colors = new Color[0];
         private Vector3[] m_normals = new Vector3[0];
-
-        public Mesh()
-        {
-        }
-
-        public Mesh(IntPtr pointer) : base(pointer)
-        {
-        }
 
         internal override void OnCloned()
         {

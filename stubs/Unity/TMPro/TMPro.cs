@@ -37,26 +37,11 @@ namespace TMPro
 
     public class TMP_FontAsset : UnityEngine.Object
     {
-        public TMP_FontAsset()
-        {
-        }
-
-        public TMP_FontAsset(IntPtr pointer) : base(pointer)
-        {
-        }
     }
 
-    public class TMP_Text : MaskableGraphic
+    public class TMP_Text : Graphic
     {
         private string m_text = "";
-
-        public TMP_Text()
-        {
-        }
-
-        public TMP_Text(IntPtr pointer) : base(pointer)
-        {
-        }
 
         public string text
         {
@@ -101,23 +86,9 @@ namespace TMPro
 
     public class TextMeshPro : TMP_Text
     {
-        public TextMeshPro()
-        {
-        }
-
-        public TextMeshPro(IntPtr pointer) : base(pointer)
-        {
-        }
     }
 
     public class TextMeshProUGUI : TMP_Text
     {
-        public TextMeshProUGUI()
-        {
-        }
-
-        public TextMeshProUGUI(IntPtr pointer) : base(pointer)
-        {
-        }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Unity: Canvas, CanvasGroup, RectTransformUtility and the text enums of the UnityEngine namespace (nothing is drawn).
-using System;
 
 namespace UnityEngine
 {
@@ -45,40 +44,21 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public Canvas()
-        {
-        }
-
-        public Canvas(IntPtr pointer) : base(pointer)
-        {
-        }
-
         internal override void OnAdded()
         {
             base.OnAdded();
-            if (!(gameObject.transform is RectTransform))
-            {
-                gameObject.AddComponent<RectTransform>();
-            }
+            gameObject.EnsureRectTransform();
         }
 
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
 
         public int sortingOrder { get; set; }
 
-        public Camera worldCamera { get; set; }
+        public Camera worldCamera { get; }
     }
 
     public sealed class CanvasGroup : Behaviour
     {
-        public CanvasGroup()
-        {
-        }
-
-        public CanvasGroup(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public float alpha { get; set; } = 1f;
 
         public bool interactable { get; set; } = true;

@@ -1,27 +1,14 @@
 // Stand-in for Unity UI (UnityEngine.UI): Graphic, Image, RawImage, Text, Button, layout and effect components (they keep what is set; nothing is drawn).
-using System;
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
     {
-        public Graphic()
-        {
-        }
-
-        public Graphic(IntPtr pointer) : base(pointer)
-        {
-        }
-
         internal override void OnAdded()
         {
             base.OnAdded();
-            // UI graphics live on a RectTransform.
-            if (!(gameObject.transform is RectTransform))
-            {
-                gameObject.AddComponent<RectTransform>();
-            }
+            gameObject.EnsureRectTransform();
         }
 
         public virtual Color color { get; set; } = Color.white;
@@ -33,18 +20,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class MaskableGraphic : Graphic
-    {
-        public MaskableGraphic()
-        {
-        }
-
-        public MaskableGraphic(IntPtr pointer) : base(pointer)
-        {
-        }
-    }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public enum Type
         {
@@ -67,14 +43,6 @@ namespace UnityEngine.UI
         {
             Left = 0,
             Right = 1
-        }
-
-        public Image()
-        {
-        }
-
-        public Image(IntPtr pointer) : base(pointer)
-        {
         }
 
         public Sprite sprite { get; set; }
@@ -100,31 +68,15 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
-        public RawImage()
-        {
-        }
-
-        public RawImage(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public Texture texture { get; set; }
 
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
-        public Text()
-        {
-        }
-
-        public Text(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public string text
         {
             get => m_text;
@@ -156,57 +108,18 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
     }
 
-    public class Selectable : MonoBehaviour
+    public class Button : MonoBehaviour
     {
-        public Selectable()
-        {
-        }
-
-        public Selectable(IntPtr pointer) : base(pointer)
-        {
-        }
-    }
-
-    public class Button : Selectable
-    {
-        public class ButtonClickedEvent : UnityEvent
-        {
-        }
-
-        public Button()
-        {
-        }
-
-        public Button(IntPtr pointer) : base(pointer)
-        {
-        }
-
-        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+        public UnityEvent onClick { get; } = new UnityEvent();
     }
 
     public class LayoutElement : MonoBehaviour
     {
-        public LayoutElement()
-        {
-        }
-
-        public LayoutElement(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public bool ignoreLayout { get; set; }
     }
 
     public class Shadow : MonoBehaviour
     {
-        public Shadow()
-        {
-        }
-
-        public Shadow(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
 
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
@@ -214,13 +127,6 @@ namespace UnityEngine.UI
 
     public class Outline : Shadow
     {
-        public Outline()
-        {
-        }
-
-        public Outline(IntPtr pointer) : base(pointer)
-        {
-        }
     }
 
     public class CanvasScaler : MonoBehaviour
@@ -232,14 +138,6 @@ namespace UnityEngine.UI
             ConstantPhysicalSize = 2
         }
 
-        public CanvasScaler()
-        {
-        }
-
-        public CanvasScaler(IntPtr pointer) : base(pointer)
-        {
-        }
-
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
 
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -249,12 +147,5 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : MonoBehaviour
     {
-        public GraphicRaycaster()
-        {
-        }
-
-        public GraphicRaycaster(IntPtr pointer) : base(pointer)
-        {
-        }
     }
 }
