@@ -33,6 +33,7 @@ namespace QualeTra.Tests
         [InlineData("EscapePlan", "ESCAPE PLAN", "EscapePlanTrigger")]
         [InlineData("SilentInfiltration", "SILENT INFILTRATION", "SilentInfiltrationTrigger")]
         [InlineData("DimensionalAnchor", "DIMENSIONAL ANCHOR", "DimensionalAnchorReturn")]
+        [InlineData("SiphonBlackHole", "SIPHON BLACK HOLE", "SiphonBlackHolePlace")]
         [InlineData("ForbiddenAgitation", "FORBIDDEN AGITATION", "ForbiddenAgitationTrigger")]
         [InlineData("Soulfire", "SOULFIRE", "SoulfireTrigger")]
         [InlineData("OrbitalLaser", "ORBITAL LASER", "OrbitalLaserTrigger")]
@@ -56,6 +57,18 @@ namespace QualeTra.Tests
                 CardPlay.Pick(effect);
                 game.Frames(5);
                 NetworkAPI.SentPackets.Clear();
+                if (effect == "SiphonBlackHole")
+                {
+                    // The hole needs a floor under the aim point, and the pull sees the enemy ahead by its limb.
+                    var floor = new GameObject("Floor");
+                    floor.transform.localScale = new Vector3(60f, 0.1f, 60f);
+                    Physics.Surfaces.Add(floor.AddComponent<Collider>());
+                    var limb = new GameObject("Body");
+                    limb.transform.SetParent(ahead.transform, false);
+                    limb.AddComponent<Dam_EnemyDamageLimb>();
+                    Physics.Surfaces.Add(limb.AddComponent<SphereCollider>());
+                }
+
                 game.Press(KeyCode.G);
 
                 switch (effect)
@@ -97,6 +110,12 @@ namespace QualeTra.Tests
                         player.transform.position = new Vector3(12f, 0f, 3f);
                         game.Press(KeyCode.G);
                         Assert.Equal(Vector3.zero, player.Position);
+                        break;
+                    case "SiphonBlackHole":
+                        // Placed 20 m ahead on the floor, it pulls the enemy 14 m ahead toward it.
+                        game.Frames(30);
+                        Assert.True(ahead.Position.z > 15f);
+                        Assert.Contains("SiphonBlackHoleConfig", SentEvents());
                         break;
                     case "ForbiddenAgitation":
                         // Tentacles lash out and the gun is held; they find no enemy the physics can't see.

@@ -1,7 +1,8 @@
-// Stand-in for Unity: Application, SystemLanguage, Random, Resources, AssetBundle and Font.
+// Stand-in for Unity: Application, SystemLanguage, Random, Resources, AssetBundle (placeholder bundles only) and Font.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -133,14 +134,50 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>(StringComparer.Ordinal);
 
-        /// <summary>Null for a missing file. The stand-in can't read Unity's bundle format, so a bundle from a file holds no assets.</summary>
+        /// <summary>
+        /// Null for a missing file. The stand-in can't read Unity's bundle format: it reads a placeholder bundle,
+        /// JSON naming each asset's blank object tree ({"assets": {path: {"components": [...], "children": {name: ...}}}}),
+        /// and any other file gives a bundle with no assets.
+        /// </summary>
         public static AssetBundle LoadFromFile(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 return null;
             }
-            return new AssetBundle { name = Path.GetFileName(path) };
+            var bundle = new AssetBundle { name = Path.GetFileName(path) };
+            try
+            {
+                using JsonDocument placeholder = JsonDocument.Parse(File.ReadAllText(path));
+                foreach (JsonProperty asset in placeholder.RootElement.GetProperty("assets").EnumerateObject())
+                {
+                    bundle.m_assets[asset.Name] = BuildBlank(Path.GetFileNameWithoutExtension(asset.Name), asset.Value);
+                }
+            }
+            catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is InvalidOperationException)
+            {
+            }
+            return bundle;
+        }
+
+        private static GameObject BuildBlank(string name, JsonElement shape)
+        {
+            var gameObject = new GameObject(name);
+            if (shape.TryGetProperty("components", out JsonElement components))
+            {
+                foreach (JsonElement component in components.EnumerateArray())
+                {
+                    gameObject.AddComponent(typeof(GameObject).Assembly.GetType("UnityEngine." + component.GetString(), true));
+                }
+            }
+            if (shape.TryGetProperty("children", out JsonElement children))
+            {
+                foreach (JsonProperty child in children.EnumerateObject())
+                {
+                    BuildBlank(child.Name, child.Value).transform.SetParent(gameObject.transform, false);
+                }
+            }
+            return gameObject;
         }
 
         public Object LoadAsset(string name)
