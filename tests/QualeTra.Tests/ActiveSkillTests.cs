@@ -8,7 +8,6 @@ using Enemies;
 using GTFO.API;
 using Gear;
 using Player;
-using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Runtime;
 using QualeTra.UI;

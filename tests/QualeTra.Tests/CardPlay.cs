@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Reflection;
 using Enemies;
@@ -11,7 +10,6 @@ using QualeTra.Data;
 using QualeTra.Host;
 using QualeTra.Runtime;
 using UnityEngine;
-using Xunit;
 
 namespace QualeTra.Tests
 {

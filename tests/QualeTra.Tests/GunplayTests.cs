@@ -1,11 +1,7 @@
-using System;
 using System.Linq;
-using System.Reflection;
 using Enemies;
-using GameData;
 using Gear;
 using Player;
-using QualeTra.Core;
 using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Host;
