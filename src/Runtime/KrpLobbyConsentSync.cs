@@ -193,10 +193,9 @@ namespace QualeTra.Runtime
                 }
                 ulong lookup = DeserializeHello(Encoding.UTF8.GetString(bytes ?? Array.Empty<byte>()));
                 // The network sender id is preferred over the lookup in the payload, and the
-                // payload lookup is used only when the sender id is zero. A hello of another
-                // protocol version reads as 0 and is ignored, so that peer never counts as present.
+                // payload lookup is used only when the sender id is zero.
                 ulong effectiveLookup = sender != 0UL ? sender : lookup;
-                if (lookup == 0UL)
+                if (effectiveLookup == 0UL)
                 {
                     return;
                 }
@@ -447,7 +446,7 @@ namespace QualeTra.Runtime
         private static ulong DeserializeHello(string json)
         {
             // A payload that fails to parse or carries a different protocol version yields 0, and
-            // the receiver then ignores it.
+            // the receiver then ignores it unless a sender id is present.
             if (string.IsNullOrWhiteSpace(json) || !(SimpleJson.Parse(json) is Dictionary<string, object> root) || GetInt(root, "ProtocolVersion") != ProtocolVersion)
             {
                 return 0UL;

@@ -393,7 +393,10 @@ namespace QualeTra.Runtime
                 RogueModifierKind.MovementSpeed,
                 $"card:EscapePlan:{playerId}:",
                 now) ?? 0f;
-            return 0f + stressResponsePercent + fieldMedicPercent + escapePlanPercent +
+            float emergencyEvasionPercent = PlayerBuffRuntime.EmergencyEvasionActiveUntil.TryGetValue(playerId, out float evasionUntil) && now < evasionUntil
+                ? EmergencyEvasionMovePercent
+                : 0f;
+            return 0f + stressResponsePercent + fieldMedicPercent + escapePlanPercent + emergencyEvasionPercent +
                 SecondWaveCardRuntime.GetMoveSpeedPercent(playerId, now) +
                 ThirdWaveCardRuntime.GetPlayerMoveSpeedPercent(playerId, now);
         }

@@ -293,7 +293,8 @@ public static partial class RogueGameplayRuntime
         if (now >= _nextPlayerRuntimeModifierAt)
         {
             ApplyPlayerRuntimeModifiers(now);
-            bool hasTransientMoveSpeedWork = SecondWaveCardRuntime.HasTransientMoveSpeedWork(now) || RogueEscapePlanRuntime.HasAnyActiveMoveSpeed(now);
+            bool hasTransientMoveSpeedWork = SecondWaveCardRuntime.HasTransientMoveSpeedWork(now) || RogueEscapePlanRuntime.HasAnyActiveMoveSpeed(now)
+                || System.Linq.Enumerable.Any(PlayerBuffRuntime.EmergencyEvasionActiveUntil.Values, until => now <= until);
             // Polls every 0.1 s while a temporary move speed effect is running so it ends on time,
             // otherwise every 3 s.
             _nextPlayerRuntimeModifierAt = now + (hasTransientMoveSpeedWork ? 0.1f : 3f);

@@ -523,6 +523,7 @@ namespace QualeTra.Runtime
             // when some source could give a non-zero percent.
             if (!StressResponseActive
                 && !FieldMedicActive
+                && !EmergencyEvasionActive
                 && !QualeTra.Runtime.ActiveSkills.RogueEscapePlanRuntime.HasAnyActiveMoveSpeed(now)
                 && !QualeTra.Runtime.ActiveSkills.RogueSilentInfiltrationRuntime.HasAnySkill
                 && !ThirdWaveCardRuntime.HasCorruptionEffects

@@ -57,7 +57,7 @@ public static class RogueProfessionNetworkSync
             // receives its own event.
             if (RogueEventSync.IsHostAuthority())
             {
-                RogueProfessionRuntime.SetForPlayer(lookup, RogueProfessionRuntime.LocalProfession);
+                RogueProfessionRuntime.SetForPlayer(ToPlayerId(lookup), RogueProfessionRuntime.LocalProfession);
                 NetworkAPI.InvokeFreeSizedEvent(
                     EventName,
                     payload,
@@ -116,16 +116,16 @@ public static class RogueProfessionNetworkSync
             var root = SimpleJson.Parse(Encoding.UTF8.GetString(bytes ?? Array.Empty<byte>())) as Dictionary<string, object>;
             if (root == null || GetInt(root, "ProtocolVersion") != ProtocolVersion)
                 return;
-            // A nonzero sender always wins over the PlayerLookup field, so a peer can only set its
-            // own profession; the field is used only when the sender id is zero.
-            var lookup = sender != 0 ? sender : GetUlong(root, "PlayerLookup");
+            // On the host a nonzero sender wins over the PlayerLookup field, so a peer can only set
+            // its own profession; a client reads the field, since the host passes on every pick.
+            var lookup = sender != 0 && RogueEventSync.IsHostAuthority() ? sender : GetUlong(root, "PlayerLookup");
             var profession = (RogueProfessionId)GetInt(root, "Profession");
             // Undefined enum values are dropped, so a newer peer sending an unknown profession
             // cannot corrupt the table.
             if (lookup == 0 || profession == RogueProfessionId.None || !Enum.IsDefined(typeof(RogueProfessionId), profession))
                 return;
 
-            RogueProfessionRuntime.SetForPlayer(lookup, profession);
+            RogueProfessionRuntime.SetForPlayer(ToPlayerId(lookup), profession);
             // The host echoes each accepted selection to every peer, so clients learn each other's
             // choices only through the host.
             if (RogueEventSync.IsHostAuthority())
@@ -141,6 +141,20 @@ public static class RogueProfessionNetworkSync
         {
             RogueLogger.Warning($"[Profession] Failed to receive profession selection: {ex.Message}");
         }
+    }
+
+    // Professions are kept under the runtime's player id (slot + 1), so a network lookup is
+    // mapped through that player's agent; without an agent yet, the next resend tries again.
+    private static ulong ToPlayerId(ulong lookup)
+    {
+        for (int i = 0; i < Player.PlayerManager.PlayerAgentsInLevel.Count; i++)
+        {
+            var player = Player.PlayerManager.PlayerAgentsInLevel[i];
+            if (player != null && RogueEventSync.GetLookup(player.Owner) == lookup)
+                return RogueGameplayRuntime.GetPlayerId(player);
+        }
+
+        return 0;
     }
 
     private static string Serialize(ulong lookup, RogueProfessionId profession)

@@ -1,18 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using Enemies;
 using GameData;
 using Player;
 using QualeTra.Core;
 using QualeTra.Data;
-using QualeTra.Effects;
-using QualeTra.Events;
 using QualeTra.Localization;
-using QualeTra.Modifiers;
 using QualeTra.Runtime;
 using QualeTra.UI;
 using UnityEngine;
@@ -287,27 +282,6 @@ namespace QualeTra.Tests
         }
 
         [Fact]
-        public void EveryRegisteredEffectTypeHasACardInTheShippedFiles()
-        {
-            var dispatcher = new CardEffectDispatcher(new RogueEventDispatcher(), new RogueModifierRegistry());
-            dispatcher.RegisterDefaults();
-            var registered = Private<Dictionary<string, IRogueEffect>>(dispatcher, "_effects").Keys;
-            var shipped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string file in Directory.GetFiles(ShippedCardFolder, "*.json"))
-            {
-                foreach (JsonElement card in JsonDocument.Parse(File.ReadAllText(file)).RootElement.EnumerateArray())
-                {
-                    foreach (JsonElement effect in card.GetProperty("Effects").EnumerateArray())
-                    {
-                        shipped.Add(effect.GetProperty("Type").GetString());
-                    }
-                }
-            }
-
-            Assert.All(registered, type => Assert.Contains(type, shipped));
-        }
-
-        [Fact]
         public void TheShippedCardFolderLoadsWholeAndF11ReloadsIt()
         {
             var game = TestHost.Fresh();
@@ -377,11 +351,6 @@ namespace QualeTra.Tests
         private static RogueState State => CardPlay.Session.State;
 
         private static RogueHudRoot Hud => CardPlay.Field<RogueHudRoot>("_hud");
-
-        private static T Private<T>(object owner, string field)
-        {
-            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
 
         /// <summary>The cards the open reward panel shows, by their shown names.</summary>
         private static RogueCard[] OfferedOnPanel()

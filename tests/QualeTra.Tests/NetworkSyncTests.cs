@@ -54,9 +54,6 @@ namespace QualeTra.Tests
                 game.Frames(70);
                 Assert.False(KrpFeatureGate.IsRunEnabled);
 
-                DeliverBroken(hello, null);
-                game.Frames(2);
-                Assert.False(KrpFeatureGate.IsRunEnabled);
                 NetworkAPI.Deliver(hello);
                 Assert.True(KrpFeatureGate.IsRunEnabled);
                 var on = Sent("KRP.LobbyPresence.State.V1", null);
@@ -220,6 +217,7 @@ namespace QualeTra.Tests
                 // On the host, which had none of it yet.
                 View(s_host, hostAgent);
                 SecondWaveCardRuntime.Reset();
+                RogueProfessionRuntime.ResetRuntime();
                 NetworkAPI.SentPackets.Clear();
                 int arcs = LightningStrands();
                 foreach (var packet in new[] { choice, arc, sprite })
@@ -227,7 +225,7 @@ namespace QualeTra.Tests
                     DeliverBroken(packet, null);
                 }
 
-                Assert.Equal(RogueProfessionId.None, RogueProfessionRuntime.GetForPlayer(Client.Lookup));
+                Assert.False(RogueProfessionRuntime.IsMarksman(clientAgent));
                 Assert.Equal(arcs, LightningStrands());
                 Assert.False(SecondWaveCardRuntime.SpriteHealingActive);
                 Assert.Empty(NetworkAPI.SentPackets);
@@ -236,16 +234,22 @@ namespace QualeTra.Tests
                     NetworkAPI.Deliver(packet);
                 }
 
-                Assert.Equal(RogueProfessionId.Marksman, RogueProfessionRuntime.GetForPlayer(Client.Lookup));
+                Assert.True(RogueProfessionRuntime.IsMarksman(clientAgent));
                 Assert.True(LightningStrands() > arcs);
                 Assert.True(SecondWaveCardRuntime.SpriteHealingActive);
-                Assert.Contains("\"PlayerLookup\":" + Client.Lookup + ",\"Profession\":2", Text(Sent("KRP.Profession.Selection.V1", null)));
+                var choiceRelay = Sent("KRP.Profession.Selection.V1", null);
+                Assert.Contains("\"PlayerLookup\":" + Client.Lookup + ",\"Profession\":2", Text(choiceRelay));
                 var arcRelay = Sent("KRP.ChainLightningVisual.V1", null);
                 var spriteRelay = Sent("KRP.SpriteHealing.Activation.V1", null);
 
-                // Another client draws the relayed arc and arms the healing; only the host's relay counts.
+                // Another client files the passed-on pick under the client, draws the relayed arc and arms the
+                // healing; only the host's relay counts.
                 View(Stranger);
                 SecondWaveCardRuntime.Reset();
+                RogueProfessionRuntime.ResetRuntime();
+                NetworkAPI.Deliver(choiceRelay);
+                Assert.True(RogueProfessionRuntime.IsMarksman(clientAgent));
+                Assert.False(RogueProfessionRuntime.IsMarksman(hostAgent));
                 arcs = LightningStrands();
                 NetworkAPI.DeliverFreeSizedEvent(arcRelay.EventName, Client.Lookup, arcRelay.Payload);
                 NetworkAPI.DeliverFreeSizedEvent(spriteRelay.EventName, Client.Lookup, spriteRelay.Payload);

@@ -128,6 +128,10 @@ namespace QualeTra.Tests
                 player.Damage.SendSetHealth(100f);
                 Hit(player, 60f);
                 Assert.Equal(65f, player.Damage.Health, 2);
+                game.Frames(30); // then moves 50% faster for 5 s
+                Assert.Equal(1.5f, ModifierAPI.MoveSpeedAPI.Multiplier, 3);
+                game.Frames(280);
+                Assert.Equal(1f, ModifierAPI.MoveSpeedAPI.Multiplier, 3);
             });
 
             InLevel((game, player) =>
