@@ -297,7 +297,7 @@ namespace QualeTra.Tests
         [InlineData("corruption_toxic_mutation", 0.05f, 0f)]
         [InlineData("corruption_sluggish_nerves", 2f, 4f)]
         [InlineData("corruption_malicious_fermentation", 1f, 0f)]
-        [InlineData("corruption_toxic_projection", 1f, 0f)]
+        [InlineData("corruption_toxic_projection", 0.1f, 0f)] // 0.05 a second: at the hit and a second later
         [InlineData("corruption_isolated", 6f, 4f)]
         [InlineData("corruption_total_blackout", 0f, 1f)]
         [InlineData("corruption_paranoia_patrols", 1f, 0f)]
@@ -373,7 +373,7 @@ namespace QualeTra.Tests
                 case "corruption_toxic_projection":
                     player.Damage.ShooterProjectileDamage(3f, player.Position);
                     Game.Frames(90);
-                    return damage.Infection > 0f ? 1f : 0f;
+                    return damage.Infection;
                 case "corruption_isolated":
                     player.Position = new Vector3(400f, 0f, 400f);
                     Game.Frames(70);

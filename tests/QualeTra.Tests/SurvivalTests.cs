@@ -159,6 +159,29 @@ namespace QualeTra.Tests
         }
 
         [Fact]
+        public void SpriteHealingTakesItsInfectionAwayEachSecondBesideAFlare()
+        {
+            InLevel((game, player) =>
+            {
+                var flare = new GameObject("Flare").AddComponent<SphereCollider>();
+                flare.transform.position = player.Position + Vector3.forward;
+                Physics.Surfaces.Add(flare);
+                try
+                {
+                    player.Damage.Infection = 0.5f;
+                    CardPlay.Pick("SpriteHealing"); // 1% infection a second for each flare within 8 m
+                    game.Frames(270);
+                    Assert.Equal(0.45f, player.Damage.Infection, 3);
+                }
+                finally
+                {
+                    Physics.Surfaces.Clear();
+                    UnityEngine.Object.Destroy(flare.gameObject);
+                }
+            });
+        }
+
+        [Fact]
         public void EyeOfTheSeraphSlowsTheEnemyInTheFlashlightBeamUpToItsCap()
         {
             InLevel((game, player) =>

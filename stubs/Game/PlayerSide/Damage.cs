@@ -417,12 +417,14 @@ public class Dam_PlayerDamageLocal : Dam_PlayerDamageBase
         OnIncomingDamage(damage, damage, data.source);
     }
 
-    /// <summary>Add changes the infection (0..1) by amount at once; RateOverTime by amount per second of this frame.</summary>
+    /// <summary>
+    /// Add changes the infection (0..1) by amount at once; RateOverTime by amount per second, a call counting for
+    /// its second (callers call once a second), so both change it by amount.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void ModifyInfection(pInfection data, bool sync, bool updatePageMap)
     {
-        float delta = data.mode == pInfectionMode.RateOverTime ? data.amount * Time.deltaTime : data.amount;
-        Infection = m_infection + delta;
+        Infection = m_infection + data.amount;
     }
 
     protected override void TakeDamage(DamageKind kind, float dam, Agent sourceAgent, Vector3 position, Vector3 direction)
