@@ -237,6 +237,9 @@ namespace QualeTra.Tests
                 Assert.Equal(2, waiting.Count(e => e.AI.Mode == AgentMode.Agressive));
                 Game.Frames(60);
                 Assert.All(waiting, e => Assert.Equal(AgentMode.Agressive, e.AI.Mode));
+                // Meanwhile each is sent to a walkable spot within 5 m of another of its group (the representative nearest it).
+                List<EnemyAgent> group = abilities.Select(a => a.m_owner).ToList();
+                Assert.All(waiting, e => Assert.InRange(group.Where(o => o != e).Min(o => Vector3.Distance(o.Position, e.AI.NavmeshAgentGoal)), 0f, 5f));
             }
             finally
             {

@@ -1,8 +1,10 @@
 // Stand-in for the game: the AIGraph namespace (the level's course nodes, the portals between them, search ids).
 using System.Collections.Generic;
+using System.Linq;
 using Enemies;
 using LevelGeneration;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace AIGraph
 {
@@ -46,7 +48,8 @@ namespace AIGraph
     /// <summary>
     /// An area of the level. The level (host or test) creates the nodes; each node registers itself in
     /// s_allNodes with the next NodeID. The live enemies in an area are in m_enemiesInNode, its
-    /// connections in m_portals. m_bounds is the node's volume, which TryGetCourseNode looks positions up in.
+    /// connections in m_portals. m_bounds is the node's volume, which TryGetCourseNode looks positions up in
+    /// and NavMesh.SamplePosition takes as walkable.
     /// </summary>
     public class AIG_CourseNode : AIG_CourseGraphMember
     {
@@ -59,6 +62,12 @@ namespace AIGraph
         public AIG_NodeCluster m_nodeCluster;
         public Il2CppSystem.Collections.Generic.List<EnemyAgent> m_enemiesInNode = new Il2CppSystem.Collections.Generic.List<EnemyAgent>();
         public Il2CppSystem.Collections.Generic.List<AIG_CoursePortal> m_portals = new Il2CppSystem.Collections.Generic.List<AIG_CoursePortal>();
+
+        /// <summary>The listed nodes' bounds, as they are at each sample, are the navigation mesh's walkable area.</summary>
+        static AIG_CourseNode()
+        {
+            NavMesh.WalkableArea = () => s_allNodes.Where(node => node != null).Select(node => node.m_bounds);
+        }
 
         public AIG_CourseNode() : base()
         {

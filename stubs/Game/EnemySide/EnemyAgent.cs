@@ -352,7 +352,7 @@ public class C_MovingCuller : Il2CppSystem.Object
 }
 
 /// <summary>
-/// An enemy's navmesh agent. The stand-in has no navmesh: every position is on the graph and no navmesh ray
+/// An enemy's navmesh agent. It has no mesh of its own: every position is on the graph and no navmesh ray
 /// hits an edge; a warp moves nextPosition (and the agent) there.
 /// </summary>
 public class INavigation : Il2CppSystem.Object

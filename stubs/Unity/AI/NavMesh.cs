@@ -1,4 +1,6 @@
-// Stand-in for Unity: UnityEngine.AI (NavMesh queries find nothing; NavMeshObstacle keeps what is set).
+// Stand-in for Unity: UnityEngine.AI (NavMesh samples the walkable area the game stand-in hands over; NavMeshObstacle keeps what is set).
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace UnityEngine.AI
@@ -14,15 +16,35 @@ namespace UnityEngine.AI
         public Vector3 position { get; set; }
     }
 
-    /// <summary>The stand-in has no navigation mesh: sampling finds nothing.</summary>
+    /// <summary>
+    /// The stand-in has no navigation mesh: the walkable area is the boxes WalkableArea gives (the game stand-in
+    /// sets it to its level's course node bounds, read at each sample; none when unset). Areas are not told apart.
+    /// </summary>
     public static class NavMesh
     {
         public const int AllAreas = -1;
 
+        public static Func<IEnumerable<Bounds>> WalkableArea;
+
+        /// <summary>The nearest point of the walkable area within maxDistance of the position; false when none is that near.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default(NavMeshHit);
-            return false;
+            bool found = false;
+            float nearest = maxDistance;
+            foreach (Bounds area in WalkableArea?.Invoke() ?? Array.Empty<Bounds>())
+            {
+                Vector3 point = area.ClosestPoint(sourcePosition);
+                float distance = Vector3.Distance(point, sourcePosition);
+                if (distance <= nearest)
+                {
+                    nearest = distance;
+                    hit.position = point;
+                    found = true;
+                }
+            }
+
+            return found;
         }
     }
 
