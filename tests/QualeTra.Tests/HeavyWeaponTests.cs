@@ -159,10 +159,11 @@ namespace QualeTra.Tests
                     Assert.Equal(970f, first.Damage.Health, 2);
                     Assert.Equal(970f, second.Damage.Health, 2);
 
-                    // Dragon's Roar: the rocket hits the first and bursts; the blast reaches the second, weakened by distance.
+                    // Dragon's Roar: the rocket hits the first and bursts; the blast reaches the second, weakened by distance,
+                    // and so does the game's explosion that the rocket sets off as well.
                     Fire(game, 61102);
                     Assert.True(970f - first.Damage.Health > 110f + 36.3f);
-                    Assert.InRange(970f - second.Damage.Health, 36.3f, 110f);
+                    Assert.InRange(970f - second.Damage.Health, 36.3f, 110f + 110f);
 
                     // Warhammer: a full charge slams the floor a quarter second after the release, 30 to each enemy
                     // within 5 m, and pushes them away.

@@ -264,10 +264,12 @@ namespace QualeTra.Tests
             PlayerAgent me = _game.LocalPlayer;
             PlayerAgent mate = Teammate(new Vector3(7f, 0f, 20f));
 
-            // Without mine cards a blast (6 m) sets off the mine 2 m away and misses the teammate 7 m away.
+            // Without mine cards a blast (6 m) sets off the mine 2 m away, takes a third of its 50 from the enemy
+            // 4 m away (6 m from the second mine) and misses the teammate 7 m away.
+            EnemyAgent beside = Enemy(new Vector3(4f, 0f, 20f), 1000f);
             MineDeployerInstance first = Mine(new Vector3(0f, 0f, 20f), me);
             MineDeployerInstance second = Mine(new Vector3(-2f, 0f, 20f), me);
-            first.SyncedTrigger(me);
+            Assert.Equal(50f / 3f, HealthLost(beside, () => first.SyncedTrigger(me)), 2);
             Assert.True(second.m_detonation.m_detonated);
             Assert.Equal(100f, mate.Damage.Health);
 
@@ -290,7 +292,7 @@ namespace QualeTra.Tests
 
             // The ultimate deployer: the owner's kill of a tagged enemy near a fresh blast sets off another blast
             // (the mine's 65) on another tagged enemy.
-            EnemyAgent caught = Enemy(new Vector3(0f, 0f, 22f), 20f);
+            EnemyAgent caught = Enemy(new Vector3(0f, 0f, 22f), 1000f);
             EnemyAgent marked = Enemy(new Vector3(20f, 0f, 40f), 1000f);
             ToolSyncManager.WantToTagEnemy(caught);
             ToolSyncManager.WantToTagEnemy(marked);

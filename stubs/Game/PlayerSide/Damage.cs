@@ -501,9 +501,8 @@ public class GenericDamageComponent : MonoBehaviour
 public static class DamageUtil
 {
     /// <summary>
-    /// Explosion damage to players in range: each alive player within radius takes damage falling off
+    /// Explosion damage in range: each alive player and enemy within radius takes damage falling off
     /// linearly with distance; so does each active damage receiver (GenericDamageComponent, e.g. a mine's).
-    /// Enemies are reached through physics, which hits nothing here.
     /// </summary>
     public static void DoExplosionDamage(Vector3 sourcePos, float radius, float damage, int layerMask, int layerMaskBlockers, bool addImpulse, float impulseForce)
     {
@@ -512,22 +511,26 @@ public static class DamageUtil
             return;
         }
 
+        void Hurt(Agent agent, Dam_SyncedDamageBase target)
+        {
+            float distance = agent.Alive && target != null ? Vector3.Distance(sourcePos, agent.Position) : float.MaxValue;
+            if (distance <= radius)
+            {
+                target.ExplosionDamage(damage * (1f - distance / radius), sourcePos, agent.Position - sourcePos, 0u);
+            }
+        }
+
         foreach (PlayerAgent player in PlayerManager.PlayerAgentsInLevel)
         {
-            if (player == null || !player.Alive || player.Damage == null)
+            if (player != null)
             {
-                continue;
+                Hurt(player, player.Damage);
             }
+        }
 
-            float distance = Vector3.Distance(sourcePos, player.Position);
-            if (distance > radius)
-            {
-                continue;
-            }
-
-            float dealt = damage * (1f - distance / radius);
-            Vector3 force = player.Position - sourcePos;
-            player.Damage.ExplosionDamage(dealt, sourcePos, force, 0u);
+        foreach (Enemies.EnemyAgent enemy in Object.FindObjectsOfType<Enemies.EnemyAgent>())
+        {
+            Hurt(enemy, enemy.Damage);
         }
 
         foreach (GenericDamageComponent receiver in Object.FindObjectsOfType<GenericDamageComponent>())

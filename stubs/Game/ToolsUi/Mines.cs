@@ -279,7 +279,8 @@ public class MineDeployerInstance_Detect_Laser : MonoBehaviour
 
 /// <summary>
 /// The mine's explosive. TriggerDetonate explodes it at the mine with the sticky-mine radius and damage; the blast
-/// reaches other mines' damage receivers (GenericDamageComponent), which sets them off in a chain.
+/// hurts players and enemies in range and reaches other mines' damage receivers (GenericDamageComponent), which
+/// sets them off in a chain.
 /// </summary>
 public class MineDeployerInstance_Detonate_Explosive : MonoBehaviour
 {
