@@ -214,15 +214,15 @@ namespace QualeTra.Tests
         }
 
         [Fact]
-        public void AHeavyWeaponCardIsFollowedByTheWeaponChoice()
+        public void AHeavyWeaponCardIsFollowedByTheWeaponChoiceAndItsRemovalGivesTheToolBack()
         {
             var game = TestHost.Fresh();
             BackpackItem classItem = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
             try
             {
                 CardPlay.Land(game, 0);
-                // The player lands with a tool, which the heavy weapon replaces until the level ends.
-                PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, new BackpackItem { GearIDRange = new Gear.GearIDRange("{\"Name\":\"Tool\"}"), IsLoaded = true });
+                // The player lands with a tool, which the heavy weapon replaces until the level ends or the card goes.
+                PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, new BackpackItem { GearIDRange = new Gear.GearIDRange("{\"Name\":\"Bio Tracker\"}"), IsLoaded = true });
                 CardPlay.OpenCardPool(game);
 
                 Assert.True(game.Click("Velmelia Heavy Industries"));
@@ -235,8 +235,17 @@ namespace QualeTra.Tests
                 Assert.True(game.Click("Fires chaining arcs"));
                 Assert.False(Hud.RewardPanelVisible);
                 Assert.Contains("(61103) to slot GearClass", TestHost.Log);
+                Assert.IsType<Gear.BulletWeapon>(PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass).Instance);
                 game.Press(KeyCode.Escape);
                 Assert.False(Hud.ModalUiVisible);
+
+                CardPlay.OpenCardPool(game);
+                Assert.True(game.Click("Velmelia Heavy Industries"));
+                Assert.Empty(State.SelectedCards);
+                BackpackItem tool = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
+                Assert.Equal(new[] { "Bio Tracker", "Bio Tracker" }, new[] { tool.Name, tool.Instance.name });
+                Assert.IsNotType<Gear.BulletWeapon>(tool.Instance);
+                game.Press(KeyCode.Escape);
             }
             finally
             {

@@ -376,8 +376,8 @@ namespace Player
 
     /// <summary>
     /// The backpacks of all players. LocalBackpack is the local player's. Equipping gear replaces the
-    /// slot's gear; it keeps the slot's instance unless the gear's category names an archetype to build
-    /// (the stand-in builds no models).
+    /// slot's gear with an item built for it: a weapon when the gear's category names an archetype, else a
+    /// plain item named after the gear (the stand-in builds no models).
     /// </summary>
     public class PlayerBackpackManager : Il2CppSystem.Object
     {
@@ -434,7 +434,7 @@ namespace Player
         }
 
         /// <summary>
-        /// Equips gear in the local slot: a new backpack item with the gear (the slot's instance stays), the slot's
+        /// Equips gear in the local slot: a new backpack item with the gear and the item built for it, the slot's
         /// ammo set up again and a local ammo reset; then the callback gets the new item.
         /// </summary>
         public static void EquipLocalGearAsync(InventorySlot slot, GearIDRange gearIDRange, PlayerBackpack.delBackpackItemCallback callback = null)
@@ -445,11 +445,10 @@ namespace Player
                 return;
             }
 
-            backpack.TryGetBackpackItem(slot, out BackpackItem previous);
             var item = new BackpackItem
             {
                 GearIDRange = gearIDRange,
-                Instance = BuildGearItem(slot, gearIDRange) ?? (previous != null ? previous.Instance : null),
+                Instance = BuildGearItem(slot, gearIDRange),
                 ItemID = gearIDRange.GetCompID(GameData.eGearComponent.BaseItem),
                 Name = gearIDRange.PublicGearName,
                 IsLoaded = true
