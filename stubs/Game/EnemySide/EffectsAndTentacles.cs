@@ -213,7 +213,7 @@ namespace AssetShards
 
 /// <summary>
 /// An enemy's tentacle: it reaches from its source to a target along a GPU curve. The ray check casts from
-/// the source to the target (the stand-in's physics hits nothing).
+/// the source to the target (the stand-in's physics sees only the colliders laid out in Physics.Surfaces).
 /// </summary>
 public class MovingEnemyTentacleBase : MonoBehaviour
 {

@@ -221,7 +221,7 @@ public class MineDeployerInstance : ItemInstance
 
 /// <summary>
 /// The mine's laser tripwire along its forward axis. UpdateDetection casts the laser each frame and sets the
-/// mine off when it hits something (physics here hits nothing unless the host adds a hit).
+/// mine off when it hits something (physics here sees only the colliders laid out in Physics.Surfaces).
 /// </summary>
 public class MineDeployerInstance_Detect_Laser : MonoBehaviour
 {
