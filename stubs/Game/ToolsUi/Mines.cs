@@ -221,7 +221,7 @@ public class MineDeployerInstance : ItemInstance
 
 /// <summary>
 /// The mine's laser tripwire along its forward axis. UpdateDetection casts the laser each frame and sets the
-/// mine off when it hits something (physics here hits nothing unless the host adds a hit).
+/// mine off when it hits something (physics here sees only the colliders laid out in Physics.Surfaces).
 /// </summary>
 public class MineDeployerInstance_Detect_Laser : MonoBehaviour
 {
@@ -279,7 +279,8 @@ public class MineDeployerInstance_Detect_Laser : MonoBehaviour
 
 /// <summary>
 /// The mine's explosive. TriggerDetonate explodes it at the mine with the sticky-mine radius and damage; the blast
-/// reaches other mines' damage receivers (GenericDamageComponent), which sets them off in a chain.
+/// hurts players and enemies in range and reaches other mines' damage receivers (GenericDamageComponent), which
+/// sets them off in a chain.
 /// </summary>
 public class MineDeployerInstance_Detonate_Explosive : MonoBehaviour
 {
