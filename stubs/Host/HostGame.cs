@@ -1,6 +1,6 @@
 // The start: does what BepInEx's chainloader and the game do for the plug-in, on the stand-ins, and no more.
 // It lays out the plug-in folder, creates RoguePlugin and calls Load(), loads the game data through MTFO's
-// event, raises "startup assets loaded", and runs the frame loop. Tests use it the same way.
+// event and lists the gear, raises "startup assets loaded", and runs the frame loop. Tests use it the same way.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,12 +34,27 @@ namespace QualeTra.Host
         /// <summary>
         /// The game's own datablock files, as far as the plug-in reads them: player data block 1 (class ammo,
         /// health regeneration limit, move speeds), with plain values; the class ammo matches the stand-in's 500-unit pack.
+        /// The gear the players pick from: a rifle, a special rifle, a knife and three class tools, each a gear category
+        /// (1-6); the guns' and the knife's categories name their archetypes.
         /// </summary>
         private static readonly Dictionary<Type, string> ShippedBlocks = new Dictionary<Type, string>
         {
             [typeof(PlayerDataBlock)] = "{\"Blocks\":[{\"persistentID\":1,\"name\":\"PlayerData\","
                 + "\"AmmoClassMaxCap\":500,\"AmmoClassInitial\":500,\"AmmoClassInitialOnDropin\":500,\"AmmoClassResourcePackMaxCap\":500,"
                 + "\"healthRegenRelMax\":0.2,\"walkMoveSpeed\":2,\"runMoveSpeed\":4,\"crouchMoveSpeed\":1.5,\"airMoveSpeed\":2}]}",
+            [typeof(ArchetypeDataBlock)] = "{\"Blocks\":[{\"persistentID\":1,\"name\":\"Stand-in rifle\",\"Damage\":4,\"DefaultClipSize\":30},"
+                + "{\"persistentID\":2,\"name\":\"Stand-in special rifle\",\"Damage\":10,\"DefaultClipSize\":10}]}",
+            [typeof(MeleeArchetypeDataBlock)] = "{\"Blocks\":[{\"persistentID\":1,\"name\":\"Stand-in knife\"}]}",
+            [typeof(GearCategoryDataBlock)] = "{\"Blocks\":[{\"persistentID\":1,\"name\":\"Rifle\",\"Archetype\":1},"
+                + "{\"persistentID\":2,\"name\":\"Special Rifle\",\"Archetype\":2},{\"persistentID\":3,\"name\":\"Knife\",\"MeleeArchetype\":1},"
+                + "{\"persistentID\":4,\"name\":\"Bio Tracker\"},{\"persistentID\":5,\"name\":\"C-Foam Launcher\"},{\"persistentID\":6,\"name\":\"Mine Deployer\"}]}",
+        };
+
+        /// <summary>The gear of each slot, as the game lists it from its gear files; the first of each is the loadout.</summary>
+        private static readonly (InventorySlot Slot, uint Category, string Name)[] ShippedGear =
+        {
+            (InventorySlot.GearStandard, 1, "Rifle"), (InventorySlot.GearSpecial, 2, "Special Rifle"), (InventorySlot.GearMelee, 3, "Knife"),
+            (InventorySlot.GearClass, 4, "Bio Tracker"), (InventorySlot.GearClass, 5, "C-Foam Launcher"), (InventorySlot.GearClass, 6, "Mine Deployer"),
         };
 
         private static bool s_shippedLoaded;
@@ -53,7 +68,13 @@ namespace QualeTra.Host
 
         /// <summary>The session's own player, the master of an offline game.</summary>
         public SNet_Player HostPlayer { get; private set; }
+
+        /// <summary>The local player's agent: in the lobby, and spawned anew at the drop into a level.</summary>
         public PlayerAgent LocalPlayer { get; private set; }
+
+        /// <summary>The local player's bar on the lobby's loadout page, which the game sets up from the page.</summary>
+        public CellMenu.CM_PlayerLobbyBar LobbyBar { get; private set; }
+
         public List<EnemyAgent> Enemies { get; } = new List<EnemyAgent>();
 
         /// <summary>
@@ -71,6 +92,7 @@ namespace QualeTra.Host
             plugin.Load();
             var host = new HostGame(plugin) { HostPlayer = SNet.LocalPlayer };
             LoadGameData();
+            ListGear();
             AssetAPI.InvokeStartupAssetsLoaded();
             new GameObject("GuiManager").AddComponent<GuiX.GuiManager>().Setup();
             host.Frames(2);
@@ -110,6 +132,20 @@ namespace QualeTra.Host
             s_shippedLoaded = true;
         }
 
+        /// <summary>The game lists the gear of each slot once its data is loaded.</summary>
+        private static void ListGear()
+        {
+            foreach (var gear in ShippedGear)
+            {
+                if (!GearManager.GearBySlot.TryGetValue(gear.Slot, out List<GearIDRange> list))
+                {
+                    GearManager.GearBySlot[gear.Slot] = list = new List<GearIDRange>();
+                }
+
+                list.Add(new GearIDRange("{\"Name\":\"" + gear.Name + "\",\"Packet\":{\"Comps\":{\"a\":{\"c\":2,\"v\":" + gear.Category + "}}}}"));
+            }
+        }
+
         private static void LocalSession()
         {
             var me = new SNet_Player();
@@ -141,10 +177,47 @@ namespace QualeTra.Host
 
             GameStateManager.CurrentStateName = eGameStateName.Lobby;
             ShowMainMenu(eCM_MenuPage.CMP_LOADOUT);
+            ShowLobbyBar();
+            if (LocalPlayer == null)
+            {
+                SpawnLocalPlayer();
+            }
+
             Frames(40);
         }
 
-        /// <summary>The drop into a level: the local player with a gun, and a few enemies in one course node.</summary>
+        /// <summary>
+        /// The loadout page's bar of the local player: set up from the page once, showing the local player, with its
+        /// loadout UI shown.
+        /// </summary>
+        private void ShowLobbyBar()
+        {
+            if (LobbyBar == null)
+            {
+                CellMenu.CM_PageLoadout page = GuiX.GuiManager.MainMenuLayer.PageLoadout;
+                LobbyBar = new GameObject("PlayerLobbyBar").AddComponent<CellMenu.CM_PlayerLobbyBar>();
+                LobbyBar.transform.SetParent(page.transform, false);
+                LobbyBar.SetupFromPage(page, 0);
+            }
+
+            LobbyBar.SpawnPlayerModel(SNet.LocalPlayer);
+            LobbyBar.HideLoadoutUI(false);
+        }
+
+        /// <summary>A new agent of the local player, in place of the one it had.</summary>
+        private void SpawnLocalPlayer()
+        {
+            if (LocalPlayer != null)
+            {
+                PlayerManager.PlayerAgentsInLevel.Remove(LocalPlayer);
+                UnityEngine.Object.Destroy(LocalPlayer.gameObject);
+            }
+
+            LocalPlayer = new GameObject("LocalPlayer").AddComponent<PlayerAgent>();
+            LocalPlayer.Setup(SNet.LocalPlayer, 0);
+        }
+
+        /// <summary>The drop into a level: the local player with its four slots filled, and enemies in one course node.</summary>
         public void EnterLevel(int enemies = 3)
         {
             if (GameStateManager.CurrentStateName != eGameStateName.Lobby)
@@ -153,11 +226,10 @@ namespace QualeTra.Host
             }
 
             SNet.IsInLobby = false;
-            LocalPlayer = new GameObject("LocalPlayer").AddComponent<PlayerAgent>();
-            LocalPlayer.Setup(SNet.LocalPlayer, 0);
+            SpawnLocalPlayer();
             var node = new AIGraph.AIG_CourseNode { m_bounds = new Bounds(Vector3.zero, new Vector3(60f, 10f, 60f)) };
             LocalPlayer.CourseNode = node;
-            GiveGun();
+            GiveGear();
             for (int i = 0; i < enemies; i++)
             {
                 SpawnEnemy(node, new Vector3(5f + 3f * i, 0f, 10f), 20f);
@@ -170,14 +242,20 @@ namespace QualeTra.Host
             Frames(180);
         }
 
-        private void GiveGun()
+        /// <summary>
+        /// The game builds each slot's first gear for the level: the guns and the knife from their archetypes, the
+        /// bio tracker as its scanner. The packs are full and the rifle is held.
+        /// </summary>
+        private void GiveGear()
         {
-            var archetype = new ArchetypeDataBlock { persistentID = 1, name = "Stand-in rifle", Damage = 4f, DefaultClipSize = 30 };
-            var gun = new GameObject("Rifle").AddComponent<BulletWeapon>();
-            gun.ArchetypeData = archetype;
-            gun.ClipSize = 30;
-            gun.AmmoType = AmmoType.Standard;
-            PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearStandard, new BackpackItem { Instance = gun, IsLoaded = true });
+            foreach (InventorySlot slot in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearMelee })
+            {
+                PlayerBackpackManager.EquipLocalGearAsync(slot, GearManager.GetAllGearForSlot(slot)[0]);
+            }
+
+            GearIDRange tool = GearManager.GetAllGearForSlot(InventorySlot.GearClass)[0];
+            var scanner = new GameObject(tool.PublicGearName).AddComponent<EnemyScanner>();
+            PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, new BackpackItem { GearIDRange = tool, Instance = scanner, Name = tool.PublicGearName, IsLoaded = true });
             PlayerBackpackManager.ResetLocalAmmoStorage(true);
             LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearStandard);
         }
@@ -239,47 +317,67 @@ namespace QualeTra.Host
                 LocalPlayer = null;
             }
 
-            // The level's scene unloads: the tools placed in it (sentries, mines, barriers) go with it.
+            // The level's scene unloads: the tools placed in it (sentries, mines, barriers) and its course nodes go with it.
             foreach (ItemInstance placed in UnityEngine.Object.FindObjectsOfType<ItemInstance>())
             {
                 UnityEngine.Object.Destroy(placed.gameObject);
             }
 
+            AIGraph.AIG_CourseNode.s_allNodes.Clear();
+
             Frames(40);
         }
 
-        /// <summary>A mouse click on the visible button whose text holds the given words.</summary>
+        /// <summary>
+        /// A mouse click on a visible button showing the given words: one of whose texts is the words if there is
+        /// one, else the first whose texts hold them (a card's description may name another card).
+        /// </summary>
         public bool Click(string text)
         {
-            foreach (var button in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>())
+            foreach (bool whole in new[] { true, false })
             {
-                if (button != null && button.gameObject.activeInHierarchy && ButtonText(button.gameObject).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                foreach (var button in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>())
                 {
-                    button.onClick.Invoke();
-                    Frames(2);
-                    return true;
+                    if (button != null && button.gameObject.activeInHierarchy && Shows(button.gameObject, text, whole))
+                    {
+                        button.onClick.Invoke();
+                        Frames(2);
+                        return true;
+                    }
                 }
-            }
 
-            foreach (var item in UnityEngine.Object.FindObjectsOfType<CellMenu.CM_Item>())
-            {
-                if (item != null && item.gameObject.activeInHierarchy && (item.Text ?? string.Empty).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                foreach (var item in UnityEngine.Object.FindObjectsOfType<CellMenu.CM_Item>())
                 {
-                    item.OnBtnPress();
-                    Frames(2);
-                    return true;
+                    if (item != null && item.gameObject.activeInHierarchy && Shows(item.gameObject, text, whole))
+                    {
+                        item.OnBtnPress();
+                        Frames(2);
+                        return true;
+                    }
                 }
             }
 
             return false;
         }
 
+        private static bool Shows(GameObject button, string text, bool whole)
+        {
+            return whole
+                ? Texts(button).Any(t => string.Equals(t.Trim(), text, StringComparison.OrdinalIgnoreCase))
+                : ButtonText(button).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        private static IEnumerable<string> Texts(GameObject root)
+        {
+            return root.GetComponentsInChildren<UnityEngine.UI.Text>(true).Select(t => t.text)
+                .Concat(root.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text))
+                .Where(t => !string.IsNullOrEmpty(t));
+        }
+
         /// <summary>Every text shown under the object, joined.</summary>
         public static string ButtonText(GameObject root)
         {
-            var parts = root.GetComponentsInChildren<UnityEngine.UI.Text>(true).Select(t => t.text)
-                .Concat(root.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text));
-            return string.Join(" ", parts.Where(p => !string.IsNullOrEmpty(p)));
+            return string.Join(" ", Texts(root));
         }
     }
 }

@@ -115,6 +115,9 @@ namespace QualeTra.Tests
                         game.Frames(30);
                         Assert.True(ahead.Position.z > 15f);
                         Assert.Contains("SiphonBlackHoleConfig", SentEvents());
+                        // At its end it bursts on the enemies in this level's course node (an earlier level's are gone).
+                        game.Frames(8 * 60);
+                        Assert.True(ahead.Damage.Health < ahead.Damage.HealthMax);
                         break;
                     case "ForbiddenAgitation":
                         // Tentacles lash out and the gun is held; they find no enemy the physics can't see.

@@ -11,6 +11,7 @@ using QualeTra.Core;
 using QualeTra.Data;
 using QualeTra.Effects;
 using QualeTra.Events;
+using QualeTra.Host;
 using QualeTra.Localization;
 using QualeTra.Modifiers;
 using QualeTra.Runtime;
@@ -116,6 +117,50 @@ namespace QualeTra.Tests
         }
 
         [Fact]
+        public void AChoiceIsEarnedFromTheStartByKillingTheEnemiesAskedFor()
+        {
+            var game = TestHost.Fresh();
+            try
+            {
+                Program.Type(game, "lobby");
+                CardPlay.Corrupt("corruption_rotten_infrastructure");
+                Program.Type(game, "level 15");
+                Program.Type(game, "wait 30");
+                int choices = State.RewardChoicesAvailable;
+                for (int i = 0; i < 15; i++)
+                {
+                    Program.Type(game, "kill");
+                }
+
+                Assert.Equal(choices + 1, State.RewardChoicesAvailable);
+            }
+            finally
+            {
+                game.LeaveLevel();
+            }
+        }
+
+        [Fact]
+        public void AClickOnACardsNamePicksThatCardRatherThanOneWhoseDescriptionNamesIt()
+        {
+            var game = TestHost.Fresh();
+            try
+            {
+                CardPlay.Land(game, 0);
+                CardPlay.OpenCardPool(game);
+                // The second page shows Charge after cards whose names or descriptions hold the word.
+                Assert.True(game.Click(">"));
+                Assert.True(game.Click("Charge"));
+                Assert.Equal("Charge", State.SelectedCards.Single().Name);
+            }
+            finally
+            {
+                game.Press(KeyCode.Escape);
+                game.LeaveLevel();
+            }
+        }
+
+        [Fact]
         public void TheKrpWardenEventGrantsChoicesAndOtherEventsRunAsBefore()
         {
             var game = TestHost.Fresh();
@@ -149,16 +194,16 @@ namespace QualeTra.Tests
         public void TheHeldToolDecidesTheToolSlotOfTheDraw()
         {
             var game = TestHost.Fresh();
-            BackpackItem heldTool = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
             try
             {
                 CardPlay.Land(game, 0);
+                BackpackItem tracker = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
                 PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, null);
                 game.Press(KeyCode.F7);
                 Assert.DoesNotContain(State.RewardOffer, card => !string.IsNullOrEmpty(card.RequiredTool));
                 game.Press(KeyCode.Alpha1);
 
-                PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, new BackpackItem { ItemID = 18u, Name = "Bio Tracker", IsLoaded = true });
+                PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, tracker);
                 WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(
                     new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = RoguePlugin.GrantRewardChoicesEventKey },
                     eWardenObjectiveEventTrigger.None, true, 0f);
@@ -174,7 +219,6 @@ namespace QualeTra.Tests
             }
             finally
             {
-                PlayerBackpackManager.LocalBackpack?.SetBackpackItem(InventorySlot.GearClass, heldTool);
                 game.LeaveLevel();
             }
         }
@@ -217,12 +261,10 @@ namespace QualeTra.Tests
         public void AHeavyWeaponCardIsFollowedByTheWeaponChoice()
         {
             var game = TestHost.Fresh();
-            BackpackItem classItem = PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass);
             try
             {
-                CardPlay.Land(game, 0);
                 // The player lands with a tool, which the heavy weapon replaces until the level ends.
-                PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, new BackpackItem { GearIDRange = new Gear.GearIDRange("{\"Name\":\"Tool\"}"), IsLoaded = true });
+                CardPlay.Land(game, 0);
                 CardPlay.OpenCardPool(game);
 
                 Assert.True(game.Click("Velmelia Heavy Industries"));
@@ -241,7 +283,6 @@ namespace QualeTra.Tests
             finally
             {
                 game.LeaveLevel();
-                PlayerBackpackManager.LocalBackpack?.SetBackpackItem(InventorySlot.GearClass, classItem);
             }
         }
 
@@ -251,17 +292,9 @@ namespace QualeTra.Tests
             var game = TestHost.Fresh();
             var cards = CardPlay.Field<RogueCardDatabase>("_cards").Cards;
             var session = CardPlay.Session;
-            var slots = new[] { InventorySlot.GearMelee, InventorySlot.GearSpecial };
-            var held = slots.Select(PlayerBackpackManager.GetLocalItem).ToArray();
             try
             {
                 CardPlay.Land(game, 2);
-                // The melee and special slots hold gear too, as when a player lands.
-                foreach (var slot in slots)
-                {
-                    PlayerBackpackManager.LocalBackpack.SetBackpackItem(slot, new BackpackItem { GearIDRange = new Gear.GearIDRange("{\"Name\":\"" + slot + "\"}"), IsLoaded = true });
-                }
-
                 TestHost.ClearLog();
                 int exceptions = StandIn.LoggedExceptions.Count;
                 foreach (RogueCard card in cards)
@@ -279,10 +312,6 @@ namespace QualeTra.Tests
             finally
             {
                 game.LeaveLevel();
-                for (int i = 0; i < slots.Length; i++)
-                {
-                    PlayerBackpackManager.LocalBackpack?.SetBackpackItem(slots[i], held[i]);
-                }
             }
         }
 

@@ -152,14 +152,11 @@ namespace QualeTra.Tests
             return ray.fireDir;
         }
 
-        /// <summary>A knife in the melee slot, wielded (the gun is holstered).</summary>
-        public static MeleeWeaponFirstPerson GiveKnife()
+        /// <summary>The knife of the melee slot, wielded (the gun is holstered).</summary>
+        public static MeleeWeaponFirstPerson WieldKnife()
         {
-            var knife = new GameObject("Knife").AddComponent<MeleeWeaponFirstPerson>();
-            var item = new BackpackItem { Instance = knife, IsLoaded = true, GearIDRange = new GearIDRange("{\"Name\":\"Knife\"}") };
-            PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearMelee, item);
             TestHost.Game.LocalPlayer.Sync.WantsToWieldSlot(InventorySlot.GearMelee);
-            return knife;
+            return (MeleeWeaponFirstPerson)PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).Instance;
         }
 
         /// <summary>The host's pick in the lobby card pool (the panel's toggle), leaving only this corruption card.</summary>

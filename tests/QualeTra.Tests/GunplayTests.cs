@@ -133,7 +133,7 @@ namespace QualeTra.Tests
                     gun.Fire(false);
                 }
 
-                CardPlay.GiveKnife();
+                CardPlay.WieldKnife();
                 game.Frames(180);
                 Assert.Equal(20, gun.GetCurrentClip());
                 game.Frames(90);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Enemies;
@@ -18,8 +17,6 @@ namespace QualeTra.Tests
     /// <summary>The Velmelia heavy weapons and backup melee: chosen after a pick, given through the backpack, and their patches acting on fire and swing.</summary>
     public class HeavyWeaponTests
     {
-        private static readonly InventorySlot[] WeaponSlots = { InventorySlot.GearClass, InventorySlot.GearSpecial, InventorySlot.GearMelee };
-
         [Fact]
         public void TheHeavyWeaponChosenAfterThePickFillsTheToolSlotAndItsShotIsTakenOver()
         {
@@ -116,6 +113,19 @@ namespace QualeTra.Tests
         }
 
         [Fact]
+        public void PrairieFireHoldsTheSpecialSlotForTheLevelOnly()
+        {
+            HostGame game = TestHost.Fresh();
+            CardPlay.EnterLevel(waitForLanding: true);
+            CardPlay.Pick(100355);
+            Assert.Equal(61505u, SpecialGun().ArchetypeID);
+            game.LeaveLevel();
+            Assert.Equal("Special Rifle", PlayerBackpackManager.GetLocalItem(InventorySlot.GearSpecial).GearIDRange.PublicGearName);
+            Assert.Equal(2u, SpecialGun().ArchetypeID);
+            Assert.DoesNotContain("[Error", TestHost.Log);
+        }
+
+        [Fact]
         public void BackupMeleeSpecialsNeedAFullChargeAndTheKatanaDashesWhileCharging()
         {
             InLevel(game =>
@@ -185,32 +195,23 @@ namespace QualeTra.Tests
             });
         }
 
-        /// <summary>
-        /// A level with no corruption or escalation. The weapon slots of the backpack (which outlives the level)
-        /// are put back as they were before the level is left.
-        /// </summary>
+        /// <summary>A level with no corruption or escalation.</summary>
         private static void InLevel(Action<HostGame> body)
         {
             HostGame game = CardPlay.EnterLevel(waitForLanding: true);
-            PlayerBackpack backpack = PlayerBackpackManager.LocalBackpack;
-            var saved = WeaponSlots.ToDictionary(slot => slot, slot => backpack.TryGetBackpackItem(slot, out BackpackItem item) ? item : null);
             try
             {
                 body(game);
             }
             finally
             {
-                foreach (KeyValuePair<InventorySlot, BackpackItem> slot in saved)
-                {
-                    backpack.m_items.Remove(slot.Key);
-                    if (slot.Value != null)
-                    {
-                        backpack.m_items[slot.Key] = slot.Value;
-                    }
-                }
-
                 game.LeaveLevel();
             }
+        }
+
+        private static BulletWeapon SpecialGun()
+        {
+            return (BulletWeapon)PlayerBackpackManager.GetLocalItem(InventorySlot.GearSpecial).Instance;
         }
 
         /// <summary>Applies a card with one GrantVelmeliaHeavyWeapon effect as a free pick does.</summary>

@@ -16,7 +16,7 @@ namespace QualeTra.Tests
             HostGame game = CardPlay.EnterLevel();
             try
             {
-                MeleeWeaponFirstPerson knife = CardPlay.GiveKnife();
+                MeleeWeaponFirstPerson knife = CardPlay.WieldKnife();
                 BulletWeapon gun = CardPlay.Gun;
                 gun.AttachedFlashlight = new GameObject("Flashlight").AddComponent<ItemFlashlight>();
                 Assert.Equal(10f, Swing(knife, CardPlay.Spawn(0f, 2f)), 3);
@@ -45,7 +45,7 @@ namespace QualeTra.Tests
             HostGame game = CardPlay.EnterLevel();
             try
             {
-                MeleeWeaponFirstPerson knife = CardPlay.GiveKnife();
+                MeleeWeaponFirstPerson knife = CardPlay.WieldKnife();
                 knife.ChangeState(eMeleeWeaponState.ChargeUp);
                 Assert.Equal(1f, knife.MeleeSpeedModifier);
 
@@ -85,7 +85,7 @@ namespace QualeTra.Tests
             PlayerAgent partner = CardPlay.AddPartner();
             try
             {
-                MeleeWeaponFirstPerson knife = CardPlay.GiveKnife();
+                MeleeWeaponFirstPerson knife = CardPlay.WieldKnife();
                 CardPlay.Pick("CoordinatedHeavyStrike");
                 EnemyAgent brute = CardPlay.Spawn(0f, 2f, 500f);
                 Swing(knife, brute, 20f, partner);
@@ -121,7 +121,7 @@ namespace QualeTra.Tests
             bool left = false;
             try
             {
-                MeleeWeaponFirstPerson knife = CardPlay.GiveKnife();
+                MeleeWeaponFirstPerson knife = CardPlay.WieldKnife();
                 CardPlay.Pick("ProminentBlade");
                 Assert.Equal("KRP_ProminentBlade_61201", PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).GearIDRange.PlayfabItemInstanceId);
                 EnemyAgent near = CardPlay.Spawn(0f, 5f);

@@ -1,16 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using CellMenu;
-using GameData;
-using Gear;
 using Player;
-using QualeTra.Data;
 using QualeTra.Runtime;
-using SNetwork;
 using UnityEngine;
 using Xunit;
 
@@ -22,35 +16,18 @@ namespace QualeTra.Tests
         public void ToolEngineerPickedOnTheLobbyBarGetsToolRotationAndFreeToolDraws()
         {
             var game = TestHost.Fresh();
-            game.EnterLobby();
-            var bar = new GameObject("PlayerLobbyBar").AddComponent<CM_PlayerLobbyBar>();
-            GearManager.GearBySlot.TryGetValue(InventorySlot.GearClass, out var previousGear);
-            BackpackItem previousTool = null;
-            PlayerBackpackManager.LocalBackpack?.TryGetBackpackItem(InventorySlot.GearClass, out previousTool);
-            GearManager.GearBySlot[InventorySlot.GearClass] = new List<GearIDRange>
-            {
-                Tool(9103, "Mine Deployer"), Tool(9101, "Bio Tracker"), Tool(9102, "C-Foam Launcher"),
-            };
             try
             {
-                bar.SetupFromPage(UnityEngine.Object.FindObjectsOfType<CM_PageLoadout>().Single(), 0);
-                bar.SpawnPlayerModel(SNet.LocalPlayer);
-                bar.HideLoadoutUI(false);
-                // The lobby's own agent of the local player (the stand-in host makes one only at the drop).
-                var lobbyAgent = new GameObject("LobbyPlayer").AddComponent<PlayerAgent>();
-                lobbyAgent.Setup(SNet.LocalPlayer, 0);
+                game.EnterLobby();
                 Assert.True(game.Click("职业"));
-                Assert.True(game.Click("千机定轨之枢"));
+                Assert.True(game.Click("Tool Rotation Engineer"));
                 Assert.Equal(RogueProfessionId.ToolEngineer, RogueProfessionRuntime.LocalProfession);
-                UnityEngine.Object.Destroy(lobbyAgent.gameObject);
-                PlayerManager.PlayerAgentsInLevel.Clear();
-                PlayerManager.LocalPlayerAgent = null;
 
                 // At landing the first tool of the rotation is equipped and the free tool-only draws open:
                 // three, and one more if the landing reward came first.
                 TestHost.ClearLog();
                 game.EnterLevel();
-                Assert.Equal(9101u, ClassTool());
+                Assert.Equal("Bio Tracker", ClassTool());
                 int free = RogueToolProfessionRuntime.FreeDrawsRemainingCount;
                 Assert.True(free >= 3, string.Join("\n", TestHost.Log.Split('\n').Where(l => l.Contains("Profession") || l.Contains("Landing"))));
                 game.Press(KeyCode.Alpha1);
@@ -62,28 +39,15 @@ namespace QualeTra.Tests
                 Assert.Equal(InventorySlot.GearClass, game.LocalPlayer.Inventory.WieldedSlot);
                 game.Press(KeyCode.Alpha5);
                 game.Frames(40);
-                Assert.Equal(9102u, ClassTool());
+                Assert.Equal("C-Foam Launcher", ClassTool());
                 game.Press(KeyCode.Alpha5);
                 game.Frames(40);
-                Assert.Equal(9103u, ClassTool());
+                Assert.Equal("Mine Deployer", ClassTool());
             }
             finally
             {
                 game.LeaveLevel();
                 RogueProfessionRuntime.ResetRuntime();
-                PlayerBackpackManager.LocalBackpack.m_items.Remove(InventorySlot.GearClass);
-                if (previousTool != null)
-                {
-                    PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, previousTool);
-                }
-
-                GearManager.GearBySlot.Remove(InventorySlot.GearClass);
-                if (previousGear != null)
-                {
-                    GearManager.GearBySlot[InventorySlot.GearClass] = previousGear;
-                }
-
-                UnityEngine.Object.Destroy(bar.gameObject);
             }
         }
 
@@ -158,20 +122,9 @@ namespace QualeTra.Tests
                 .Where(t => t.name == "KRP_AutoAim_Iris").Select(t => t.gameObject).ToArray();
         }
 
-        private static uint ClassTool()
+        private static string ClassTool()
         {
-            PlayerBackpackManager.LocalBackpack.TryGetBackpackItem(InventorySlot.GearClass, out var item);
-            return item?.GearIDRange?.GetCompID(eGearComponent.Category) ?? 0u;
-        }
-
-        private static GearIDRange Tool(uint category, string name)
-        {
-            if (GearCategoryDataBlock.GetBlock(category) == null)
-            {
-                GearCategoryDataBlock.AddBlock(new GearCategoryDataBlock { persistentID = category, name = name });
-            }
-
-            return new GearIDRange("{\"Name\":\"" + name + "\",\"Packet\":{\"Comps\":{\"a\":{\"c\":2,\"v\":" + category + "}}}}");
+            return PlayerBackpackManager.GetLocalItem(InventorySlot.GearClass)?.GearIDRange?.PublicGearName;
         }
 
         private static void WriteWav(string path, int frames)
