@@ -199,9 +199,7 @@ namespace QualeTra.Tests
                 game.Press(KeyCode.Alpha1);
 
                 PlayerBackpackManager.LocalBackpack.SetBackpackItem(InventorySlot.GearClass, tracker);
-                WardenObjectiveManager.CheckAndExecuteEventsOnTrigger(
-                    new WardenObjectiveEventData { Type = eWardenObjectiveEventType.Donotabuse_ExplosiveGoo, AchievementKey = RoguePlugin.GrantRewardChoicesEventKey },
-                    eWardenObjectiveEventTrigger.None, true, 0f);
+                CardPlay.GrantChoices(1);
                 TestHost.ClearLog();
                 game.Press(KeyCode.F7);
                 RogueCard[] offer = State.RewardOffer.ToArray();

@@ -393,10 +393,9 @@ namespace QualeTra.Tests
         {
             Recorder listener = s_listener.Value;
             Game.EnterLevel(2);
-            var teammate = new GameObject("Teammate").AddComponent<PlayerAgent>();
+            PlayerAgent teammate = CardPlay.AddPartner();
             try
             {
-                teammate.Setup(new SNet_Player(), 1);
                 PlayerAgent me = Game.LocalPlayer;
                 EnemyAgent enemy = Game.Enemies[0];
                 listener.Heard.Clear();
@@ -428,7 +427,7 @@ namespace QualeTra.Tests
             }
             finally
             {
-                Object.Destroy(teammate.gameObject);
+                CardPlay.RemovePartner(teammate);
                 Game.LeaveLevel();
             }
         }

@@ -6,7 +6,6 @@ using QualeTra.Corruption;
 using QualeTra.Data;
 using QualeTra.Host;
 using QualeTra.Runtime;
-using SNetwork;
 using UnityEngine;
 using Xunit;
 
@@ -44,8 +43,7 @@ namespace QualeTra.Tests
         {
             InLevel((game, player) =>
             {
-                PlayerAgent mate = new GameObject("Teammate").AddComponent<PlayerAgent>();
-                mate.Setup(new SNet_Player(), 1);
+                PlayerAgent mate = CardPlay.AddPartner();
                 mate.CourseNode = player.CourseNode;
                 try
                 {
@@ -74,7 +72,7 @@ namespace QualeTra.Tests
                 }
                 finally
                 {
-                    UnityEngine.Object.Destroy(mate.gameObject);
+                    CardPlay.RemovePartner(mate);
                 }
             });
         }
