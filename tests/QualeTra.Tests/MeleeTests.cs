@@ -121,9 +121,9 @@ namespace QualeTra.Tests
             bool left = false;
             try
             {
-                MeleeWeaponFirstPerson knife = CardPlay.WieldKnife();
                 CardPlay.Pick("ProminentBlade");
                 Assert.Equal("KRP_ProminentBlade_61201", PlayerBackpackManager.GetLocalItem(InventorySlot.GearMelee).GearIDRange.PlayfabItemInstanceId);
+                MeleeWeaponFirstPerson knife = CardPlay.WieldKnife();
                 EnemyAgent near = CardPlay.Spawn(0f, 5f);
                 EnemyAgent far = CardPlay.Spawn(0f, 8f);
                 EnemyAgent behind = CardPlay.Spawn(0f, -5f);

@@ -469,7 +469,8 @@ namespace Player
 
         /// <summary>
         /// The item the game builds for gear whose category names a gun archetype (a bullet weapon with that
-        /// archetype's data and clip, on the slot's ammo) or a melee archetype; null for other gear.
+        /// archetype's data and clip, on the slot's ammo) or a melee archetype, and for any gear in the melee slot (a melee
+        /// weapon, its archetype data empty when the category names none here); null for other gear.
         /// </summary>
         private static Item BuildGearItem(InventorySlot slot, GearIDRange gearIDRange)
         {
@@ -485,7 +486,7 @@ namespace Player
             }
 
             GameData.MeleeArchetypeDataBlock melee = category != null && category.MeleeArchetype != 0u ? GameData.MeleeArchetypeDataBlock.GetBlock(category.MeleeArchetype) : null;
-            if (melee == null)
+            if (melee == null && slot != InventorySlot.GearMelee)
             {
                 return null;
             }
