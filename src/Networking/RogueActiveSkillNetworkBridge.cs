@@ -184,6 +184,12 @@ public static class RogueActiveSkillNetworkBridge
                     RogueLogger.InfoRateLimited("ActiveSkillSyncQueueFull",
                         "[ActiveSkillSync] Queue is full while network transport is unavailable; newest message was not queued.",
                         2f);
+                    if (deduplicateConfig)
+                    {
+                        ConfigCache.Remove(new ConfigCacheKey(kind,
+                            payload.Length >= sizeof(ulong) ? BitConverter.ToUInt64(payload, 0) : 0ul));
+                    }
+
                     return false;
                 }
             }
