@@ -487,7 +487,7 @@ namespace QualeTra.Runtime.ActiveSkills
             for (var i = 0; i < fadeFrames; i++)
             {
                 var startGain = (float)i / fadeFrames;
-                var endGain = (float)(fadeFrames - i) / fadeFrames;
+                var endGain = (float)i / fadeFrames;
                 var startFrame = i;
                 var endFrame = frames - 1 - i;
                 for (var channel = 0; channel < channels; channel++)
