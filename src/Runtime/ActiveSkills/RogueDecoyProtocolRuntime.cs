@@ -231,7 +231,7 @@ namespace QualeTra.Runtime.ActiveSkills
         {
             ulong ownerPlayerId = reader.ReadUInt64();
             _ = reader.ReadUInt64();
-            float now = reader.ReadSingle();
+            _ = reader.ReadSingle();
             if (!isHost || ownerPlayerId == 0)
             {
                 return false;
@@ -249,7 +249,7 @@ namespace QualeTra.Runtime.ActiveSkills
                 return false;
             }
 
-            return ExecuteDecoy(player, ownerPlayerId, state, Mathf.Max(Time.time, now), true, null);
+            return ExecuteDecoy(player, ownerPlayerId, state, Time.time, true, null);
         }
 
         private static RogueDecoyProtocolConfig NormalizeConfig(RogueDecoyProtocolConfig config)
@@ -696,7 +696,7 @@ namespace QualeTra.Runtime.ActiveSkills
             RogueDecoyProtocolState? adopted = null;
             foreach (KeyValuePair<ulong, RogueDecoyProtocolState> pair in StatesByPlayer)
             {
-                if (!pair.Value.HasSkill)
+                if (pair.Key != 1UL || !pair.Value.HasSkill)
                 {
                     continue;
                 }
@@ -706,7 +706,7 @@ namespace QualeTra.Runtime.ActiveSkills
                 break;
             }
 
-            if (adopted != null)
+            if (adopted != null && (!RogueGameplayRuntime.TryGetLocalPlayerId(out ulong localPlayerId) || localPlayerId == playerId))
             {
                 StatesByPlayer.Remove(adoptedFrom);
                 adopted.PlayerId = playerId;
