@@ -248,7 +248,7 @@ public static class RogueEscapePlanRuntime
     {
         var playerId = reader.ReadUInt64();
         _ = reader.ReadUInt64();
-        var clientTime = reader.ReadSingle();
+        _ = reader.ReadSingle();
         // Only the host acts on triggers; clients get the effect through the host's simulation.
         if (!isHost || playerId == 0UL)
         {
@@ -267,9 +267,9 @@ public static class RogueEscapePlanRuntime
             return false;
         }
 
-        // The later of host time and client time is used, so a client clock that runs behind
-        // cannot start the skill in the past and shorten the cooldown.
-        return ExecuteEscapePlan(owner, playerId, state, Mathf.Max(Time.time, clientTime), true, null);
+        // Host time is used, so a client clock that runs ahead or behind cannot shift the
+        // skill's start, foam schedule or cooldown.
+        return ExecuteEscapePlan(owner, playerId, state, Time.time, true, null);
     }
 
     private static RogueEscapePlanConfig NormalizeConfig(RogueEscapePlanConfig config)
@@ -581,9 +581,9 @@ public static class RogueEscapePlanRuntime
 
     private static bool TryGetStateForPlayer(ulong playerId, out RogueEscapePlanState? state)
     {
-        // If this player has no state of their own, the first state that holds the skill is moved
-        // to this id. This covers arming under the fallback id 1 before the real local id is
-        // known. With one armed state per player this can re-key someone else's state.
+        // If this player has no state of their own, a state armed under the fallback id 1 is moved
+        // to this id, unless the local id is known and differs. This covers arming under the
+        // fallback id 1 before the real local id is known.
         if (StatesByPlayer.TryGetValue(playerId, out state) && state.HasSkill)
         {
             return true;
@@ -593,7 +593,7 @@ public static class RogueEscapePlanRuntime
         RogueEscapePlanState? fallback = null;
         foreach (var kvp in StatesByPlayer)
         {
-            if (kvp.Value.HasSkill)
+            if (kvp.Key == 1UL && kvp.Value.HasSkill)
             {
                 fallbackId = kvp.Key;
                 fallback = kvp.Value;
@@ -601,7 +601,7 @@ public static class RogueEscapePlanRuntime
             }
         }
 
-        if (fallback is not null)
+        if (fallback is not null && (!RogueGameplayRuntime.TryGetLocalPlayerId(out var localPlayerId) || localPlayerId == playerId))
         {
             StatesByPlayer.Remove(fallbackId);
             fallback.PlayerId = playerId;
