@@ -241,7 +241,7 @@ public static class RogueFireCoverageRuntime
     {
         var playerId = reader.ReadUInt64();
         _ = reader.ReadUInt64();
-        var hostTime = reader.ReadSingle();
+        _ = reader.ReadSingle();
         var patternSeed = reader.ReadInt32();
 
         if (!isHost || playerId == 0)
@@ -261,7 +261,7 @@ public static class RogueFireCoverageRuntime
             return false;
         }
 
-        return ExecuteFireCoverage(player, playerId, state, Mathf.Max(Time.time, hostTime), patternSeed, fromNetwork: true, activeKey: null);
+        return ExecuteFireCoverage(player, playerId, state, Time.time, patternSeed, fromNetwork: true, activeKey: null);
     }
 
     private static RogueFireCoverageConfig NormalizeConfig(RogueFireCoverageConfig config)
@@ -875,7 +875,7 @@ public static class RogueFireCoverageRuntime
         try
         {
             var cam = Camera.main;
-            if (cam != null)
+            if (cam != null && PlayerManager.TryGetLocalPlayerAgent(out var localAgent) && localAgent != null && localAgent.Pointer == player.Pointer)
             {
                 var forward = cam.transform.forward;
                 forward.y = 0f;
@@ -906,7 +906,7 @@ public static class RogueFireCoverageRuntime
         RogueFireCoverageState? previousState = null;
         foreach (var entry in StatesByPlayer)
         {
-            if (!entry.Value.HasSkill)
+            if (entry.Key != 1UL || !entry.Value.HasSkill)
             {
                 continue;
             }
@@ -916,7 +916,7 @@ public static class RogueFireCoverageRuntime
             break;
         }
 
-        if (previousState is not null)
+        if (previousState is not null && (!RogueGameplayRuntime.TryGetLocalPlayerId(out var localPlayerId) || localPlayerId == playerId))
         {
             StatesByPlayer.Remove(previousPlayerId);
             previousState.PlayerId = playerId;
