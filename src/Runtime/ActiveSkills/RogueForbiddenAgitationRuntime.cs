@@ -189,15 +189,15 @@ namespace QualeTra.Runtime.ActiveSkills
         {
             var playerId = reader.ReadUInt64();
             _ = reader.ReadUInt64();
-            var sentAt = reader.ReadSingle();
+            _ = reader.ReadSingle();
             if (playerId == 0 || !StatesByPlayer.TryGetValue(playerId, out var state) || !state.HasSkill)
             {
                 return false;
             }
 
-            // Uses the sender's timestamp when it is later than the local clock, so the active
-            // window never starts before the moment the sender recorded.
-            var now = Mathf.Max(Time.time, sentAt);
+            // The active window starts on the local clock; the sender's timestamp is read only to
+            // keep the payload layout aligned.
+            var now = Time.time;
             if (isHost)
             {
                 if (!RogueActiveSkillNetworkBridge.TryResolvePlayer(playerId, out var owner) || owner == null || !owner.Alive || RogueDeveloperActiveSkillCooldown.IsCoolingDown(owner, now, state.ReadyAt))
@@ -269,6 +269,10 @@ namespace QualeTra.Runtime.ActiveSkills
             state.ReadyAt = now + state.Config.Cooldown;
             state.ActiveUntil = now + state.Config.Duration;
             state.NextAttackAt = now;
+            if (state.Config.MoveSpeedPercent > 0f)
+            {
+                ApplyMoveModifier(state.PlayerId, state.ActiveUntil, state.Config.MoveSpeedPercent);
+            }
 
             // Only a local key press broadcasts; host-side starts from a received trigger must not
             // echo it back. Config is resent first so peers that missed it hold matching values
