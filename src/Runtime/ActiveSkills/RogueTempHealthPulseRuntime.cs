@@ -196,7 +196,7 @@ namespace QualeTra.Runtime.ActiveSkills
         {
             ulong playerId = reader.ReadUInt64();
             _ = reader.ReadUInt64();
-            float time = reader.ReadSingle();
+            _ = reader.ReadSingle();
             if (!isHost || playerId == 0)
             {
                 return false;
@@ -214,9 +214,9 @@ namespace QualeTra.Runtime.ActiveSkills
                 return false;
             }
 
-            // The sender's timestamp is never allowed to set a cooldown earlier than the host's
-            // own clock.
-            return ExecutePulse(player, playerId, state, Mathf.Max(Time.time, time), true, null);
+            // Host time is used, so a sender clock that runs ahead or behind cannot shift the
+            // cooldown.
+            return ExecutePulse(player, playerId, state, Time.time, true, null);
         }
 
         private static RogueTempHealthPulseConfig NormalizeConfig(RogueTempHealthPulseConfig config)
@@ -352,9 +352,9 @@ namespace QualeTra.Runtime.ActiveSkills
         }
 
         /// <summary>
-        /// If no armed state exists under this id, the first armed state is re-keyed to it. This
-        /// assumes one armed pulse per process, such as the fallback id 1 becoming the real local
-        /// id. With several armed players, an unknown id takes over another player's state.
+        /// If no armed state exists under this id, an armed state under the fallback id 1 is
+        /// re-keyed to it, unless the local id is known and differs. This covers the fallback id 1
+        /// becoming the real local id.
         /// </summary>
         private static bool TryGetStateForPlayer(ulong playerId, out RogueTempHealthPulseState? state)
         {
@@ -367,7 +367,7 @@ namespace QualeTra.Runtime.ActiveSkills
             RogueTempHealthPulseState? migrated = null;
             foreach (KeyValuePair<ulong, RogueTempHealthPulseState> item in StatesByPlayer)
             {
-                if (item.Value.HasSkill)
+                if (item.Key == 1UL && item.Value.HasSkill)
                 {
                     oldPlayerId = item.Key;
                     migrated = item.Value;
@@ -375,7 +375,7 @@ namespace QualeTra.Runtime.ActiveSkills
                 }
             }
 
-            if (migrated != null)
+            if (migrated != null && (!RogueGameplayRuntime.TryGetLocalPlayerId(out ulong localPlayerId) || localPlayerId == playerId))
             {
                 StatesByPlayer.Remove(oldPlayerId);
                 migrated.PlayerId = playerId;
