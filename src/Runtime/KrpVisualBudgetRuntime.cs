@@ -120,8 +120,8 @@ internal static class KrpVisualBudgetRuntime
 
     private static void ApplyLightBudget()
     {
-        // One pool of 16 slots: active essential lights are always enabled but still use slots,
-        // and non-essential lights get whatever remains. With 10 essential lights, the first 6
+        // One pool of 16 slots: active essential lights are always allowed but still use slots,
+        // and non-essential lights get whatever remains; a light off since registration uses none. With 10 essential lights, the first 6
         // non-essential ones in enumeration order stay on.
         int essentialAllowed = 16;
         foreach (RegisteredLight light in Lights.Values)
@@ -129,7 +129,10 @@ internal static class KrpVisualBudgetRuntime
             if (light.Essential && light.IsActive)
             {
                 light.Apply(true);
-                essentialAllowed = Math.Max(0, essentialAllowed - 1);
+                if (light.Light.enabled)
+                {
+                    essentialAllowed = Math.Max(0, essentialAllowed - 1);
+                }
             }
         }
         foreach (RegisteredLight light in Lights.Values)
@@ -138,7 +141,7 @@ internal static class KrpVisualBudgetRuntime
             {
                 bool allowed = essentialAllowed > 0;
                 light.Apply(allowed);
-                if (allowed)
+                if (allowed && light.Light.enabled)
                 {
                     essentialAllowed--;
                 }
