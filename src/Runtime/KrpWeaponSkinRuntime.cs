@@ -81,12 +81,14 @@ public static class KrpWeaponSkinRuntime
                 if (!definition.Enabled)
                 {
                     RogueLogger.Info($"[WeaponSkin] Definition disabled: {definition.Id}");
+                    definition.DestroyTextures();
                     continue;
                 }
 
                 if (string.IsNullOrWhiteSpace(definition.Id))
                 {
                     RogueLogger.Warning($"[WeaponSkin] Skipping skin with empty id: {file}");
+                    definition.DestroyTextures();
                     continue;
                 }
 
