@@ -765,6 +765,16 @@ namespace QualeTra.Runtime
             ApplyPlayerDataMovementSpeeds(1f, 1f);
             ApplyPlayerDataHealthRegenRelMaxMultiplier(1f);
             RogueMoveSpeedApiBridge.ClearAll();
+            foreach (PlayerAgent player in KnownPlayers.Values)
+            {
+                if (player != null &&
+                    AppliedMoveSpeedBonuses.TryGetValue(GetPlayerId(player), out float appliedBonus) &&
+                    Mathf.Abs(appliedBonus) > EtherealizationAimEpsilon)
+                {
+                    ForcePlayerMoveSpeedMultiplier(player, 1f, "[Movement]");
+                }
+            }
+
             AppliedMoveSpeedBonuses.Clear();
         }
 
