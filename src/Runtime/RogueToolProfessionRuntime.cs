@@ -181,7 +181,7 @@ public static class RogueToolProfessionRuntime
         // Unrelated cards and already counted cards are ignored, so each bit is set once.
         if (bit == 0 || (UltimateMask & bit) != 0) return;
         UltimateMask |= bit;
-        if ((UltimateMask & 13) == 13 && !IncludeShrinkRay)
+        if ((UltimateMask & 15) == 15 && !IncludeShrinkRay)
         {
             IncludeShrinkRay = true;
             ResolveCycle();
