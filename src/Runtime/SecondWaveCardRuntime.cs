@@ -378,13 +378,14 @@ public static class SecondWaveCardRuntime
     private static void ArmSpriteHealingLocal(float radius, float healPerSecondPercent, float disinfectPerSecond, float tickInterval, IEnumerable<int> flareItemIds, string source)
     {
         SpriteHealingActive = true;
-        // Each value takes the larger of the current and the incoming one, so repeated or relayed
-        // activations never weaken the effect. These floors hold until Reset; for example, a
-        // radius of 8 followed by an incoming 5 stays at 8.
+        // Each value keeps the stronger of the current and the incoming one (larger radius and
+        // rates, shorter tick interval), so repeated or relayed activations never weaken the
+        // effect. These floors hold until Reset; for example, a radius of 8 followed by an
+        // incoming 5 stays at 8.
         SpriteHealingRadius = Mathf.Max(SpriteHealingRadius, Mathf.Max(0.5f, radius));
         SpriteHealingHealPerSecondPercent = Mathf.Max(SpriteHealingHealPerSecondPercent, Mathf.Max(0f, healPerSecondPercent));
         SpriteHealingDisinfectPerSecond = Mathf.Max(SpriteHealingDisinfectPerSecond, Mathf.Max(0f, disinfectPerSecond));
-        SpriteHealingTickInterval = Mathf.Max(SpriteHealingTickInterval, Mathf.Max(0.1f, tickInterval));
+        SpriteHealingTickInterval = Mathf.Min(SpriteHealingTickInterval, Mathf.Max(0.1f, tickInterval));
         foreach (int itemId in flareItemIds)
         {
             AddSpriteHealingFlareItemId(itemId);
@@ -2519,6 +2520,8 @@ public static class SecondWaveCardRuntime
             };
         }
 
+        RegisterFleshCravingMovement(playerId, now);
+
         RogueLogger.InfoRateLimited(
             $"FleshCraving:Queue:{playerId}",
             $"[FleshCraving] Queued {(isRanged ? "ranged" : "melee")} pull {distance:0.##}m at {FleshCravingPullSpeedMetersPerSecond:0.#}m/s.",
@@ -2615,13 +2618,12 @@ public static class SecondWaveCardRuntime
 
             try
             {
-                // Movement goes through a synced warp, so the pull shows for all peers. Each step
-                // counts toward the anti-chain limit below.
+                // Movement goes through a synced warp, so the pull shows for all peers. Each queued
+                // pull, not each step, counts toward the anti-chain limit.
                 state.Player.RequestWarpToSync(state.Player.DimensionIndex, newPosition, state.Player.transform.forward, PlayerAgent.WarpOptions.None);
                 state.RemainingMeters -= step;
                 state.LastMoveAt = now;
                 state.NextMoveAt = now + FleshCravingPullTickInterval;
-                RegisterFleshCravingMovement(playerId, now);
                 RogueLogger.InfoRateLimited($"FleshCraving:{playerId}", $"[FleshCraving] Forced pull step {step:0.##}m. Remaining={Mathf.Max(0f, state.RemainingMeters):0.##}m.", 1f);
             }
             catch (Exception ex)
@@ -2655,9 +2657,8 @@ public static class SecondWaveCardRuntime
         state.RecentMoves.RemoveAll(timestamp => now - timestamp > FleshCravingProtectionWindowSeconds);
         state.RecentMoves.Add(now);
 
-        // More than three forced moves within one second, which any long pull reaches after a few
-        // 0.05 s steps, ends the pull and gives 2 s of immunity. A single pull therefore moves the
-        // player only a short distance.
+        // More than three queued pulls within one second end the pull and give 2 s of immunity,
+        // so rapid hits can't chain pulls back to back.
         if (state.RecentMoves.Count > FleshCravingProtectionMoveLimit)
         {
             state.ImmunityUntil = now + FleshCravingProtectionImmunitySeconds;
