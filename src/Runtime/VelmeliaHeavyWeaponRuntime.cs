@@ -507,8 +507,8 @@ namespace QualeTra.Runtime
             ExpiredDamageStackKeys.Clear();
             foreach (KeyValuePair<int, PurifierRayState> item in PurifierRays)
             {
-                // Beams not refreshed within 0.12 s are taken as released. Their visual stays
-                // alive in the dictionary entry only until removal, and it is not destroyed here.
+                // Beams not refreshed within 0.12 s are taken as released. Their visual is
+                // destroyed here together with the dictionary entry.
                 if (now - item.Value.LastTouchedAt > 0.12f)
                 {
                     if (item.Value.Line != null)
@@ -522,6 +522,10 @@ namespace QualeTra.Runtime
                     else
                     {
                         VelmeliaHeavyWeaponSfx.StopPurifierRay(item.Value.Visual);
+                    }
+                    if (item.Value.Visual != null)
+                    {
+                        UnityEngine.Object.Destroy(item.Value.Visual);
                     }
                     ExpiredDamageStackKeys.Add(item.Key);
                 }
