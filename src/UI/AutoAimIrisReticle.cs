@@ -157,12 +157,12 @@ namespace QualeTra.UI
         }
 
         // 取碰撞盒 8 个角的屏幕投影到中心的最大距离；位于相机背后的角跳过。
-        // 部件缺失或被禁用时沿用上一次的半径（尚无布局时用最小半径）。
+        // 部件缺失或被禁用时沿用上一次的半径（尚无布局或尚未测得半径时用最小半径）。
         private float GetPartRadiusPixels(
             Camera camera, Vector2 center, Collider part, float scale)
         {
             if (part == null || !part.enabled)
-                return _hasLayout ? _lastRadiusPixels : 28f * scale;
+                return _hasLayout && _lastRadiusPixels > 0f ? _lastRadiusPixels : 28f * scale;
             var b = part.bounds;
             var mn = b.min;
             var mx = b.max;
