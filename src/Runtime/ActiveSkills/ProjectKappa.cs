@@ -259,7 +259,7 @@ namespace QualeTra.Runtime.ActiveSkills
         {
             ulong ownerId = reader.ReadUInt64();
             reader.ReadUInt64();
-            float now = reader.ReadSingle();
+            reader.ReadSingle();
             eDimensionIndex dimension = (eDimensionIndex)reader.ReadInt32();
             Vector3 position = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
             Vector3 forward = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -288,7 +288,7 @@ namespace QualeTra.Runtime.ActiveSkills
                 }
             }
 
-            state.Place(Mathf.Max(Time.time, now), dimension, position, forward);
+            state.Place(Time.time, dimension, position, forward);
             return true;
         }
 
@@ -296,7 +296,7 @@ namespace QualeTra.Runtime.ActiveSkills
         {
             ulong ownerId = reader.ReadUInt64();
             reader.ReadUInt64();
-            float now = reader.ReadSingle();
+            reader.ReadSingle();
             if (ownerId == 0UL || !StatesByPlayer.TryGetValue(ownerId, out AnchorState state) || !state.HasAnchor)
             {
                 return false;
@@ -306,10 +306,10 @@ namespace QualeTra.Runtime.ActiveSkills
             {
                 return RogueActiveSkillNetworkBridge.TryResolvePlayer(ownerId, out Player.PlayerAgent player)
                     && player != null
-                    && ExecuteHostReturn(player, state, Mathf.Max(Time.time, now), broadcast: false);
+                    && ExecuteHostReturn(player, state, Time.time, broadcast: false);
             }
 
-            state.CompleteReturn(Mathf.Max(Time.time, now));
+            state.CompleteReturn(Time.time);
             return true;
         }
 

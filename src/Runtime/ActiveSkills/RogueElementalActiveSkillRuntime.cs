@@ -260,7 +260,7 @@ public static class RogueElementalActiveSkillRuntime
     {
         var receivedPlayerId = reader.ReadUInt64();
         _ = reader.ReadUInt64();
-        var eventTime = reader.ReadSingle();
+        _ = reader.ReadSingle();
         // Only the host runs remote triggers and their damage; clients drop them after reading the
         // payload.
         if (!isHost || receivedPlayerId == 0)
@@ -280,9 +280,8 @@ public static class RogueElementalActiveSkillRuntime
             return false;
         }
 
-        // Uses the later of local time and the sender's timestamp, so a sender clock that runs
-        // ahead pushes the start forward and never rewinds it.
-        var now = Mathf.Max(Time.time, eventTime);
+        // Local time is used, so a sender clock that runs ahead or behind cannot shift the start.
+        var now = Time.time;
         state.ReadyAt = now + state.Config.Cooldown;
         state.ActiveUntil = now + state.Config.Duration;
         state.NextTickAt = now;
@@ -330,7 +329,7 @@ public static class RogueElementalActiveSkillRuntime
     {
         var receivedPlayerId = reader.ReadUInt64();
         _ = reader.ReadUInt64();
-        var eventTime = reader.ReadSingle();
+        _ = reader.ReadSingle();
         if (!isHost || receivedPlayerId == 0)
         {
             return false;
@@ -348,7 +347,7 @@ public static class RogueElementalActiveSkillRuntime
             return false;
         }
 
-        var now = Mathf.Max(Time.time, eventTime);
+        var now = Time.time;
         state.ReadyAt = now + state.Config.Cooldown;
         state.ActiveUntil = now + state.Config.Duration;
         state.NextTickAt = now;

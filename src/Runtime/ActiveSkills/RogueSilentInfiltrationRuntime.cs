@@ -152,16 +152,15 @@ public static class RogueSilentInfiltrationRuntime
     {
         var playerId = reader.ReadUInt64();
         _ = reader.ReadUInt64();
-        var now = reader.ReadSingle();
+        _ = reader.ReadSingle();
         // Only the host applies triggers, and only for players whose config has already arrived.
         if (!isHost || playerId == 0 || !StatesByPlayer.TryGetValue(playerId, out var state))
         {
             return false;
         }
 
-        // Never starts earlier than the host's clock. For example, with the host at 100, the
-        // sender at 95 and a duration of 8, the effect runs until 108, not 103.
-        Activate(state, Mathf.Max(Time.time, now));
+        // Host time is used, so a sender clock that runs ahead or behind cannot shift the effect.
+        Activate(state, Time.time);
         RogueGameplayRuntime.RequestPlayerRuntimeModifierRefresh();
         return true;
     }
