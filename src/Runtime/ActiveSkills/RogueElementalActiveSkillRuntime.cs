@@ -2411,11 +2411,16 @@ public static class RogueElementalActiveSkillRuntime
             return true;
         }
 
-        // When no state exists for this id, the first stored state is moved under the new id. This
-        // covers a state armed under the fallback id 1 before the real local id was known. With
-        // several entries, which one moves depends on dictionary order.
+        // When no state exists for this id, a state stored under the fallback id 1 is moved under
+        // the new id, unless the local id is known and differs. This covers a state armed under
+        // the fallback id 1 before the real local id was known.
         foreach (var pair in SoulfireStatesByPlayer)
         {
+            if (pair.Key != 1UL || (RogueGameplayRuntime.TryGetLocalPlayerId(out var localPlayerId) && localPlayerId != playerId))
+            {
+                continue;
+            }
+
             state = pair.Value;
             // Removing a key and then returning at once keeps the enumerator from being advanced
             // after the dictionary changes, which would throw.
@@ -2435,10 +2440,15 @@ public static class RogueElementalActiveSkillRuntime
             return true;
         }
 
-        // Same re-keying as the soulfire lookup: the first stored laser state moves to the
-        // requested player id.
+        // Same re-keying as the soulfire lookup: a laser state under the fallback id 1 moves to
+        // the requested player id.
         foreach (var pair in OrbitalLaserStatesByPlayer)
         {
+            if (pair.Key != 1UL || (RogueGameplayRuntime.TryGetLocalPlayerId(out var localPlayerId) && localPlayerId != playerId))
+            {
+                continue;
+            }
+
             state = pair.Value;
             OrbitalLaserStatesByPlayer.Remove(pair.Key);
             OrbitalLaserStatesByPlayer[playerId] = state;
@@ -2456,10 +2466,15 @@ public static class RogueElementalActiveSkillRuntime
             return true;
         }
 
-        // Same re-keying as the soulfire lookup: the first stored punishment state moves to the
-        // requested player id.
+        // Same re-keying as the soulfire lookup: a punishment state under the fallback id 1 moves
+        // to the requested player id.
         foreach (var pair in PunishmentStatesByPlayer)
         {
+            if (pair.Key != 1UL || (RogueGameplayRuntime.TryGetLocalPlayerId(out var localPlayerId) && localPlayerId != playerId))
+            {
+                continue;
+            }
+
             state = pair.Value;
             PunishmentStatesByPlayer.Remove(pair.Key);
             PunishmentStatesByPlayer[playerId] = state;

@@ -442,8 +442,9 @@ namespace QualeTra.Runtime.ActiveSkills
         }
 
         /// <summary>
-        /// If no entry under this id holds the skill, the first entry that does is moved to this
-        /// id. This makes an entry armed under a fallback id follow the real player.
+        /// If no entry under this id holds the skill, an entry armed under the fallback id 1 is
+        /// moved to this id, unless the local id is known and differs. This makes an entry armed
+        /// under the fallback id follow the real player.
         /// </summary>
         private static bool TryGetStateForPlayer(ulong playerId, out RogueFocusStanceState state)
         {
@@ -456,7 +457,7 @@ namespace QualeTra.Runtime.ActiveSkills
             RogueFocusStanceState fallbackState = null;
             foreach (KeyValuePair<ulong, RogueFocusStanceState> kvp in StatesByPlayer)
             {
-                if (kvp.Value.HasSkill)
+                if (kvp.Key == 1UL && kvp.Value.HasSkill)
                 {
                     fallbackId = kvp.Key;
                     fallbackState = kvp.Value;
@@ -464,7 +465,7 @@ namespace QualeTra.Runtime.ActiveSkills
                 }
             }
 
-            if (fallbackState != null)
+            if (fallbackState != null && (!RogueGameplayRuntime.TryGetLocalPlayerId(out ulong localPlayerId) || localPlayerId == playerId))
             {
                 // Remove before adding under the new key so the same state object is never listed
                 // under two ids.
