@@ -286,7 +286,7 @@ namespace QualeTra.Tests
         }
 
         /// <summary>Every event sent: the active-skill batches opened into their message kinds, other events by name.</summary>
-        private static List<string> SentEvents()
+        internal static List<string> SentEvents()
         {
             var names = new List<string>();
             foreach (var packet in NetworkAPI.SentPackets)

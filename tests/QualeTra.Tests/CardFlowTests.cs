@@ -242,6 +242,16 @@ namespace QualeTra.Tests
                 game.Press(KeyCode.Alpha1);
                 Assert.Equal(2, RogueToolProfessionRuntime.FreeDrawsRemainingCount);
                 Assert.Equal(1, State.RewardChoicesAvailable);
+
+                // The Shrink Ray joins the tool rotation once all four tool ultimates are held, not three.
+                foreach (int ultimate in new[] { 100337, 100345, 100349 })
+                {
+                    CardPlay.Pick(ultimate);
+                }
+
+                Assert.False(RogueToolProfessionRuntime.IncludeShrinkRayInCycle);
+                CardPlay.Pick(100342);
+                Assert.True(RogueToolProfessionRuntime.IncludeShrinkRayInCycle);
             }
             finally
             {

@@ -64,6 +64,10 @@ namespace QualeTra.Tests
                 game.Press(KeyCode.Alpha1);
                 RogueCard card = State.SelectedCards.Single();
                 game.Kill(game.Enemies[0]);
+                CardPlay.Pick("SilentInfiltration");
+                game.Press(KeyCode.G);
+                game.Frames(2);
+                Assert.Equal(1.5f, game.LocalPlayer.moveSpeedMult, 3);
 
                 TestHost.ClearLog();
                 game.Press(KeyCode.F9);
@@ -76,6 +80,8 @@ namespace QualeTra.Tests
                 Assert.Contains("Modifiers=", dump);
 
                 game.Press(KeyCode.F10);
+                game.Frames(2);
+                Assert.Equal(1f, game.LocalPlayer.moveSpeedMult);
                 Assert.Empty(State.SelectedCards);
                 Assert.Equal(0, State.RewardCharge);
                 Assert.Equal(0, State.RewardCardsDrawn);

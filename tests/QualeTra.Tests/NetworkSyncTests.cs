@@ -148,16 +148,24 @@ namespace QualeTra.Tests
                 NetworkAPI.SentPackets.Clear();
                 CardPlay.Pick("TempHealthPulse");
                 game.Frames(2);
+                var armed = SkillBatches();
                 game.Press(KeyCode.G);
                 game.Frames(2);
-                var batches = NetworkAPI.SentPackets.Where(p => p.EventName == "KRP.ActiveSkill.Sync.V2").ToList();
-                Assert.NotEmpty(batches);
+                var batches = SkillBatches();
+                Assert.NotEmpty(armed);
                 Assert.All(batches, p => Assert.Equal(s_host, p.Target));
 
-                // The host's process knows nothing of the pulse yet; it runs it for the client and relays it.
+                // The host's process knows nothing of the pulse yet. Holding the client's config, the host, who
+                // lacks the card, presses the key: the pulse stays the client's.
                 View(s_host, hostAgent);
                 RogueTempHealthPulseRuntime.Reset();
                 TempHealthRuntime.Reset();
+                armed.ForEach(p => NetworkAPI.Deliver(p));
+                game.Press(KeyCode.G);
+                Assert.False(TempHealthRuntime.TryGetLocalTempHealth(out _, out _, out _));
+
+                // It runs the pulse for the client and relays it.
+                RogueTempHealthPulseRuntime.Reset();
                 NetworkAPI.SentPackets.Clear();
                 batches.ForEach(p => DeliverBroken(p, null));
                 Assert.False(TempHealthRuntime.TryGetLocalTempHealth(out _, out _, out _));
@@ -182,6 +190,49 @@ namespace QualeTra.Tests
                 NetworkAPI.Deliver(feedback);
                 Assert.Equal(hits + 1, crosshair.m_hitIndicatorCount);
                 Assert.Equal(enemy.Position, crosshair.m_lastHitPosition);
+            }
+            finally
+            {
+                LeaveWithClient(game, clientAgent);
+            }
+        }
+
+        [Fact]
+        public void AClientsFrenzyLashesOnTheHostThoughTheClientsClockRunsAhead()
+        {
+            var game = TestHost.Fresh();
+            s_host = game.HostPlayer;
+            PlayerAgent clientAgent = null;
+            try
+            {
+                EnterLevel(game);
+                var hostAgent = game.LocalPlayer;
+                clientAgent = JoinClient(hostAgent);
+                View(Client, clientAgent);
+                NetworkAPI.SentPackets.Clear();
+                CardPlay.Pick("ForbiddenAgitation");
+                game.Frames(2);
+                game.Press(KeyCode.G);
+                byte[] clock = BitConverter.GetBytes(Time.time), ahead = BitConverter.GetBytes(Time.time + 1000f);
+                game.Frames(2);
+                var batches = SkillBatches().Select(p => p.Payload.ToArray()).ToList();
+                foreach (byte[] bytes in batches)
+                {
+                    for (int i = 0; i + 4 <= bytes.Length; i++)
+                    {
+                        if (bytes.AsSpan(i, 4).SequenceEqual(clock))
+                        {
+                            ahead.CopyTo(bytes, i);
+                        }
+                    }
+                }
+
+                View(s_host, hostAgent);
+                RogueForbiddenAgitationRuntime.Reset();
+                NetworkAPI.SentPackets.Clear();
+                batches.ForEach(bytes => NetworkAPI.DeliverFreeSizedEvent("KRP.ActiveSkill.Sync.V2", Client.Lookup, bytes));
+                game.Frames(30);
+                Assert.True(ActiveSkillTests.SentEvents().Count(name => name == "ForbiddenAgitationStrike") >= 5);
             }
             finally
             {
@@ -272,6 +323,11 @@ namespace QualeTra.Tests
                     RogueProfessionRuntime.SelectLocal(profession);
                 }
             }
+        }
+
+        private static List<SentNetworkPacket> SkillBatches()
+        {
+            return NetworkAPI.SentPackets.Where(p => p.EventName == "KRP.ActiveSkill.Sync.V2").ToList();
         }
 
         private static int LightningStrands()
