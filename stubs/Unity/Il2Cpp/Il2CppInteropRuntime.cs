@@ -33,7 +33,7 @@ namespace Il2CppInterop.Runtime.Attributes
 
 namespace Il2CppInterop.Runtime.Runtime
 {
-    // src imports this namespace (RogueGameplayRuntime.7.cs) without using anything from it; this keeps the namespace present.
+    // src imports this namespace (RogueGameplayRuntime.EnemyQueries.cs) without using anything from it; this keeps the namespace present.
     internal static class NamespaceMarker
     {
     }
