@@ -8,10 +8,10 @@ namespace QualeTra.Effects {
     /// Placeholder for card effects whose gameplay needs a game hook that is not yet available;
     /// applying only logs a warning.
     /// </summary>
-    public sealed class FirstPhaseHookPendingEffect : IRogueEffect {
+    public sealed class HookPendingEffect : IRogueEffect {
         private readonly string _missingHook;
 
-        public FirstPhaseHookPendingEffect(string type, string missingHook) {
+        public HookPendingEffect(string type, string missingHook) {
             Type = type;
             _missingHook = missingHook;
         }

@@ -21,7 +21,7 @@ namespace QualeTra.Patches;
 /// effect does not break the game call or the other hooks.
 /// </summary>
 [HarmonyPatch]
-public static class RogueFirstPhaseGameplayPatches
+public static class RogueRunModifierPatches
 {
     [HarmonyPrefix]
     [HarmonyPatch(typeof(BulletWeapon), "Fire")]
