@@ -774,7 +774,7 @@ namespace QualeTra.Runtime
                 return true;
             }
 
-            var instanceId = ((UnityEngine.Object)player).GetInstanceID();
+            var instanceId = player.GetInstanceID();
             if (instanceId == 0)
             {
                 return false;

@@ -489,7 +489,7 @@ namespace QualeTra.Runtime
                 state = new ShrinkState
                 {
                     Enemy = enemy,
-                    BaseScale = ((Component)enemy).transform.localScale,
+                    BaseScale = enemy.transform.localScale,
                     Scale = 1f
                 };
                 ShrunkEnemies[id] = state;
@@ -1310,7 +1310,7 @@ namespace QualeTra.Runtime
                         enemy.GoodPosition = target;
                     }
                     enemy.Position = target;
-                    ((Component)enemy).transform.position = target;
+                    enemy.transform.position = target;
                     // The transform sync is captured so clients see the pulled position.
                     if (enemy.TransfromSync != null)
                     {

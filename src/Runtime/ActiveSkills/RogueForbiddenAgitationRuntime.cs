@@ -60,7 +60,7 @@ namespace QualeTra.Runtime.ActiveSkills
         {
             var player = RogueGameplayRuntime.TryGetLocalPlayer();
             // Without a local player the state is keyed to id 1 and nothing is sent to peers.
-            var playerId = player == null ? (ulong)1 : RogueGameplayRuntime.GetPlayerId(player);
+            var playerId = player == null ? 1UL : RogueGameplayRuntime.GetPlayerId(player);
             var normalized = Normalize(config);
             GetOrCreateState(playerId).Configure(playerId, normalized);
             if (player != null)
