@@ -186,8 +186,7 @@ public static class RogueActiveSkillNetworkBridge
                         2f);
                     if (deduplicateConfig)
                     {
-                        ConfigCache.Remove(new ConfigCacheKey(kind,
-                            payload.Length >= sizeof(ulong) ? BitConverter.ToUInt64(payload, 0) : 0ul));
+                        ConfigCache.Remove(GetConfigCacheKey(kind, payload));
                     }
 
                     return false;
@@ -567,14 +566,19 @@ public static class RogueActiveSkillNetworkBridge
             or RogueActiveSkillNetworkEventKind.ForbiddenAgitationTrigger;
     }
 
-    private static bool IsDuplicateConfig(RogueActiveSkillNetworkEventKind kind, byte[] payload)
+    private static ConfigCacheKey GetConfigCacheKey(RogueActiveSkillNetworkEventKind kind, byte[] payload)
     {
         // A payload shorter than 8 bytes shares an owner id of 0 with every other short payload of
         // the same kind.
         ulong ownerId = payload.Length >= sizeof(ulong)
             ? BitConverter.ToUInt64(payload, 0)
             : 0ul;
-        ConfigCacheKey key = new(kind, ownerId);
+        return new ConfigCacheKey(kind, ownerId);
+    }
+
+    private static bool IsDuplicateConfig(RogueActiveSkillNetworkEventKind kind, byte[] payload)
+    {
+        ConfigCacheKey key = GetConfigCacheKey(kind, payload);
         // Compares a 64-bit FNV-1a hash, not the bytes themselves. Two different payloads that
         // happen to collide would be treated as a duplicate.
         ulong hash = ComputeHash(payload);

@@ -765,13 +765,13 @@ namespace QualeTra.Runtime
             ApplyPlayerDataMovementSpeeds(1f, 1f);
             ApplyPlayerDataHealthRegenRelMaxMultiplier(1f);
             RogueMoveSpeedApiBridge.ClearAll();
-            foreach (PlayerAgent player in KnownPlayers.Values)
+            foreach (KeyValuePair<ulong, PlayerAgent> pair in KnownPlayers)
             {
-                if (player != null &&
-                    AppliedMoveSpeedBonuses.TryGetValue(GetPlayerId(player), out float appliedBonus) &&
+                if (pair.Value != null &&
+                    AppliedMoveSpeedBonuses.TryGetValue(pair.Key, out float appliedBonus) &&
                     Mathf.Abs(appliedBonus) > EtherealizationAimEpsilon)
                 {
-                    ForcePlayerMoveSpeedMultiplier(player, 1f, "[Movement]");
+                    ForcePlayerMoveSpeedMultiplier(pair.Value, 1f, "[Movement]");
                 }
             }
 
