@@ -693,6 +693,12 @@ public static partial class ToolCardRuntime
                         continue;
                     }
 
+                    // The native health sitting below the tracked health means damage landed since
+                    // the last pass; it is read before a restore writes the tracked health back, and
+                    // fed through DamageEngineeringBarrier so the tracked health stays the one that
+                    // counts, the hit that broke the barrier included.
+                    bool nativeDamaged = barrier.Health < state.AbsoluteHealth - 0.01f;
+
                     // A barrier that went inactive or lost Alive while this state still has health
                     // is treated as a native break and brought back, so the native break never
                     // ends a shield before this state's own health does.
@@ -701,10 +707,7 @@ public static partial class ToolCardRuntime
                         RestoreEngineeringBarrierFromNativeBreak(state);
                     }
 
-                    // The native health sitting below the tracked health means damage landed since
-                    // the last pass; it is fed through DamageEngineeringBarrier so the tracked
-                    // health stays the one that counts.
-                    if (barrier.Health < state.AbsoluteHealth - 0.01f)
+                    if (nativeDamaged)
                     {
                         DamageEngineeringBarrier(state, 1f);
                     }

@@ -534,12 +534,13 @@ public static partial class ToolCardRuntime
                 return;
             }
 
+            bool nativeDamaged = barrier.Health < state.AbsoluteHealth - 0.01f;
             if (!barrier.Alive || !barrier.gameObject.activeInHierarchy)
             {
                 RestoreEngineeringBarrierFromNativeBreak(state);
             }
 
-            if (barrier.Health < state.AbsoluteHealth - 0.01f)
+            if (nativeDamaged)
             {
                 DamageEngineeringBarrier(state, 1f);
             }

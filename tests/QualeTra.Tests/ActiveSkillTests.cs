@@ -149,6 +149,12 @@ namespace QualeTra.Tests
                         // The bolt chains from enemy to enemy at 10 m/s and hits each of the four once.
                         game.Frames(200);
                         Assert.All(game.Enemies, e => Assert.Equal(e.Damage.HealthMax - 15f, e.Damage.Health, 0));
+                        // A card's own chain speed holds: at 1000 m/s the next bolt reaches all four within frames.
+                        game.Frames(420);
+                        CardPlay.Apply("Punishment", ("ChainSpeed", 1000f));
+                        game.Press(KeyCode.G);
+                        game.Frames(3);
+                        Assert.All(game.Enemies, e => Assert.Equal(Math.Max(0f, e.Damage.HealthMax - 30f), e.Damage.Health, 0));
                         break;
                     case "DecoyProtocol":
                         Assert.True(TempHealthRuntime.TryGetLocalTempHealth(out float decoyShield, out _, out _));

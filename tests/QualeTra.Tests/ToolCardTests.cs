@@ -335,6 +335,13 @@ namespace QualeTra.Tests
             Assert.False(tentacle.StepTentacleRayCheck(ref hit));
             _game.Frames(30);
             Assert.Equal(19f, shelter.Health);
+
+            // A hit that the game itself lets break the shelter is brought back, and is charged like any other.
+            shelter.Health = 0f;
+            shelter.Alive = false;
+            shelter.gameObject.SetActive(false);
+            _game.Frames(30);
+            Assert.Equal((true, 18f), (shelter.gameObject.activeSelf, shelter.Health));
         }
 
         [Fact]

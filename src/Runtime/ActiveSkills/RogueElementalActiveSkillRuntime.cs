@@ -2312,7 +2312,9 @@ public static class RogueElementalActiveSkillRuntime
             JumpRadius = Mathf.Max(1f, config.JumpRadius),
             MaxJumps = Mathf.Clamp(config.MaxJumps, 1, 24),
             Damage = Mathf.Max(0.1f, config.Damage),
-            StaggerDamage = Mathf.Max(0f, config.StaggerDamage)
+            StaggerDamage = Mathf.Max(0f, config.StaggerDamage),
+            ChainSpeed = Mathf.Max(0.1f, config.ChainSpeed),
+            ArcLifetime = Mathf.Max(0.05f, config.ArcLifetime)
         };
     }
 
